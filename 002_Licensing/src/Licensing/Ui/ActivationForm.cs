@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using Elrivia.PointCloud.Online;
+
+namespace Licensing.Ui {
+    internal class ActivationForm : BusyForm {
+        private readonly TextBox productKeyTextBox;
+        private readonly TextBox displayNameTextBox;
+        private string activationToken;
+        private Button activateButton;
+        private Button registerButton;
+        private CheckBox agreementCheckBox;
+
+        private void OnActivateClick(object sender, EventArgs e) {
+            string productKey;
+            this.activateButton.Enabled = false;
+            this.statusLabel.Text = Resources.StringPool.GetString118();
+            productKey = this.productKeyTextBox.Text.Trim();
+            this.RunInBackground(() => {
+                return Client.GetStringValue(this.pointCloudClient.PostJson(Resources.StringPool.GetString145(), new Dictionary<string, object> {
+                    { Resources.StringPool.GetString146(), productKey },
+                    { Resources.StringPool.GetString60(), this.pointCloudClient.Product }
+                }, null, this.cancelSource.Token), Resources.StringPool.GetString147());
+            }, result => {
+                this.activateButton.Enabled = true;
+                if (result != null) {
+                    this.activationToken = result;
+                    this.statusLabel.Text = Resources.StringPool.GetString122();
+                }
+            });
+        }
+
+        private void OnRegisterClick(object sender, EventArgs e) {
+            string productKey, displayName;
+
+            if (!this.agreementCheckBox.Checked) {
+                this.statusLabel.Text = Resources.StringPool.GetString119();
+                return;
+            }
+            if (String.IsNullOrEmpty(this.activationToken)) {
+                this.statusLabel.Text = Resources.StringPool.GetString120();
+                return;
+            }
+            this.registerButton.Enabled = false;
+            this.activateButton.Enabled = false;
+            this.statusLabel.Text = Resources.StringPool.GetString121();
+            productKey = this.productKeyTextBox.Text.Trim();
+            displayName = this.displayNameTextBox.Text.Trim();
+            this.RunInBackground(() => {
+                Dictionary<string, object> response = this.pointCloudClient.PostJson(Resources.StringPool.GetString148(), new Dictionary<string, object> {
+                    { Resources.StringPool.GetString146(), productKey },
+                    { Resources.StringPool.GetString147(), this.activationToken },
+                    { Resources.StringPool.GetString149(), displayName },
+                    { Resources.StringPool.GetString60(), this.pointCloudClient.Product }
+                }, null, this.cancelSource.Token);
+                if (String.IsNullOrEmpty(Client.GetStringValue(response, Resources.StringPool.GetString107()))) {
+                    throw new InvalidDataException(Resources.StringPool.GetString150());
+                }
+                this.pointCloudClient.SaveSession(response);
+                return Client.GetStringValue(response, Resources.StringPool.GetString109());
+            }, result => {
+                this.registerButton.Enabled = true;
+                this.activateButton.Enabled = true;
+                this.displayNameTextBox.Clear();
+                if (result == null) {
+                    return;
+                }
+                MessageBox.Show(this, Resources.StringPool.GetString123() + result, Resources.StringPool.GetString124());
+                this.DialogResult = DialogResult.OK;
+                this.Close();
+            });
+        }
+
+        private void OnCloseClick(object sender, EventArgs e) {
+            this.Close();
+        }
+
+        private sealed class ActivationContext {
+            public ActivationForm form;
+            public LicenseCache cache;
+        }
+
+        private sealed class ToggleHandlers {
+            public ActivationContext context;
+            public CheckBox checkBox;
+            public bool isUpdating;
+            public Dictionary<string, object> parameters;
+
+            public void OnToggleChanged(object sender, EventArgs e) {
+                if (isUpdating) {
+                    return;
+                }
+                try {
+                    this.context.cache.SetEnabled(this.checkBox.Checked);
+                } catch (Exception) {
+                    isUpdating = true;
+                    this.checkBox.Checked = context.cache.Enabled;
+                    isUpdating = false;
+                    MessageBox.Show(this.context.form, Resources.StringPool.GetString139(), Resources.StringPool.GetString140());
+                }
+            }
+
+            public void OnTrialClick(object sender, EventArgs e) {
+                this.context.form.statusLabel.Text = Resources.StringPool.GetString121();
+                this.context.form.RunInBackground(() => {
+                    return this.BuildStatusText();
+                }, result => {
+                    if (result == null) {
+                        return;
+                    }
+                    this.context.form.statusLabel.Text = result;
+                });
+            }
+
+            public void OnRefreshClick(object sender, EventArgs e) {
+                this.context.form.pointCloudClient.ClearSession();
+                this.context.form.statusLabel.Text = Resources.StringPool.GetString141();
+                this.context.form.RunInBackground(() => {
+                    return this.Deactivate();
+                }, result => {
+                    this.context.form.DialogResult = DialogResult.OK;
+                    this.context.form.Close();
+                });
+            }
+
+            public string BuildStatusText() {
+                Dictionary<string, object> response = this.context.form.pointCloudClient.PostJson(Resources.StringPool.GetString142(), null, Client.GetStringValue(this.parameters, Resources.StringPool.GetString107()), this.context.form.cancelSource.Token);
+                return Resources.StringPool.GetString143() + Client.GetStringValue(response, Resources.StringPool.GetString109());
+            }
+
+            public string Deactivate() {
+                this.context.form.pointCloudClient.PostJson(Resources.StringPool.GetString144(), new Dictionary<string, object>(), Client.GetStringValue(this.parameters, Resources.StringPool.GetString107()), this.context.form.cancelSource.Token);
+                return Resources.StringPool.GetString28();
+            }
+        }
+    }
+}
