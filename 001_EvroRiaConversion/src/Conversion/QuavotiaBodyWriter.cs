@@ -1,6 +1,6 @@
 using Elrivia.PointCloud.VpcFormat;
 
-namespace EvroRia.Conversion
+namespace Elrivia.PointCloud.VpcFormat
 {
 internal sealed class QuavotiaBodyWriter : System.IDisposable
 {
@@ -412,7 +412,7 @@ internal sealed class QuavotiaBodyWriter : System.IDisposable
 
 namespace Elrivia.PointCloud.VpcFormat
 {
-internal static class QuavotiaIo
+internal static partial class QuavotiaIo
 {
     internal static readonly byte[] Magic={(byte)'A',(byte)'Z',(byte)'P',(byte)'C',13,10,26,10};
     internal const int HeaderBytes=64,MaxNodes=1000000;

@@ -1,6 +1,4 @@
 using Elrivia.PointCloud.Core;
-using Elrivia.PointCloud.DotNetReader;
-using Elrivia.PointCloud.Quavotia;
 using Elrivia.PointCloud.VpcFormat;
 namespace Elrivia.PointCloud.Conversion {
 public enum ProjCrsKind { Geographic = 1, Projected = 2, Geocentric = 3 }

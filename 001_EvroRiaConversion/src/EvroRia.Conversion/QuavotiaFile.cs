@@ -275,20 +275,20 @@ public sealed class QuavotiaFile:IDisposable
    try{
     byte[] compressedFrame=new byte[maximumCompressed],raw=new byte[maximumRaw];long completedPoints=0;
     if(progress!=null)progress(0,PointCount);token.ThrowIfCancellationRequested();
-    using(var writer=new Vpc17NodeArchiveWriter(bodyPath,destination,metadata,originalLength,allocationExtras,token,1,nativePath))
+    using(var writer=new QuavotiaBodyWriter(bodyPath,destination,metadata,originalLength,allocationExtras,token,1,nativePath))
     {
      createdBody=true;
      try{
       for(int i=0;i<nodes.Length;i++)
       {
        int rawLength=ReadInto(i,compressedFrame,raw,token,null);
-       writer.WriteNodePayload(raw,rawLength,nodes[i].Stride,token);
+       writer.EnqueueNode(raw,rawLength,nodes[i].Stride,token);
        completedPoints=checked(completedPoints+nodes[i].ValidCount);
        if(progress!=null)progress(completedPoints,PointCount);
       }
       if(completedPoints!=PointCount)throw new InvalidDataException("QUAVOTIA recompressed point count mismatch.");
-      token.ThrowIfCancellationRequested();writer.Complete(destination,metadata,originalLength,token,allocationExtras);
-     }catch(Exception failure){writer.Fail(failure);throw;}
+      token.ThrowIfCancellationRequested();writer.WriteArchive(destination,metadata,originalLength,token,allocationExtras);
+     }catch(Exception failure){writer.Abort(failure);throw;}
     }
    }catch(Exception failure){primary=failure;throw;}finally{if(createdBody){if(primary!=null)QuavotiaIo.CleanupFailed(bodyPath,primary);else File.Delete(bodyPath);}}
   }

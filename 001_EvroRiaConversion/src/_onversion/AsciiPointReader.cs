@@ -29,7 +29,7 @@ namespace Elrivia.PointCloud.Core
                 double x=ParseFinite(parts[0],lineNo),y=ParseFinite(parts[1],lineNo),z=ParseFinite(parts[2],lineNo);
                 bool hasIntensity=parts.Length==4||parts.Length==7,hasRgb=parts.Length>=6; double intensity=hasIntensity?ParseFinite(parts[3],lineNo):0; byte r=200,g=200,b=200; int rgbBase=parts.Length==7?4:3;
                 if(hasRgb){r=ParseColor(parts[rgbBase],lineNo);g=ParseColor(parts[rgbBase+1],lineNo);b=ParseColor(parts[rgbBase+2],lineNo);}
-                var attributes=(hasRgb?PointAttributes.HasColor:PointAttributes.None)|(hasIntensity?PointAttributes.HasIntensity:PointAttributes.None);
+                var attributes=(hasRgb?PointAttributes.Color:PointAttributes.None)|(hasIntensity?PointAttributes.Intensity:PointAttributes.None);
                 points.Add(new PointRecord(points.Count,x,y,z,r,g,b,intensity,0,attributes,0,0));
             }
             if(declared>=0&&declared!=points.Count)throw new FormatException("Point-count header ("+declared+") differs from actual records ("+points.Count+").");

@@ -38,7 +38,7 @@ namespace Elrivia.PointCloud.Conversion
                     if (Math.Abs(degree - Math.PI / 180.0) > 1e-14 || Math.Abs(transform.Source.AxisToSi[1] - Math.PI / 180.0) > 1e-14)
                         throw new NotSupportedException("当前经纬度输入仅支持以度为单位的坐标系，不自动猜测弧度或百分度。");
                 }
-                if (transform.Source.Kind == ProjCrsKind.Geocentric && request.CoordinateOrder != ConversionCoordinateOrder.GeocentricXyz)
+                if (transform.Source.Kind == ProjCrsKind.Geocentric && request.CoordinateOrder != ConversionCoordinateOrder.EastNorthOrLongitudeLatitude)
                     throw new NotSupportedException("地心坐标必须使用标准XYZ顺序，不能交换前两轴。");
                 if (request.ApplyEgm96OrthometricHeight && request.SourceEpsg != 4326 && request.SourceEpsg != 4979)
                     throw new NotSupportedException("EGM96正高转椭球高当前仅接受明确的WGS84经纬度源EPSG:4326或4979，不能直接改地心Z或猜测其他高程基准。");

@@ -22,9 +22,9 @@ namespace PointCloudConsole
         {
             string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
             return new ConversionRequest {
-                AutoRenameExistingOutputs=true, KeepSourceFileNames=true, OutputFormat=ConversionOutputFormat.Las,
-                AllowAttributeReduction=true, AsciiLayout=ConversionAsciiLayout.PositionColorIntensity,
-                LasColorRange=ConversionLasRange.Auto16Bit, LasIntensityRange=ConversionLasRange.Auto16Bit,
+                AutoRenameExistingOutputs=true, KeepSourceFileNames=true, OutputFormat=ConversionOutputFormat.Vpc,
+                AllowAttributeReduction=true, AsciiLayout=ConversionAsciiLayout.XyzRgbIntensity,
+                LasColorRange=ConversionLasRange.Auto, LasIntensityRange=ConversionLasRange.Auto,
                 E57NativeLibraryPath=Path.Combine(baseDirectory,StringPool.GetString0(),StringPool.GetString1()),
                 ProjDataDirectory=Path.Combine(baseDirectory,StringPool.GetString0(),StringPool.GetString2(),StringPool.GetString3())};
         }
@@ -110,8 +110,8 @@ namespace PointCloudConsole
                     else if(option==StringPool.GetString42())request.OutputDirectory=Path.GetFullPath(value);
                     else if(option==StringPool.GetString43())
                     {
-                        if(string.Equals(value,StringPool.GetString56(),StringComparison.OrdinalIgnoreCase))request.OutputFormat=ConversionOutputFormat.Ascii;
-                        else if(string.Equals(value,StringPool.GetString57(),StringComparison.OrdinalIgnoreCase)||string.Equals(value,StringPool.GetString58(),StringComparison.OrdinalIgnoreCase))request.OutputFormat=ConversionOutputFormat.Las;
+                        if(string.Equals(value,StringPool.GetString56(),StringComparison.OrdinalIgnoreCase))request.OutputFormat=ConversionOutputFormat.Quavotia;
+                        else if(string.Equals(value,StringPool.GetString57(),StringComparison.OrdinalIgnoreCase)||string.Equals(value,StringPool.GetString58(),StringComparison.OrdinalIgnoreCase))request.OutputFormat=ConversionOutputFormat.Vpc;
                         else throw new ArgumentException(StringPool.GetString59());
                     }
                     else if(option==StringPool.GetString44())request.AsciiLayout=ConversionHelpers.ParseEnumOption<ConversionAsciiLayout>(value,ConversionHelpers.AsciiLayoutNames);

@@ -296,7 +296,7 @@ namespace Elrivia.PointCloud.Conversion
                     source = MonitorSource(source, token, outputCount, progress, job.Inputs[0]);
                     Action<string, long, long> reportReload = delegate(string name, long n, long total) { progress(name, job.Output, n, total, FileFraction(n, total)); };
                     write = request.OutputFormat == ConversionOutputFormat.Quavotia
-                        ? Vpc17StreamWriter.WriteQuavotia(temporary, Path.Combine(work, "index"), source, 1.0, outputCount, token, reportReload, allE57)
+                        ? Vpc17StreamWriter.Write(temporary, Path.Combine(work, "index"), source, 1.0, outputCount, token, reportReload, allE57)
                         : Vpc17StreamWriter.Write(temporary, Path.Combine(work, "index"), source, 1.0, outputCount, token, null, reportReload);
                 }
                 else
@@ -308,7 +308,7 @@ namespace Elrivia.PointCloud.Conversion
                             request,
                             delegate(string path, long n, double f) { progress("检查源数据", path, n, 0, f); });
                         Action<string, long, long> reportReload = delegate(string name, long n, long total) { progress(name, job.Output, n, total, FileFraction(n, total)); };
-                        write = Vpc17StreamWriter.WriteQuavotia(temporary, Path.Combine(work, "index"), rawE57.Spool, token, reportReload, request.OutputFormat == ConversionOutputFormat.Quavotia);
+                        write = Vpc17StreamWriter.Write(temporary, Path.Combine(work, "index"), rawE57.Spool, token, reportReload, request.OutputFormat == ConversionOutputFormat.Quavotia);
                         inputCount = write.PointCount;
                     }
                     else
@@ -321,8 +321,8 @@ namespace Elrivia.PointCloud.Conversion
                         source = CountSource(source, token, delegate(long total) { inputCount = total; });
                         Action<string, long, long> reportReload = delegate(string name, long n, long total) { progress(name, job.Output, n, total, FileFraction(n, total)); };
                         write = request.OutputFormat == ConversionOutputFormat.Quavotia
-                            ? Vpc17StreamWriter.WriteQuavotia(temporary, Path.Combine(work, "index"), source, 1.0, token, reportReload, allE57)
-                            : Vpc17StreamWriter.WriteVpc(temporary, Path.Combine(work, "index"), source, 1.0, token, reportReload);
+                            ? Vpc17StreamWriter.Write(temporary, Path.Combine(work, "index"), source, 1.0, token, reportReload, allE57)
+                            : Vpc17StreamWriter.Write(temporary, Path.Combine(work, "index"), source, 1.0, token, reportReload);
                     }
                     outputCount = inputCount;
                     if (outputCount <= 0 || write.PointCount != outputCount)
@@ -337,7 +337,7 @@ namespace Elrivia.PointCloud.Conversion
                         rechecked = written.VerifyForConversion(token, delegate(long done) { verified = done; progress("逐点校验输出", job.Output, verified, outputCount, FileFraction(verified, outputCount)); }, 4);
                 }
                 else
-                    rechecked = Vpc17WrittenFile.VerifyForConversion(temporary, token, delegate(long done) { verified = done; progress("逐点校验输出", job.Output, verified, outputCount, FileFraction(verified, outputCount)); });
+                    rechecked = Vpc17ArchiveLayout.Verify(temporary, token, delegate(long done) { verified = done; progress("逐点校验输出", job.Output, verified, outputCount, FileFraction(verified, outputCount)); });
                 if (rechecked.PointCount != outputCount || write.PointCount != outputCount || verified != outputCount)
                     throw new InvalidDataException("转换输出的点数核对失败，文件未发布。");
                 progress("逐点校验输出", job.Output, verified, outputCount, 1);
@@ -402,7 +402,7 @@ namespace Elrivia.PointCloud.Conversion
                 using (var source = QuavotiaFile.Open(job.Inputs[0], token, null))
                 {
                     points = source.PointCount;
-                    if (request.OutputFormat == ConversionOutputFormat.Vpc17) source.ExportVpc(temporary, token, delegate(long n, long total) { progress("组装输出文件", job.Output, n, total, FileFraction(n, total)); });
+                    if (request.OutputFormat == ConversionOutputFormat.Vpc) source.ExportVpc(temporary, token, delegate(long n, long total) { progress("组装输出文件", job.Output, n, total, FileFraction(n, total)); });
                     else source.RecompressToStage(temporary, Path.Combine(Path.GetDirectoryName(temporary), "encoded-payload.tmp"), token, delegate(long n, long total) { progress("压缩点记录", job.Output, n, total, FileFraction(n, total)); });
                 }
             }
@@ -422,7 +422,7 @@ namespace Elrivia.PointCloud.Conversion
                     long declared = BitConverter.ToInt64(head, 12);
                     if (points != declared)
                         request.Warning("VPC有效点 " + points + "，存储记录 " + declared + "；原样保留全部记录及元数据。");
-                    if (request.OutputFormat == ConversionOutputFormat.Vpc17)
+                    if (request.OutputFormat == ConversionOutputFormat.Vpc)
                         CopyAndVerify(job.Inputs[0], temporary, token, progress, job.Output);
                     else
                     {
@@ -434,7 +434,7 @@ namespace Elrivia.PointCloud.Conversion
                         bool payloadCreated = false;
                         try
                         {
-                            using (var writer = new QuavotiaStreamWriter(payloadTemporary, temporary, headerBytes, input.Length, allocationExtras, token, 1, null))
+                            using (var writer = new QuavotiaBodyWriter(payloadTemporary, temporary, headerBytes, input.Length, allocationExtras, token, 1, null))
                             {
                                 payloadCreated = true;
                                 try
@@ -456,13 +456,13 @@ namespace Elrivia.PointCloud.Conversion
                                                 total += read;
                                             }
                                         }
-                                        writer.Add(payload, length, node.Stride, token);
+                                        writer.EnqueueNode(payload, length, node.Stride, token);
                                         done += node.ValidCount;
                                         progress("压缩点记录", job.Output, done, points, FileFraction(done, points));
                                     }
-                                    writer.Finish(temporary, headerBytes, input.Length, token, allocationExtras);
+                                    writer.WriteArchive(temporary, headerBytes, input.Length, token, allocationExtras);
                                 }
-                                catch (Exception ex) { writer.Fail(ex); throw; }
+                                catch (Exception ex) { writer.Abort(ex); throw; }
                             }
                         }
                         finally

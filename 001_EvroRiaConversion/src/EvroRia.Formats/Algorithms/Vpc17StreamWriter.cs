@@ -427,7 +427,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 byte[] header = null;
                 // Direct output writes the payload straight to the final stage; otherwise the payload
                 // is spooled to a temporary file and copied behind the header afterwards.
-                using (NativePayloadFile nativePayload = directPayload ? new NativePayloadFile(payloadPath, 1, null) : null)
+                using (QuavotiaBodyWriter nativePayload = directPayload ? new QuavotiaBodyWriter(payloadPath, 1, null) : null)
                 using (FileStream payload = directPayload ?
                     null : CreateFile(payloadPath, generated))
                 using (PayloadWriter output = new PayloadWriter(payload, nativePayload)) {
@@ -610,7 +610,7 @@ namespace Elrivia.PointCloud.VpcFormat
                         if (workProgress != null) {
                             workProgress("组装输出文件", 0L, 1L);
                         }
-                        nativePayload.Write(destination, header, checked((long)header.Length + output.Position), token, null);
+                        nativePayload.WriteArchive(destination, header, checked((long)header.Length + output.Position), token, null);
                         destinationCreated = true;
                         if (workProgress != null) {
                             workProgress("组装输出文件", 1L, 1L);
@@ -1924,7 +1924,7 @@ namespace Elrivia.PointCloud.VpcFormat
         private sealed class PayloadWriter : IDisposable
         {
             private readonly Stream stream;
-            private readonly NativePayloadFile nativeFile;
+            private readonly QuavotiaBodyWriter nativeFile;
             private long nativeLength;
             internal readonly byte[] Pending;
             internal int PendingLength;
@@ -1933,7 +1933,7 @@ namespace Elrivia.PointCloud.VpcFormat
             {
             }
 
-            internal PayloadWriter(Stream stream, NativePayloadFile nativeFile)
+            internal PayloadWriter(Stream stream, QuavotiaBodyWriter nativeFile)
             {
                 this.stream = stream;
                 this.nativeFile = nativeFile;
@@ -1960,7 +1960,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 if (PendingLength != expectedLength) {
                     throw new InvalidDataException("QUAVOTIA encoded node length mismatch.");
                 }
-                nativeFile.Write(Pending, PendingLength, recordSize, token);
+                nativeFile.EnqueueNode(Pending, PendingLength, recordSize, token);
                 nativeLength = checked(nativeLength + PendingLength);
                 PendingLength = 0;
             }
@@ -1977,7 +1977,7 @@ namespace Elrivia.PointCloud.VpcFormat
                     if (PendingLength != 0) {
                         throw new InvalidDataException("QUAVOTIA native node overlaps a pending scalar node.");
                     }
-                    nativeFile.Write(bytes, length, recordSize, token);
+                    nativeFile.EnqueueNode(bytes, length, recordSize, token);
                     nativeLength = checked(nativeLength + length);
                 }
             }

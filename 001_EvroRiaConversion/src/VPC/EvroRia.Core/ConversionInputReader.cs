@@ -195,8 +195,8 @@ namespace Elrivia.PointCloud.Conversion {
                 if (detectRange) {
                     bool bright = false, brightIntensity = false; int colorOffset = format == 2 ? 20 : format == 3 || format == 5 ? 28 : format == 7 || format == 8 || format == 10 ? 30 : -1;
                     for (long index = 0; index < (long)count; index++) { token.ThrowIfCancellationRequested(); ReadExact(raw, record); brightIntensity |= U16(record, 12) > 255; if (colorOffset >= 0) bright |= U16(record, colorOffset) > 255 || U16(record, colorOffset + 2) > 255 || U16(record, colorOffset + 4) > 255; if (progress != null && ((index + 1) & 4095) == 0) progress(0.5 * (index + 1) / count); }
-                    if (colorRange == ConversionLasRange.Auto) colorRange = bright ? ConversionLasRange.FullUInt16Range : ConversionLasRange.Low8BitInUInt16Container;
-                    if (intensityRange == ConversionLasRange.Auto) intensityRange = brightIntensity ? ConversionLasRange.FullUInt16Range : ConversionLasRange.Low8BitInUInt16Container;
+                    if (colorRange == ConversionLasRange.Auto) colorRange = bright ? ConversionLasRange.FullUInt16Range : ConversionLasRange.PreserveByteValues;
+                    if (intensityRange == ConversionLasRange.Auto) intensityRange = brightIntensity ? ConversionLasRange.FullUInt16Range : ConversionLasRange.PreserveByteValues;
                     if (!options.AllowAttributeReduction && (colorRange == ConversionLasRange.FullUInt16Range || intensityRange == ConversionLasRange.FullUInt16Range)) throw new NotSupportedException("LAS 自动检查发现颜色或强度超过 255，完整 16 位映射须显式允许属性降精度。");
                     raw.Position = pointOffset; if (progress != null && count > 0) progress(0.5);
                 }
@@ -223,7 +223,7 @@ namespace Elrivia.PointCloud.Conversion {
         static void ReadExact(Stream stream, byte[] bytes) { int read = 0; while (read < bytes.Length) { int n = stream.Read(bytes, read, bytes.Length - read); if (n == 0) throw new EndOfStreamException("LAS 点记录不完整。"); read += n; } }
 
         static byte Reduce(ushort value, ConversionLasRange range, string field, ConversionRequest options, ref bool reported) {
-            if (range == ConversionLasRange.Low8BitInUInt16Container) { if (value > 255) throw new NotSupportedException(field + "值超过 255，无法按 8 位值原样保留；请在" + field + "范围中显式选择完整 16 位范围，并允许属性降精度。"); return (byte)value; }
+            if (range == ConversionLasRange.PreserveByteValues) { if (value > 255) throw new NotSupportedException(field + "值超过 255，无法按 8 位值原样保留；请在" + field + "范围中显式选择完整 16 位范围，并允许属性降精度。"); return (byte)value; }
             if (!reported) { Loss(options, field + "按所选完整 16 位范围统一映射为 round(值 / 257)；原 0..255 低值也会变化，不猜测厂商以 16 位字段存储 8 位值的惯例。"); reported = true; }
             return (byte)Math.Round(value / 257.0, MidpointRounding.AwayFromZero);
         }

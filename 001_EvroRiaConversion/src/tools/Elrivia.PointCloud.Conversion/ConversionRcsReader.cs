@@ -78,7 +78,7 @@ namespace Elrivia.PointCloud.Conversion
                                 double x = minX + ((packed & 0x3ffff) * 1e-3), y = minY + (((packed >> 18) & 0x3ffff) * 1e-3), z = minZ + (((packed >> 36) & 0x3ffff) * 1e-3);
                                 if (!localCoordinates) { x += info.TranslationX; y += info.TranslationY; z += info.TranslationZ; }
                                 byte intensity = MapIntensity(info.IntensityMinimum, info.IntensityMaximum, batch[o + 8], rescale, options.AllowAttributeReduction);
-                                var flags = PointAttributes.Normalized | PointAttributes.DisplayColor;
+                                var flags = PointAttributes.Intensity | PointAttributes.Color;
                                 if (info.HasClassification) flags |= PointAttributes.Classification;
                                 yield return new PointRecord(emitted++, x, y, z, batch[o + 11], batch[o + 10], batch[o + 9], intensity, (byte)((packed >> 54) & 0xff), flags, 0, 0);
                             }

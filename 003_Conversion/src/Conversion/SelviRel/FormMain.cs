@@ -301,8 +301,8 @@ namespace PointCloudConsole
                 inputList.Items.CopyTo(request.InputPaths, 0);
                 request.OutputDirectory = Path.GetFullPath(outputDirectoryBox.Text);
                 request.OutputFormat = ptxRadio.Checked
-                    ? ConversionOutputFormat.Ptx
-                    : ConversionOutputFormat.Ascii;
+                    ? ConversionOutputFormat.Vpc
+                    : ConversionOutputFormat.Quavotia;
                 request.AsciiLayout = (ConversionAsciiLayout)asciiLayoutCombo.SelectedIndex;
                 unitNames = new string[9] { StringPool.GetString12(), StringPool.GetString13(), StringPool.GetString14(), StringPool.GetString15(), StringPool.GetString17(), StringPool.GetString16(), StringPool.GetString135(), StringPool.GetString19(), StringPool.GetString20() };
                 request.SourceUnitMetres = ConversionHelpers.UnitToMetres(unitNames[sourceUnitCombo.SelectedIndex]);
