@@ -87,14 +87,15 @@ namespace Elrivia.PointCloud.VpcFormat
             {
                 if (stack.Count == 0) throw Invalid("tree closes early");
                 var cell = stack.Pop();
-                double[] min = cell.Item1, max = cell.Item2; int depth = cell.Item3, axis = depth % 3, b = i * 14;
+                double[] min = cell.Item1, max = cell.Item2; int depth = cell.Item3, longest = 0, b = i * 14;
                 int flags = tree[b], stride = tree[b + 1], valid = BitConverter.ToUInt16(tree, b + 2), n = BitConverter.ToUInt16(tree, b + 4);
                 long offset = BitConverter.ToInt64(tree, b + 6);
                 bool children = (flags & 3) == 3, narrow = true, fits = true;
-                for (int a = 0; a < 3; a++) { narrow &= max[a] - min[a] <= 6.5535000000000005; fits &= max[a] - min[a] <= 1677.7215; }
-                if (depth > 512 || flags != ((4 << axis) | (children ? 3 : 0)) || valid != n || n > 32767 ||
-                    (n == 0 ? stride != 11 || offset != -1 : !fits || stride != (narrow ? 11 : 14) || offset != expected) ||
-                    (children && n != 0 && n != 32767) || (children && n == 0 && fits))
+                for (int a = 0; a < 3; a++) { if (max[a] - min[a] > max[longest] - min[longest]) longest = a; narrow &= max[a] - min[a] <= 6.5535000000000005; fits &= max[a] - min[a] <= 1677.7215; }
+                // The bounded-memory path splits on depth % 3, the spatial path on the longest cell axis.
+                int axis = (flags & 28) == 4 ? 0 : (flags & 28) == 8 ? 1 : 2;
+                if (depth > 512 || (axis != depth % 3 && axis != longest) || flags != ((4 << axis) | (children ? 3 : 0)) || valid != n || n > 32767 ||
+                    (n == 0 ? stride != 11 || offset != -1 : !fits || stride != (narrow ? 11 : 14) || offset != expected))
                     throw Invalid("node " + i);
                 if (n != 0) expected = checked(expected + (long)n * stride);
                 stored += n;
