@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Web.Script.Serialization;
+
+/// <summary>A temporary folder per test and the program started as a user starts it.</summary>
+public abstract class TempFolderTest : IDisposable
+{
+    protected readonly string Dir = Path.Combine(Path.GetTempPath(), "pointcloud-tests-" + Guid.NewGuid().ToString("N"));
+    protected TempFolderTest() { Directory.CreateDirectory(Dir); }
+    public virtual void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
+    protected string PathOf(string name) { return Path.Combine(Dir, name); }
+    protected string Write(string name, string text) { string path = PathOf(name); File.WriteAllText(path, text); return path; }
+
+    /// <summary>Runs <c>PointCloudConsole.exe</c> with the arguments (under mono where the tests run on mono) and parses its JSON line.</summary>
+    internal static (int Code, Dictionary<string, object> Json, string Error) Cli(params string[] arguments)
+    {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PointCloudConsole.exe");
+        string quoted = string.Join(" ", arguments.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        var start = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + quoted : quoted)
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+        using (var process = Process.Start(start))
+        {
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            string line = output.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.StartsWith("{"));
+            return (process.ExitCode, line == null ? null : new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line), output + error.Result);
+        }
+    }
+}
