@@ -13,6 +13,38 @@ namespace Licensing.Ui {
         private Button registerButton;
         private CheckBox agreementCheckBox;
 
+        internal ActivationForm(Client client, LicenseCache cache) : base(client, Resources.StringPool.GetString102()) {
+            this.productKeyTextBox = new TextBox { Width = 410 };
+            this.displayNameTextBox = new TextBox { Width = 410 };
+            Dictionary<string, object> session = client.LoadSession();
+            if (String.IsNullOrEmpty(Client.GetStringValue(session, Resources.StringPool.GetString107()))) {
+                this.AddLabel(Resources.StringPool.GetString103());
+                this.AddLabel(Resources.StringPool.GetString104());
+                this.flowPanel.Controls.Add(this.productKeyTextBox);
+                this.AddLabel(Resources.StringPool.GetString105());
+                this.flowPanel.Controls.Add(this.displayNameTextBox);
+                this.agreementCheckBox = new CheckBox { Text = Resources.StringPool.GetString106(), AutoSize = true };
+                this.flowPanel.Controls.Add(this.agreementCheckBox);
+                this.activateButton = this.AddButton(Resources.StringPool.GetString114(), this.OnActivateClick);
+                this.registerButton = this.AddButton(Resources.StringPool.GetString115(), this.OnRegisterClick);
+                this.statusLabel.Text = Resources.StringPool.GetString116();
+            } else {
+                ToggleHandlers toggle = new ToggleHandlers {
+                    context = new ActivationContext { form = this, cache = cache },
+                    checkBox = new CheckBox { Text = Resources.StringPool.GetString110(), AutoSize = true, Checked = cache.Enabled },
+                    parameters = session
+                };
+                this.AddLabel(Resources.StringPool.GetString108() + Client.GetStringValue(session, Resources.StringPool.GetString109()));
+                toggle.checkBox.CheckedChanged += toggle.OnToggleChanged;
+                this.flowPanel.Controls.Add(toggle.checkBox);
+                this.AddLabel(Resources.StringPool.GetString111());
+                this.AddButton(Resources.StringPool.GetString112(), toggle.OnTrialClick);
+                this.AddButton(Resources.StringPool.GetString113(), toggle.OnRefreshClick);
+            }
+            this.flowPanel.Controls.Add(this.statusLabel);
+            this.AddButton(Resources.StringPool.GetString117(), this.OnCloseClick);
+        }
+
         private void OnActivateClick(object sender, EventArgs e) {
             string productKey;
             this.activateButton.Enabled = false;

@@ -9,6 +9,18 @@ namespace Licensing.Ui {
         private Button saveButton;
         private string savePath;
 
+        internal ExportForm(Client client, Manifest manifest) : base(client, Resources.StringPool.GetString125()) {
+            this.manifest = manifest;
+            SaveHandlers handlers = new SaveHandlers { owner = this, client = client, manifest = manifest };
+            this.AddLabel(Resources.StringPool.GetString126() + client.Version);
+            this.AddLabel(Resources.StringPool.GetString127() + manifest.Version);
+            this.AddLabel(Resources.StringPool.GetString128() + manifest.Size);
+            this.AddLabel(Resources.StringPool.GetString129() + manifest.Notes);
+            this.saveButton = this.AddButton(Resources.StringPool.GetString130(), handlers.OnSaveClick);
+            this.flowPanel.Controls.Add(this.statusLabel);
+            this.AddButton(Resources.StringPool.GetString131(), this.OnCloseClick);
+        }
+
         private void OnCloseClick(object sender, EventArgs e) {
             this.Close();
         }
