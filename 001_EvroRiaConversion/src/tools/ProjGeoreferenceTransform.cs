@@ -121,7 +121,7 @@ namespace Elrivia.PointCloud.Conversion
         [DllImport(Proj)] static extern IntPtr proj_create_from_database(IntPtr ctx, string auth, string code, int category, int usePROJAlternativeGridNames, string[] options);
         [DllImport(Proj)] static extern IntPtr proj_create_crs_to_crs_from_pj(IntPtr ctx, IntPtr source, IntPtr target, IntPtr area, string[] options);
         [DllImport(Proj)] static extern IntPtr proj_normalize_for_visualization(IntPtr ctx, IntPtr obj);
-        [DllImport(Proj)] static extern IntPtr proj_destroy(IntPtr obj);
+        [DllImport(Proj)] static extern void proj_destroy(IntPtr obj);
         [DllImport(Proj)] static extern int proj_get_type(IntPtr obj);
         [DllImport(Proj)] static extern IntPtr proj_get_name(IntPtr obj);
         [DllImport(Proj)] static extern IntPtr proj_crs_get_coordinate_system(IntPtr ctx, IntPtr crs);
