@@ -41,9 +41,9 @@ public class ProjTests : TempFolderTest
     public void CommandLineTransformsLongitudeLatitudeToUtmAndGeocentric()
     {
         string input = Write("wgs.xyz", "114 22 0\n");
-        var utm = Cli("--input", input, "--output", PathOf("utm"), "--source-epsg", "4326", "--target-epsg", "32650");
+        var utm = Cli("--input", input, "--ascii-layout", "xyz", "--output", PathOf("utm"), "--source-epsg", "4326", "--target-epsg", "32650");
         Assert.True(utm.Code == 0, utm.Error);
-        var ecef = Cli("--input", input, "--output", PathOf("ecef"), "--source-epsg", "4326", "--target-epsg", "4978");
+        var ecef = Cli("--input", input, "--ascii-layout", "xyz", "--output", PathOf("ecef"), "--source-epsg", "4326", "--target-epsg", "4978");
         Assert.True(ecef.Code == 0, ecef.Error);
         using (var reader = new Vpc17PagedReader(PathOf("utm/wgs.vpc"))) Near(new[] { 190234.9499, 2435866.7917, 0 }, reader.ReadAllPages(16, CancellationToken.None).Single().Points.Single());
         using (var reader = new Vpc17PagedReader(PathOf("ecef/wgs.vpc"))) Near(new[] { -2406451.3872, 5404978.3102, 2374412.8953 }, reader.ReadAllPages(16, CancellationToken.None).Single().Points.Single());
