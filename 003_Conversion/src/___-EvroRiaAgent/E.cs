@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+
+namespace ca
+{
+    internal static class E
+    {
+        /// <summary>Appends the version to the caption BuildLayout set.</summary>
+        internal static void A(Form form)
+        {
+            form.Text += StringPool.GetString226() + PointCloudConsole.ConversionHelpers.Version;
+        }
+    }
+}
