@@ -75,8 +75,8 @@ namespace ca
         internal static string GetString70() { return "schemaVersion"; }
         internal static string GetString71() { return "elapsedMilliseconds"; }
         internal static string GetString72() { return "stages"; }
-        internal static string GetString73() { return "tool"; }
-        internal static string GetString74() { return "PointCloudConsole"; }
+        internal static string GetString73() { return "version"; }
+        internal static string GetString74() { return "0.2.1.7"; }
         internal static string GetString75() { return "finishedUtc"; }
         internal static string GetString76() { return "yyyy-MM-dd'T'HH:mm:ss.fff'Z'"; }
         internal static string GetString77() { return "exitCode"; }
