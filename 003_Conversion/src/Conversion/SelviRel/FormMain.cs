@@ -1073,7 +1073,7 @@ namespace PointCloudConsole
                     FileName = path,
                     UseShellExecute = true
                 };
-                Process.Start(startInfo);
+                Process.Start(ShellOpen.Fix(startInfo));
             }
             catch (Exception error)
             {
@@ -1109,7 +1109,7 @@ namespace PointCloudConsole
                     FileName = StringPool.GetString189(),
                     UseShellExecute = true
                 };
-                Process.Start(startInfo);
+                Process.Start(ShellOpen.Fix(startInfo));
             }
             catch (Exception error)
             {
@@ -1235,7 +1235,7 @@ namespace PointCloudConsole
                     FileName = outputDirectoryBox.Text,
                     UseShellExecute = true
                 };
-                Process.Start(startInfo);
+                Process.Start(ShellOpen.Fix(startInfo));
             }
             catch (Exception error)
             {
