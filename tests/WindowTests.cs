@@ -123,7 +123,7 @@ public class WindowTests
     {
         string path = Path.Combine(dir, name);
         using (var writer = new StreamWriter(path))
-            for (int i = 0; i < count; i++) writer.WriteLine((i % 100) * 0.01 + " " + (i / 100 % 100) * 0.01 + " " + i / 10000 * 0.01);
+            for (int i = 0; i < count; i++) writer.WriteLine(i % 100 + " " + i / 100 % 100 + " " + i / 10000);
         return path;
     }
 
@@ -220,6 +220,8 @@ public class WindowTests
             string log = Get<TextBox>(form, "logBox").Text;
             Assert.StartsWith(S(158) + S(160) + "1" + S(161) + "0", Status(form));
             Assert.Contains(S(150) + Path.Combine(output, "both.vpc") + S(151) + "12", log);
+            using (var vpc = new Elrivia.PointCloud.VpcFormat.Vpc17PagedReader(Path.Combine(output, "both.vpc")))
+                Assert.Equal(6 * 0.001 * 2, Enumerable.Range(0, vpc.NodeCount).SelectMany(vpc.ReadNode).Max(p => p.X), 4); // millimetres, times 2
             Assert.Equal(100, Get<object>(form, "progressBar").GetType().GetProperty("Value", Any).GetValue(Get<object>(form, "progressBar")));
             Assert.True(Get<Button>(form, "openOutputButton").Enabled);
             string lastRun = File.ReadAllText(Path.Combine(AppData, S(167)));
