@@ -10,15 +10,14 @@ using System.Windows.Forms;
 using Xunit;
 
 // Drives MainForm as ConversionHelpers.Main creates it (new MainForm()), each test on its own UI thread, under Xvfb.
-public class WindowTests
+public class WindowTests : TempFolderTest
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    static readonly Assembly App = Assembly.Load("PointCloudConsole");
-    static readonly Type FormType = App.GetType("PointCloudConsole.MainForm");
+    static readonly Type FormType = typeof(PointCloudConsole.MainForm);
 
     // xunit shadow-copies the program; its dwmapi stand-in must sit beside the copy, as it sits beside the program.
-    static WindowTests() => File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libdwmapi.so"), Path.Combine(Path.GetDirectoryName(App.Location), "libdwmapi.so"), true);
-    static string S(int index) => (string)App.GetType("ca.StringPool").GetMethod("GetString" + index, Any).Invoke(null, null);
+    static WindowTests() => File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libdwmapi.so"), Path.Combine(Path.GetDirectoryName(FormType.Assembly.Location), "libdwmapi.so"), true);
+    static string S(int index) => (string)typeof(ca.StringPool).GetMethod("GetString" + index, Any).Invoke(null, null);
     static T Get<T>(Form form, string field) => (T)FormType.GetField(field, Any).GetValue(form);
     static void Call(Form form, string method, params object[] args) => FormType.GetMethod(method, Any).Invoke(form, args.Length == 0 ? new object[] { null, EventArgs.Empty } : args);
     static string Status(Form form) => Get<Label>(form, "statusLabel").Text;
@@ -65,7 +64,7 @@ public class WindowTests
                 handlerError = null;
                 try
                 {
-                    using (var form = (Form)Activator.CreateInstance(FormType, true))
+                    using (Form form = new PointCloudConsole.MainForm())
                     {
                         form.Show();
                         Pump(() => form.Visible && form.IsHandleCreated);
@@ -112,16 +111,9 @@ public class WindowTests
 
     static void Click(Form form, string text) => ((Button)Find(form, c => c is Button && c.Text == text)).PerformClick();
 
-    static string TempDir()
+    string WriteXyz(string name, int count)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "window-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
-    static string WriteXyz(string dir, string name, int count)
-    {
-        string path = Path.Combine(dir, name);
+        string path = PathOf(name);
         using (var writer = new StreamWriter(path))
             for (int i = 0; i < count; i++) writer.WriteLine(i % 100 + " " + i / 100 % 100 + " " + i / 10000);
         return path;
@@ -135,7 +127,7 @@ public class WindowTests
     {
         OnUiThread(form =>
         {
-            string version = (string)App.GetType("PointCloudConsole.ConversionHelpers").GetField("Version", Any).GetValue(null);
+            string version = PointCloudConsole.ConversionHelpers.Version;
             Assert.Equal(S(179) + S(226) + version, form.Text);
             Assert.NotNull(System.Version.Parse(version));
             Assert.Equal(S(121), Status(form));
@@ -146,15 +138,14 @@ public class WindowTests
     [Fact]
     public void Inputs_DialogDropRemoveClearAndOutputFolder()
     {
-        string dir = TempDir();
-        string a = WriteXyz(dir, "a.xyz", 3), b = WriteXyz(dir, "b.xyz", 3), c = WriteXyz(dir, "c.xyz", 3);
+        string a = WriteXyz("a.xyz", 3), b = WriteXyz("b.xyz", 3), c = WriteXyz("c.xyz", 3);
         OnUiThread(form =>
         {
             var list = Get<ListBox>(form, "inputList");
             var output = Get<TextBox>(form, "outputDirectoryBox");
-            Drop(form, a, b, Path.Combine(dir, "missing.xyz"), a);
+            Drop(form, a, b, PathOf("missing.xyz"), a);
             Assert.Equal(new[] { a, b }, list.Items.Cast<string>());
-            Assert.Equal(Path.Combine(dir, S(132)), output.Text);
+            Assert.Equal(PathOf(S(132)), output.Text);
 
             string title = Dialog(() => Call(form, "OnAddFilesClick"), dialog =>
             {
@@ -172,25 +163,24 @@ public class WindowTests
             Assert.Empty(list.Items);
             Assert.False(Get<Button>(form, "convertButton").Enabled);
 
-            output.Text = dir;
+            output.Text = Dir;
             Dialog(() => Click(form, S(198)), dialog => ((Button)Find(dialog, x => x is Button && x.Text == "OK")).PerformClick());
-            Assert.Equal(dir, output.Text.TrimEnd('/'));
+            Assert.Equal(Dir, output.Text.TrimEnd('/'));
         });
     }
 
     [Fact]
     public void Validation_ErrorsShowInStatusLine()
     {
-        string dir = TempDir();
         OnUiThread(form =>
         {
             Call(form, "OnConvertClick");
             Assert.Equal(S(139) + S(133), Status(form));
-            Drop(form, WriteXyz(dir, "a.xyz", 3));
+            Drop(form, WriteXyz("a.xyz", 3));
             Get<TextBox>(form, "outputDirectoryBox").Text = " ";
             Call(form, "OnConvertClick");
             Assert.Equal(S(139) + S(134), Status(form));
-            Get<TextBox>(form, "outputDirectoryBox").Text = dir;
+            Get<TextBox>(form, "outputDirectoryBox").Text = Dir;
             Get<TextBox>(form, "multiplierBox").Text = "abc";
             Call(form, "OnConvertClick");
             Assert.Equal(S(139) + S(60) + S(5) + S(6), Status(form));
@@ -203,10 +193,10 @@ public class WindowTests
     [Fact]
     public void Convert_TwoInputsToVpcAndAz_WithPanelOptions()
     {
-        string dir = TempDir(), output = Path.Combine(dir, "out");
+        string output = PathOf("out");
         OnUiThread(form =>
         {
-            Drop(form, WriteXyz(dir, "a.xyz", 5), WriteXyz(dir, "b.xyz", 7));
+            Drop(form, WriteXyz("a.xyz", 5), WriteXyz("b.xyz", 7));
             Get<TextBox>(form, "outputDirectoryBox").Text = output;
             Click(form, S(203));
             Get<CheckBox>(form, "combineCheck").Checked = true;
@@ -243,8 +233,7 @@ public class WindowTests
     [Fact]
     public void Cancel_ThenCloseWhileRunning()
     {
-        string dir = TempDir();
-        string big = WriteXyz(dir, "big.xyz", 400000);
+        string big = WriteXyz("big.xyz", 400000);
         OnUiThread(form =>
         {
             Drop(form, big);
@@ -308,7 +297,7 @@ public class WindowTests
     [Fact]
     public void Links_HelpDocument_LoginAndUpdates()
     {
-        string bin = TempDir(), opened = Path.Combine(bin, "opened.txt");
+        string bin = Dir, opened = PathOf("opened.txt");
         File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + opened + "'\n");
         System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
         string path = Environment.GetEnvironmentVariable("PATH");
