@@ -290,7 +290,7 @@ public class WindowTests : TempFolderTest
         }
         finally
         {
-            if (saved != null) File.WriteAllText(settings, saved);
+            if (saved != null) File.WriteAllText(settings, saved); else File.Delete(settings);
         }
     }
 
