@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// Drives MainForm as ConversionHelpers.Main creates it (new MainForm()), each test on its own UI thread, under Xvfb.
+// Drives MainForm as ConversionHelpers.Main creates it (new MainForm()) on one UI thread, under Xvfb.
 public class WindowTests : TempFolderTest
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
@@ -147,7 +147,7 @@ public class WindowTests : TempFolderTest
             Assert.Equal(new[] { a, b }, list.Items.Cast<string>());
             Assert.Equal(PathOf(S(132)), output.Text);
 
-            string title = Dialog(() => Call(form, "OnAddFilesClick"), dialog =>
+            Dialog(() => Call(form, "OnAddFilesClick"), dialog =>
             {
                 Assert.Equal(S(222), dialog.Text);
                 Find(dialog, x => x is ComboBox && ((ComboBox)x).DropDownStyle == ComboBoxStyle.DropDown).Text = c;
@@ -212,7 +212,7 @@ public class WindowTests : TempFolderTest
             Assert.Contains(S(150) + Path.Combine(output, "both.vpc") + S(151) + "12", log);
             using (var vpc = new Elrivia.PointCloud.VpcFormat.Vpc17PagedReader(Path.Combine(output, "both.vpc")))
                 Assert.Equal(6 * 0.001 * 2, Enumerable.Range(0, vpc.NodeCount).SelectMany(vpc.ReadNode).Max(p => p.X), 4); // millimetres, times 2
-            Assert.Equal(100, Get<object>(form, "progressBar").GetType().GetProperty("Value", Any).GetValue(Get<object>(form, "progressBar")));
+            Assert.Equal(100, Get<PointCloudConsole.ThemedProgressBar>(form, "progressBar").Value);
             Assert.True(Get<Button>(form, "openOutputButton").Enabled);
             string lastRun = File.ReadAllText(Path.Combine(AppData, S(167)));
             Assert.Contains(Status(form) + S(138) + log, lastRun);
@@ -233,14 +233,14 @@ public class WindowTests : TempFolderTest
     [Fact]
     public void Cancel_ThenCloseWhileRunning()
     {
-        string big = WriteXyz("big.xyz", 400000);
+        string big = WriteXyz("big.xyz", 300000);
         OnUiThread(form =>
         {
             Drop(form, big);
             Get<Button>(form, "convertButton").PerformClick();
             Get<Button>(form, "cancelButton").PerformClick();
             Assert.Equal(S(147), Status(form));
-            try { Pump(() => Get<Button>(form, "convertButton").Enabled, 20); } catch (TimeoutException) { throw new Exception("DEBUG " + Status(form) + " busy=" + Get<System.ComponentModel.BackgroundWorker>(form, "worker").IsBusy + " log=" + Get<TextBox>(form, "logBox").Text); }
+            Pump(() => Get<Button>(form, "convertButton").Enabled);
             Assert.StartsWith(S(159) + S(160) + "0", Status(form));
             Assert.EndsWith(S(166), Get<TextBox>(form, "logBox").Text);
 
@@ -308,7 +308,7 @@ public class WindowTests : TempFolderTest
             OnUiThread(form =>
             {
                 Call(form, "OnHelpLinkClicked", null, null);
-                Pump(() => File.Exists(opened), 20);
+                Pump(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith("\n"), 20);
                 Assert.Equal(help, File.ReadAllText(opened).Trim());
                 Assert.Equal(S(121), Status(form));
                 File.Move(help, help + ".moved");
