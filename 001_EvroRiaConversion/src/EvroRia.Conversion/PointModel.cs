@@ -30,9 +30,14 @@ public sealed class MemoryPointSource : IPointSource {
         Bounds = b;
     }
     public PointRecord GetPointAt(int index) { return points[index]; }
+    private Dictionary<long, int> byId;
     public bool TryGetPoint(long id, out PointRecord point) {
-        if (id >= 0 && id < points.Length && points[id].Id == id) { point = points[id]; return true; }
-        point = default(PointRecord); return false;
+        int i = (int)id;
+        if (!(id >= 0 && id < points.Length && points[id].Id == id)) {
+            if (byId == null) { var d = new Dictionary<long, int>(); for (int k = points.Length - 1; k >= 0; k--) d[points[k].Id] = k; byId = d; }
+            if (!byId.TryGetValue(id, out i)) { point = default(PointRecord); return false; }
+        }
+        point = points[i]; return true;
     }
     public IEnumerable<PointRecord[]> ReadBlocks(int blockSize, CancellationToken cancellationToken) {
         if (blockSize < 1) throw new ArgumentOutOfRangeException("blockSize");
