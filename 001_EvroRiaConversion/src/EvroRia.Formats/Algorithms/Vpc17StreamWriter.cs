@@ -1059,7 +1059,7 @@ namespace Elrivia.PointCloud.VpcFormat
         /// <summary>
         /// Return an exact cadence split without replication.
         /// </summary>
-        private static long Split(long count, int chosen, int index)
+        internal static long Split(long count, int chosen, int index)
         {
             if (count == chosen) {
                 return index;
