@@ -38,8 +38,9 @@ public class AzTests : TempFolderTest
     {
         string small = Cloud("small.xyz", 5), large = Cloud("large.xyz", 40000);
         Run(ConversionOutputFormat.Vpc, "vpc", small, large);
-        var result = Run(ConversionOutputFormat.Quavotia, "az", small, large);
-        Assert.Equal(new long[] { 5, 40000 }, result.Outputs.Select(o => o.PointCount).ToArray());
+        var run = Cli("--input", small, "--input", large, "--output", PathOf("az"), "--format", "az", "--ascii-layout", "xyzrgbi");
+        Assert.True(run.Code == 0, run.Error);
+        Assert.Equal(40005, Convert.ToInt32(run.Json["totalPoints"]));
         foreach (string name in new[] { "small", "large" })
             using (var file = QuavotiaFile.Open(PathOf("az/" + name + ".az")))
             {
