@@ -37,6 +37,7 @@ public class E57Tests : TempFolderTest
 
     static VpcPoint[] ReadBack(string path)
     {
+        if (path.EndsWith(".az")) using (var az = QuavotiaFile.Open(path)) az.ExportVpc(path += ".vpc");
         using (var reader = new Vpc17PagedReader(path)) return reader.ReadAllPages(4096, CancellationToken.None).SelectMany(page => page.Points).OrderBy(p => p.X).ThenBy(p => p.Y).ToArray();
     }
 
@@ -59,11 +60,12 @@ public class E57Tests : TempFolderTest
     }
 
     [Fact]
-    public void E57ConvertsThroughTheRawSpoolWithPosesInvalidPointsAndMissingAttributes()
+    public void E57ConvertsToVpcAndAzThroughTheRawSpoolWithPosesInvalidPointsAndMissingAttributes()
     {
         string input = TwoScans();
         Assert.True(ConversionE57RawSource.CanUse(new[] { input }, new ConversionRequest()));
         AssertTwoScans(Run(input, ConversionOutputFormat.Vpc), 1);
+        AssertTwoScans(Run(input, ConversionOutputFormat.Quavotia), 1);
     }
 
     [Fact]
