@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -41,17 +42,22 @@ public class E57Tests : TempFolderTest
         using (var reader = new Vpc17PagedReader(path)) return reader.ReadAllPages(4096, CancellationToken.None).SelectMany(page => page.Points).OrderBy(p => p.X).ThenBy(p => p.Y).ToArray();
     }
 
-    void AssertTwoScans(ConversionResult result, double scale)
+    static string Output(ConversionResult result)
     {
         Assert.True(result.Failures.Count == 0, string.Join("\n", result.Failures.Select(f => f.ErrorMessage)));
-        Assert.Equal(6, result.Outputs.Single().PointCount);
-        Assert.Contains("E57 已按标准坐标无效标记跳过 1 个无效点；有效的局部原点保留。", result.Warnings);
-        Assert.Contains(result.Warnings, w => w.Contains("缺少 强度、分类"));
-        Assert.Contains(result.Warnings, w => w.Contains("缺少 颜色、分类"));
+        return result.Outputs.Single().OutputPath;
+    }
+
+    static void AssertTwoScans(string output, IEnumerable<string> warnings, double scale)
+    {
+        Assert.Contains("E57 已按标准坐标无效标记跳过 1 个无效点；有效的局部原点保留。", warnings);
+        Assert.Contains(warnings, w => w.Contains("缺少 强度、分类"));
+        Assert.Contains(warnings, w => w.Contains("缺少 颜色、分类"));
         // World frame: A + (10,0,0); B rotated (x,y) -> (-y,x) then + (0,5,1).
         var expected = new[] { new[] { -2, 7, 1.5, 200, 9 }, new double[] { -1, 5, 1, 200, 8 }, new double[] { 0, 6, 1, 200, 7 },
             new double[] { 10, 0, 0, 20, 0 }, new double[] { 11, 2, 3, 10, 0 }, new double[] { 13, 1, -1, 40, 0 } };
-        VpcPoint[] points = ReadBack(result.Outputs[0].OutputPath);
+        VpcPoint[] points = ReadBack(output);
+        Assert.Equal(6, points.Length);
         for (int i = 0; i < 6; i++)
         {
             Assert.InRange(Math.Abs(points[i].X - expected[i][0] * scale) + Math.Abs(points[i].Y - expected[i][1] * scale) + Math.Abs(points[i].Z - expected[i][2] * scale), 0, 3 * 0.000112);
@@ -60,12 +66,15 @@ public class E57Tests : TempFolderTest
     }
 
     [Fact]
-    public void E57ConvertsToVpcAndAzThroughTheRawSpoolWithPosesInvalidPointsAndMissingAttributes()
+    public void E57ConvertsToAzAndVpcThroughTheRawSpoolWithPosesInvalidPointsAndMissingAttributes()
     {
         string input = TwoScans();
         Assert.True(ConversionE57RawSource.CanUse(new[] { input }, new ConversionRequest()));
-        AssertTwoScans(Run(input, ConversionOutputFormat.Vpc), 1);
-        AssertTwoScans(Run(input, ConversionOutputFormat.Quavotia), 1);
+        var run = Cli("--input", input, "--output", PathOf("cli"), "--format", "az");
+        Assert.True(run.Code == 0, run.Error);
+        AssertTwoScans((string)((Dictionary<string, object>)((ArrayList)run.Json["outputs"])[0])["OutputPath"], ((ArrayList)run.Json["warnings"]).Cast<string>().ToList(), 1);
+        var vpc = Run(input, ConversionOutputFormat.Vpc);
+        AssertTwoScans(Output(vpc), vpc.Warnings, 1);
     }
 
     [Fact]
@@ -73,7 +82,8 @@ public class E57Tests : TempFolderTest
     {
         string input = TwoScans();
         Assert.False(ConversionE57RawSource.CanUse(new[] { input }, new ConversionRequest { Multiplier = 2 }));
-        AssertTwoScans(Run(input, ConversionOutputFormat.Vpc, 2), 2);
+        var result = Run(input, ConversionOutputFormat.Vpc, 2);
+        AssertTwoScans(Output(result), result.Warnings, 2);
     }
 
     [Fact]
@@ -98,7 +108,7 @@ public class E57Tests : TempFolderTest
         var reduced = Run(input, ConversionOutputFormat.Vpc, reduce: true);
         Assert.Contains(reduced.Warnings, w => w.StartsWith("E57 强度已按文件声明的强度范围映射"));
         Assert.Contains(reduced.Warnings, w => w.StartsWith("E57 时间戳"));
-        Assert.Equal(new byte[] { 128, 255 }, ReadBack(reduced.Outputs.Single().OutputPath).Select(p => p.Attribute3).ToArray());
+        Assert.Equal(new byte[] { 128, 255 }, ReadBack(Output(reduced)).Select(p => p.Attribute3).ToArray());
     }
 }
 
