@@ -98,12 +98,12 @@ public class VpcTests : TempFolderTest
         for (int i = 0; i < 10; i++) lines.Add(i + ".01 0 0 1 2 3 4");
         for (int i = 0; i < 5; i++) lines.Add((100 + i * 100) + " 50 0 1 2 3 4");
         string input = Write("filter.xyz", string.Join("\n", lines));
-        foreach (var run in new[] { new { Spacing = 0.5, Noise = 0.0, Kept = 105 }, new { Spacing = 0.0, Noise = 1.5, Kept = 110 }, new { Spacing = 0.5, Noise = 1.5, Kept = 100 } })
+        foreach (var run in new[] { new[] { "105", "--spacing", "0.5" }, new[] { "110", "--noise-radius", "1.5" }, new[] { "100", "--spacing", "0.5", "--noise-radius", "1.5" } })
         {
-            var result = ConversionEngine.Run(new ConversionRequest { InputPaths = new[] { input }, OutputDirectory = PathOf("out"), KeepSourceFileNames = true, AutoRenameExistingOutputs = true,
-                AsciiLayout = ConversionAsciiLayout.XyzRgbIntensity, SpacingMetres = run.Spacing, NoiseRadiusMetres = run.Noise }, CancellationToken.None);
-            Assert.Equal(run.Kept, result.Outputs.Single().PointCount);
-            Assert.Contains("过滤结果：原始有效点 115，保留 " + run.Kept + "，删除 " + (115 - run.Kept) + "。", result.Warnings.Single(w => w.StartsWith("过滤结果")));
+            var cli = Cli(new[] { "--input", input, "--output", PathOf("out" + run.Length + run[1]) }.Concat(run.Skip(1)).ToArray());
+            Assert.True(cli.Code == 0, cli.Error);
+            Assert.Contains("过滤结果：原始有效点 115，保留 " + run[0] + "，删除 " + (115 - int.Parse(run[0])) + "。", string.Join("|", ((System.Collections.ArrayList)cli.Json["warnings"]).Cast<string>()));
+            Assert.Equal(int.Parse(run[0]), Convert.ToInt32(cli.Json["totalPoints"]));
         }
     }
 
