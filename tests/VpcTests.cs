@@ -117,6 +117,7 @@ public class VpcTests : TempFolderTest
             Assert.Equal(40000, filtered.Count);
             var files = new List<byte[]>();
             var errors = new List<double>();
+            var azFiles = new List<byte[]>();
             try
             {
                 foreach (bool off in new[] { false, true })
@@ -128,11 +129,15 @@ public class VpcTests : TempFolderTest
                         var write = WriteVpc(name, filtered.ReadPoints(CancellationToken.None), filtered.Count);
                         errors.Add(write.MaximumAxisErrorMetres);
                         files.Add(File.ReadAllBytes(PathOf(name)));
+                        // The AZ overload takes the bounded-memory path: 32767 evenly spread records per node, split on depth % 3.
+                        Vpc17StreamWriter.Write(PathOf(name + ".az"), PathOf(name + ".azwork"), filtered.ReadPoints(CancellationToken.None), 1.0, filtered.Count, CancellationToken.None, null, false);
+                        azFiles.Add(File.ReadAllBytes(PathOf(name + ".az")));
                     }
             }
             finally { PointNodePartitioner.Off = PointNodeQuantizer.Off = false; }
             Assert.All(files, f => Assert.Equal(files[0], f));
             Assert.All(errors, e => Assert.Equal(errors[0], e));
+            Assert.All(azFiles, f => Assert.Equal(azFiles[0], f));
             Assert.InRange(errors[0], 0.00004, 0.000112);
         }
     }

@@ -61,10 +61,10 @@ namespace Elrivia.PointCloud.VpcFormat
 
     /// <summary>
     /// Splits a node's 29-byte records as the writer's managed loops do: the records at the
-    /// <see cref="Cadence"/> ranks stay in the node, the rest go left of the split plane, right of it,
+    /// <see cref="Vpc17StreamWriter.Split"/> ranks stay in the node, the rest go left of the split plane, right of it,
     /// or on it to the side that holds no more records so far.
     /// </summary>
-    internal class PointNodePartitioner : IDisposable
+    internal sealed class PointNodePartitioner : IDisposable
     {
         internal struct State { internal long Seen, Left, Right; internal int Chosen; }
 
@@ -118,13 +118,13 @@ namespace Elrivia.PointCloud.VpcFormat
         /// <summary>Routes records; a record goes to <c>left</c> at <c>leftBase + 29 * state.Left</c> (likewise right), nowhere when the buffer is null.</summary>
         void Route(ref State state, byte[] source, int offset, int records, byte[] encoded, byte[] left, long leftBase, byte[] right, long rightBase, CancellationToken token)
         {
-            long next = state.Chosen < chosen ? Cadence(count, chosen, state.Chosen) : -1L;
+            long next = state.Chosen < chosen ? Vpc17StreamWriter.Split(count, chosen, state.Chosen) : -1L;
             for (int i = 0; i < records; i++, offset += 29, state.Seen++) {
                 if ((i & 4095) == 0) token.ThrowIfCancellationRequested();
                 if (state.Seen == next) {
                     if (encoded != null) Buffer.BlockCopy(source, offset, encoded, state.Chosen * 29, 29);
                     state.Chosen++;
-                    next = state.Chosen < chosen ? Cadence(count, chosen, state.Chosen) : -1L;
+                    next = state.Chosen < chosen ? Vpc17StreamWriter.Split(count, chosen, state.Chosen) : -1L;
                     continue;
                 }
                 double coordinate = BitConverter.ToDouble(source, offset + axis * 8);
@@ -136,14 +136,6 @@ namespace Elrivia.PointCloud.VpcFormat
                     state.Right++;
                 }
             }
-        }
-
-        /// <summary>Rank of the <paramref name="index"/>-th of <paramref name="chosen"/> evenly spread records among <paramref name="count"/>.</summary>
-        internal static long Cadence(long count, int chosen, int index)
-        {
-            if (count == chosen) return index;
-            long divisor = 2L * chosen, step = 2L * index + 1L;
-            return count / divisor * step + count % divisor * step / divisor;
         }
 
         public void Dispose() { }
@@ -158,7 +150,7 @@ namespace Elrivia.PointCloud.VpcFormat
     {
         const int WindowBytes = 4096;
 
-        internal static int Rank(int valid, int samples, int next) { return (int)PointNodePartitioner.Cadence(valid, samples, next); }
+        internal static int Rank(int valid, int samples, int next) { return (int)Vpc17StreamWriter.Split(valid, samples, next); }
 
         internal static LodSampleReadWindow NextWindow(int valid, int samples, int next, int stride)
         {
