@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
@@ -25,6 +27,7 @@ public class InputsTests : TempFolderTest
 
     static string Only(ConversionResult result) { Assert.True(result.Failures.Count == 0, string.Join("\n", result.Failures.Select(f => f.ErrorMessage))); return result.Outputs.Single().OutputPath; }
     static string Failure(ConversionResult result) { Assert.Empty(result.Outputs); return result.Failures.Single().ErrorMessage; }
+    static string[] Texts(Dictionary<string, object> json, string key, string field = null) { return ((ArrayList)json[key]).Cast<object>().Select(o => field == null ? (string)o : (string)((Dictionary<string, object>)o)[field]).ToArray(); }
 
     /// <summary>Reads the VPC back and compares it point by point with rows {x, y, z, r, g, b, intensity, classification}.</summary>
     static void AssertPoints(string vpc, double[][] expected)
@@ -92,9 +95,13 @@ public class InputsTests : TempFolderTest
         var high = new[] { new[] { 0, 0, 0, 1000, 65535, 514, 25700, 2 }, new[] { 5000, 1, 1, 3, 0, 255, 300, 1 } };
         string low = Las("low.las", 2, 3, LasPoints), bright = Las("high.las", 2, 3, high);
         Func<int, int> by257 = v => (int)Math.Round(v / 257.0, MidpointRounding.AwayFromZero);
-        AssertPoints(Only(Run(null, bright)), LasExpected(high, true, by257, by257));
-        AssertPoints(Only(Run(r => { r.LasColorRange = ConversionLasRange.FullUInt16Range; r.LasIntensityRange = ConversionLasRange.PreserveByteValues; }, low)), LasExpected(LasPoints, true, by257));
-        Assert.Contains("无法按 8 位值原样保留", Failure(Run(r => r.LasColorRange = ConversionLasRange.PreserveByteValues, bright)));
+        Assert.Equal(0, Cli("--input", bright, "--output", PathOf("out")).Code);
+        AssertPoints(PathOf("out/high.vpc"), LasExpected(high, true, by257, by257));
+        Assert.Equal(0, Cli("--input", low, "--las-color-range", "16bit", "--las-intensity-range", "byte", "--output", PathOf("out")).Code);
+        AssertPoints(PathOf("out/low.vpc"), LasExpected(LasPoints, true, by257));
+        var refused = Cli("--input", bright, "--las-color-range", "byte", "--output", PathOf("byte"));
+        Assert.Equal(2, refused.Code);
+        Assert.Contains("无法按 8 位值原样保留", Texts(refused.Json, "failures", "ErrorMessage").Single());
     }
 
     [Fact]
@@ -110,10 +117,14 @@ public class InputsTests : TempFolderTest
     [Fact]
     public void LazWithoutCompressionReadsThroughTheStandInAndCompressedLazIsRefusedByName()
     {
-        AssertPoints(Only(Run(null, Las("plain.laz", 4, 7, LasPoints, 0))), LasExpected(LasPoints, true));
-        Assert.Contains("pointwise chunked", Failure(Run(null, Las("chunked.laz", 2, 3, LasPoints, 2))));
-        Assert.Contains("layered chunked", Failure(Run(null, Las("layered.laz", 4, 6, LasPoints, 3))));
-        Assert.Contains("no LASzip VLR", Failure(Run(null, Las("renamed.laz", 2, 0, LasPoints))));
+        var run = Cli("--input", Las("plain.laz", 4, 7, LasPoints, 0), "--input", Las("chunked.laz", 2, 3, LasPoints, 2), "--input", Las("layered.laz", 4, 6, LasPoints, 3), "--input", Las("renamed.laz", 2, 0, LasPoints), "--output", PathOf("out"));
+        Assert.Equal(2, run.Code);
+        AssertPoints(Texts(run.Json, "outputs", "OutputPath").Single(), LasExpected(LasPoints, true));
+        var failures = Texts(run.Json, "failures", "ErrorMessage");
+        Assert.Equal(3, failures.Length);
+        Assert.Contains("compressor 2 (pointwise chunked)", failures[0]);
+        Assert.Contains("compressor 3 (layered chunked)", failures[1]);
+        Assert.Contains("no LASzip VLR", failures[2]);
     }
 
     /// <summary>PLY with double x y z, optional uchar red green blue, uchar intensity; ascii or binary little-endian.</summary>
@@ -161,12 +172,12 @@ public class InputsTests : TempFolderTest
     {
         string ptx = Write("scan.ptx", PtxScan);
         var expected = new[] { new double[] { 8, 21, 33, 200, 200, 200, 128, 0 }, new double[] { 5, 24, 36, 10, 20, 30, 255, 0 }, new double[] { 10, 19, 32, 200, 200, 200, 51, 0 } };
-        var skipped = Run(null, ptx);
-        AssertPoints(Only(skipped), expected);
-        Assert.Contains(skipped.Warnings, w => w.Contains("跳过 1 个"));
-        var kept = Run(r => r.KeepPtxZeroCoordinates = true, ptx);
-        AssertPoints(Only(kept), expected.Concat(new[] { new double[] { 10, 20, 30, 200, 200, 200, 26, 0 } }).ToArray());
-        Assert.Contains(kept.Warnings, w => w.Contains("保留了 1 个"));
+        var skipped = Cli("--input", ptx, "--output", PathOf("skip"));
+        AssertPoints(PathOf("skip/scan.vpc"), expected);
+        Assert.Contains(Texts(skipped.Json, "warnings"), w => w.Contains("跳过 1 个"));
+        var kept = Cli("--input", ptx, "--keep-ptx-zero", "--output", PathOf("keep"));
+        AssertPoints(PathOf("keep/scan.vpc"), expected.Concat(new[] { new double[] { 10, 20, 30, 200, 200, 200, 26, 0 } }).ToArray());
+        Assert.Contains(Texts(kept.Json, "warnings"), w => w.Contains("保留了 1 个"));
     }
 
     [Fact]
