@@ -53,7 +53,7 @@ namespace Resources
         internal static string GetString48() { return "updates"; }
         internal static string GetString49() { return ".revision"; }
         internal static string GetString50() { return "未配置更新服务器地址。"; }
-        internal static string GetString51() { return "1.0.0"; }
+        internal static string GetString51() { return "0.1.0.0"; }
         // The maker's update-signing public key is not in this project; this placeholder's modulus is SHA-512 of
         // "Elrivia update-signing key placeholder, no private key exists #0".."#3" (top and bottom bits set): nobody holds a private key for it.
         internal static string GetString52() { return "<RSAKeyValue><Modulus>2E0/PbHaGSt9qFF0P9ryLeEqwYLLjuPGfuoN9dClsJWKGPGCPychDdxDpA3ESUIFK3OmEUgph5+IM8C+bZdiP+37CmD1wnEJzUosSYuASL2EhAieyXaf63KN8rnpJcCpKDKBgmslU2MhSWACuY5OB54a/zeJ/ZH/dSTSd622UUgASnU8VZd2yYgKsPXWFFkFsJ2+bzw82sd7vJ4ggSIYXpa1wIVbt75Lgiyhcg3peL/oRv89qFDShorFqcaTLJtB/DNENyWUdcQ/0yw9DaNW0zvTuxm3+5aBU0Fkqs2yyQDjkiWs+7HrZXMv9yvwZvsZ9I++/KFc1DC8hBC+jas1BQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"; }
