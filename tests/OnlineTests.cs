@@ -87,14 +87,10 @@ public class OnlineTests : TempFolderTest, IClassFixture<OnlineStandIn>
         return new Client(product, version, path, true);
     }
 
-    // Mono's WindowsFormsSynchronizationContext posts to the thread that made the first control of the process, so every window of
-    // the tests lives on WindowTests' one UI thread; a host window there is joined to OnlineIntegration as the program's window joins it.
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> UiThread = (System.Collections.Concurrent.BlockingCollection<Action>)typeof(WindowTests).GetField("UiWork", Hidden).GetValue(null);
-
     void Window(Action script)
     {
         var shown = new ManualResetEventSlim(); var ended = new ManualResetEventSlim();
-        UiThread.Add(() => { try { host = new Form(); host.Shown += delegate { shown.Set(); }; Application.Run(host); } finally { ended.Set(); } });
+        UiThread.Work.Add(() => { try { host = new Form(); host.Shown += delegate { shown.Set(); }; Application.Run(host); } finally { ended.Set(); } });
         Assert.True(shown.Wait(30000));
         try { Ui(() => { OnlineIntegration.Initialize(host, Product, Version); return 0; }); Ui(() => 0); script(); }
         finally { Ui(() => { host.Close(); return 0; }); Assert.True(ended.Wait(30000)); }

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 /// <summary>A temporary folder per test and the program started as a user starts it.</summary>
@@ -31,5 +34,29 @@ public abstract class TempFolderTest : IDisposable
             string line = output.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.StartsWith("{"));
             return (process.ExitCode, line == null ? null : new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line), output + error.Result);
         }
+    }
+}
+
+/// <summary>
+/// The tests' one UI thread: mono's WindowsFormsSynchronizationContext posts to the thread that made the first control
+/// of the process, so every window of the tests lives here.
+/// </summary>
+internal static class UiThread
+{
+    internal static Exception HandlerError;
+    internal static readonly BlockingCollection<Action> Work = Start();
+
+    static BlockingCollection<Action> Start()
+    {
+        var work = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            Application.ThreadException += (s, e) => HandlerError = HandlerError ?? e.Exception;
+            foreach (Action action in work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
     }
 }

@@ -23,35 +23,16 @@ public class WindowTests : TempFolderTest
     static string Status(Form form) => Get<Label>(form, "statusLabel").Text;
     static string AppData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), S(88));
 
-    static Exception handlerError;
-
     static void Pump(Func<bool> done, int seconds = 120)
     {
         DateTime until = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
         {
-            if (handlerError != null) ExceptionDispatchInfo.Capture(handlerError).Throw();
+            if (UiThread.HandlerError != null) ExceptionDispatchInfo.Capture(UiThread.HandlerError).Throw();
             if (DateTime.UtcNow > until) throw new TimeoutException();
             Application.DoEvents();
             Thread.Sleep(5);
         }
-    }
-
-    // One UI thread for every test: mono's WindowsFormsSynchronizationContext posts to the thread that made the first one.
-    static readonly BlockingCollection<Action> UiWork = StartUiThread();
-
-    static BlockingCollection<Action> StartUiThread()
-    {
-        var work = new BlockingCollection<Action>();
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            Application.ThreadException += (s, e) => handlerError = handlerError ?? e.Exception;
-            foreach (Action action in work.GetConsumingEnumerable()) action();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return work;
     }
 
     static void OnUiThread(Action<Form> body)
@@ -59,9 +40,9 @@ public class WindowTests : TempFolderTest
         Exception error = null;
         using (var done = new ManualResetEventSlim())
         {
-            UiWork.Add(() =>
+            UiThread.Work.Add(() =>
             {
-                handlerError = null;
+                UiThread.HandlerError = null;
                 try
                 {
                     using (Form form = new PointCloudConsole.MainForm())
@@ -72,7 +53,7 @@ public class WindowTests : TempFolderTest
                         Pump(() => form.IsDisposed || !Get<System.ComponentModel.BackgroundWorker>(form, "worker").IsBusy);
                     }
                     Application.DoEvents();
-                    if (handlerError != null) ExceptionDispatchInfo.Capture(handlerError).Throw();
+                    if (UiThread.HandlerError != null) ExceptionDispatchInfo.Capture(UiThread.HandlerError).Throw();
                 }
                 catch (Exception e) { error = e is TargetInvocationException ? e.InnerException : e; }
                 finally { done.Set(); }
