@@ -24,9 +24,6 @@ public sealed class OnlineStandIn : IDisposable
 
     public OnlineStandIn()
     {
-        // Mono closes its netlink socket when the last NetworkChange handler goes (OnlineIntegration's, as each window closes) without
-        // telling its I/O selector, and the next socket given that descriptor hangs; one handler kept for the run keeps that socket open.
-        NetworkChange.NetworkAvailabilityChanged += delegate { };
         string bin = Path.Combine(Path.GetDirectoryName(Here()), "..", "stubs", "OnlineService", "bin");
         string exe = Directory.GetFiles(bin, "OnlineService.exe", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
         process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });

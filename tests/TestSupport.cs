@@ -9,11 +9,17 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
+// One test at a time: mono shares its file descriptors, its network-change socket and the WinForms thread across the process.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>A temporary folder per test and the program started as a user starts it.</summary>
 public abstract class TempFolderTest : IDisposable
 {
     protected readonly string Dir = Path.Combine(Path.GetTempPath(), "pointcloud-tests-" + Guid.NewGuid().ToString("N"));
     protected TempFolderTest() { Directory.CreateDirectory(Dir); }
+    // Mono closes its netlink socket when the last NetworkChange handler goes (OnlineIntegration's, as each window closes) without
+    // telling its I/O selector, and later sockets and files given that descriptor fail; one handler kept for the run keeps it open.
+    static TempFolderTest() { System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += delegate { }; }
     public virtual void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
     protected string PathOf(string name) { return Path.Combine(Dir, name); }
     protected string Write(string name, string text) { string path = PathOf(name); File.WriteAllText(path, text); return path; }
