@@ -96,9 +96,11 @@ public class AzTests : TempFolderTest
         Assert.Throws<InvalidDataException>(() => QuavotiaFile.Open(flipped(64 + 30)));
         File.WriteAllBytes(PathOf("cut.az"), good.Take(good.Length - 1).ToArray());
         Assert.ThrowsAny<IOException>(() => QuavotiaFile.Open(PathOf("cut.az")));
-        foreach (int at in new[] { good.Length - 2, good.Length - 30 })
+        int packing = 64 + BitConverter.ToInt32(good, 24) + 16 * BitConverter.ToInt32(good, 28); // the low byte of the first frame's x base
+        foreach (int at in new[] { good.Length - 2, good.Length - 30, packing })
             using (var file = QuavotiaFile.Open(flipped(at)))
                 Assert.Throws<InvalidDataException>(() => file.Verify());
+        Assert.NotEqual(0, Cli("--input", flipped(packing), "--output", PathOf("cli")).Code);
         var result = ConversionEngine.Run(new ConversionRequest { InputPaths = new[] { flipped(good.Length - 30) }, OutputDirectory = PathOf("out"), KeepSourceFileNames = true }, CancellationToken.None);
         Assert.Single(result.Failures);
         Assert.Empty(result.Outputs);

@@ -35,7 +35,7 @@ public sealed class OnlineStandIn : IDisposable
         Http = (string)ready["http"]; Https = (string)ready["https"]; KeyId = (string)ready["keyId"]; PublicKey = (string)ready["publicKey"];
     }
 
-    static string Here([CallerFilePath] string path = null) { return path; }
+    internal static string Here([CallerFilePath] string path = null) { return path; }
     public bool Saw(string request) { return OnlineTests.WaitFor(() => { lock (requests) return requests.Contains(request); }); }
     public void Dispose() { process.Kill(); process.Dispose(); }
 }
@@ -184,7 +184,11 @@ public class OnlineTests : TempFolderTest, IClassFixture<OnlineStandIn>
                     save.Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick(); return 0;
                 });
                 WaitFor(() => Status(update) == S.GetString155());
-                Find<Button>(update, S.GetString156());
+                string path = Environment.GetEnvironmentVariable("PATH"), opened = FakeXdgOpen();
+                Environment.SetEnvironmentVariable("PATH", Dir + ":" + Path.Combine(Path.GetDirectoryName(OnlineStandIn.Here()), "..", "stubs", "explorer") + ":" + path);
+                try { Click(update, S.GetString156()); WaitFor(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith("\n")); }
+                finally { Environment.SetEnvironmentVariable("PATH", path); }
+                Assert.Equal(Dir, File.ReadAllText(opened).Trim());
                 Click(update, S.GetString131());
                 WaitFor(() => Ui(() => update.IsDisposed));
             });

@@ -79,6 +79,14 @@ public class ProjTests : TempFolderTest
     }
 
     [Fact]
+    public void DatumChangeWarningNamesTheOperationProjUsed()
+    {
+        // DHDN / Gauss-Kruger zone 3 to ETRS89 / UTM 32N: PROJ offers several operations and the chosen one has no name until used.
+        string warning = Convert("3500000 5500000 100\n", 31467, 25832).Warnings.Single(w => w.Contains("操作："));
+        Assert.NotEqual("", warning.Substring(warning.IndexOf("操作：") + 3).Trim());
+    }
+
+    [Fact]
     public void RefusedTransforms()
     {
         Func<ConversionResult, string> refusal = result => { Assert.Empty(result.Outputs); return result.Failures.Single().ErrorMessage; };

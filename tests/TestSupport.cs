@@ -24,6 +24,15 @@ public abstract class TempFolderTest : IDisposable
     protected string PathOf(string name) { return Path.Combine(Dir, name); }
     protected string Write(string name, string text) { string path = PathOf(name); File.WriteAllText(path, text); return path; }
 
+    /// <summary>An <c>xdg-open</c> in the test's folder that records each target it is given; returns the record's path.</summary>
+    protected string FakeXdgOpen()
+    {
+        string opened = PathOf("opened.txt");
+        File.WriteAllText(PathOf("xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + opened + "'\n");
+        Process.Start("chmod", "+x " + PathOf("xdg-open")).WaitForExit();
+        return opened;
+    }
+
     /// <summary>Runs <c>PointCloudConsole.exe</c> with the arguments (under mono where the tests run on mono) and parses its JSON line.</summary>
     internal static (int Code, Dictionary<string, object> Json, string Error) Cli(params string[] arguments)
     {

@@ -278,9 +278,7 @@ public class WindowTests : TempFolderTest
     [Fact]
     public void Links_HelpDocument_LoginAndUpdates()
     {
-        string bin = Dir, opened = PathOf("opened.txt");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + opened + "'\n");
-        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+        string bin = Dir, opened = FakeXdgOpen();
         string path = Environment.GetEnvironmentVariable("PATH");
         string help = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, S(217), S(218));
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);

@@ -13,7 +13,7 @@ namespace Elrivia.PointCloud.VpcFormat
     /// codec 1, the records; codec 2, the records split into byte planes (<see cref="QuavotiaIo.TransformRecords"/>);
     /// codec 3, those planes delta-coded byte by byte; codec 5, the codec 3 planes of the records with each
     /// coordinate less its axis base in its packed width, the body led by the 15-byte
-    /// <see cref="QuavotiaCoordinatePacking"/>. Only codec 5 is written.
+    /// <see cref="QuavotiaCoordinatePacking"/>, which the frame's Adler-32 covers ahead of the planes. Only codec 5 is written.
     /// </summary>
     internal sealed class QuavotiaNative : IDisposable
     {
@@ -39,7 +39,7 @@ namespace Elrivia.PointCloud.VpcFormat
             output.WriteByte(0x78);
             output.WriteByte(0x9C);
             using (var deflate = new DeflateStream(output, CompressionLevel.Optimal, true)) deflate.Write(scratch, 0, bytes);
-            uint adler = Adler(scratch, bytes);
+            uint adler = Adler(scratch, bytes, Adler(packing.Bytes, QuavotiaCoordinatePacking.Size));
             for (int shift = 24; shift >= 0; shift -= 8) output.WriteByte((byte)(adler >> shift));
             Buffer.BlockCopy(output.GetBuffer(), 0, compressed, 0, (int)output.Length);
             return (int)output.Length;
@@ -65,7 +65,7 @@ namespace Elrivia.PointCloud.VpcFormat
             if (frameBytes < QuavotiaCoordinatePacking.Size + 6) throw new InvalidDataException("QUAVOTIA codec 5 frame is truncated.");
             var packing = new QuavotiaCoordinatePacking(frame, stride, -1);
             int bytes = checked(rawBytes / stride * packing.Stride);
-            Inflate(frame, QuavotiaCoordinatePacking.Size, frameBytes, scratch, bytes);
+            Inflate(frame, QuavotiaCoordinatePacking.Size, frameBytes, scratch, bytes, Adler(frame, QuavotiaCoordinatePacking.Size));
             Delta(scratch, bytes, true);
             Planes(raw, scratch, rawBytes, stride, packing.Base, packing.Width, true);
         }
@@ -114,9 +114,9 @@ namespace Elrivia.PointCloud.VpcFormat
             else for (int i = count - 1; i > 0; i--) bytes[i] -= bytes[i - 1];
         }
 
-        static uint Adler(byte[] bytes, int count)
+        static uint Adler(byte[] bytes, int count, uint adler = 1)
         {
-            uint a = 1, b = 0;
+            uint a = adler & 0xFFFF, b = adler >> 16;
             for (int i = 0; i < count;)
             {
                 for (int end = Math.Min(count, i + 5552); i < end; i++) { a += bytes[i]; b += a; }
@@ -126,8 +126,8 @@ namespace Elrivia.PointCloud.VpcFormat
             return b << 16 | a;
         }
 
-        /// <summary>Inflates the zlib stream <c>frame[start..end)</c> to exactly <paramref name="count"/> bytes and checks its Adler-32.</summary>
-        static void Inflate(byte[] frame, int start, int end, byte[] target, int count)
+        /// <summary>Inflates the zlib stream <c>frame[start..end)</c> to exactly <paramref name="count"/> bytes and checks its Adler-32, continued from <paramref name="adler"/>.</summary>
+        static void Inflate(byte[] frame, int start, int end, byte[] target, int count, uint adler = 1)
         {
             if (end - start < 6 || frame[start] != 0x78 || frame[start + 1] != 0x9C)
                 throw new InvalidDataException("QUAVOTIA frame header is invalid.");
@@ -141,7 +141,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 }
             }
             catch (IOException failure) { throw new InvalidDataException("QUAVOTIA frame is damaged.", failure); }
-            uint adler = Adler(target, count);
+            adler = Adler(target, count, adler);
             for (int i = 0; i < 4; i++)
                 if (frame[end - 4 + i] != (byte)(adler >> (24 - 8 * i))) throw new InvalidDataException("QUAVOTIA frame checksum mismatch.");
         }

@@ -67,7 +67,7 @@ namespace Elrivia.PointCloud.Conversion
         internal void Transform(ref double x, ref double y, ref double z)
         {
             Run(operation, ref x, ref y, ref z);
-            if (OperationName == "")
+            if (string.IsNullOrEmpty(OperationName))
             {
                 IntPtr used = proj_trans_get_last_used_operation(operation);
                 if (used != IntPtr.Zero) { OperationName = Marshal.PtrToStringAnsi(proj_get_name(used)); proj_destroy(used); }
