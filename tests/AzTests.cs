@@ -50,22 +50,41 @@ public class AzTests : TempFolderTest
             }
     }
 
+    /// <summary>A VPC of another writer's layout: a root split on x with one record after a 3-byte gap, and two leaves that share their two records.</summary>
+    string SharedRecordsAndGapVpc()
+    {
+        var bytes = new MemoryStream();
+        var w = new BinaryWriter(bytes);
+        w.Write(1); w.Write(17); w.Write(3); w.Write(5L);
+        foreach (double v in new double[] { 0, 0, 0, 2, 2, 2 }) w.Write(v);
+        w.Write(new byte[56]);
+        foreach (var node in new[] { (Flags: 7, Count: 1, Offset: 191L), (Flags: 4, Count: 2, Offset: 166L), (Flags: 4, Count: 2, Offset: 166L) })
+        { w.Write((byte)node.Flags); w.Write((byte)11); w.Write((ushort)node.Count); w.Write((ushort)node.Count); w.Write(node.Offset); }
+        w.Write(new byte[] { 3, 232, 7, 208, 11, 184, 1, 2, 3, 4, 5, 19, 136, 19, 136, 19, 136, 6, 7, 8, 9, 10, 238, 238, 238, 39, 16, 39, 16, 39, 16, 11, 12, 13, 14, 15 });
+        File.WriteAllBytes(PathOf("s.vpc"), bytes.ToArray());
+        return PathOf("s.vpc");
+    }
+
     [Fact]
     public void VpcToAzAsIsExportsTheSameBytesAndAzRecompressesAndRebuilds()
     {
         Run(ConversionOutputFormat.Vpc, "vpc", Cloud("c.xyz", 33000));
-        string vpc = PathOf("vpc/c.vpc");
-        var asIs = Run(ConversionOutputFormat.Quavotia, "az", vpc);
-        Assert.Contains(asIs.Warnings, w => w.Contains("原样"));
-        Run(ConversionOutputFormat.Quavotia, "az2", PathOf("az/c.az"));
-        Run(ConversionOutputFormat.Vpc, "rebuilt", PathOf("az2/c.az"));
-        foreach (string az in new[] { "az/c.az", "az2/c.az" })
-            using (var file = QuavotiaFile.Open(PathOf(az)))
-            {
-                file.ExportVpc(PathOf(az.Replace('/', '-') + ".vpc"));
-                Assert.Equal(File.ReadAllBytes(vpc), File.ReadAllBytes(PathOf(az.Replace('/', '-') + ".vpc")));
-            }
-        Assert.Equal(Points(vpc), Points(PathOf("rebuilt/c.vpc")));
+        foreach (string vpc in new[] { PathOf("vpc/c.vpc"), SharedRecordsAndGapVpc() })
+        {
+            string name = Path.GetFileNameWithoutExtension(vpc);
+            var asIs = Run(ConversionOutputFormat.Quavotia, "az", vpc);
+            Assert.Contains(asIs.Warnings, w => w.Contains("原样"));
+            Run(ConversionOutputFormat.Quavotia, "az2", PathOf("az/" + name + ".az"));
+            Run(ConversionOutputFormat.Vpc, "rebuilt", PathOf("az2/" + name + ".az"));
+            foreach (string az in new[] { "az/" + name + ".az", "az2/" + name + ".az" })
+                using (var file = QuavotiaFile.Open(PathOf(az)))
+                {
+                    file.ExportVpc(PathOf(az.Replace('/', '-') + ".vpc"));
+                    Assert.Equal(File.ReadAllBytes(vpc), File.ReadAllBytes(PathOf(az.Replace('/', '-') + ".vpc")));
+                }
+            Assert.Equal(Points(vpc), Points(PathOf("rebuilt/" + name + ".vpc")));
+        }
+        Assert.Equal(new[] { "0.100 0.200 0.300 1 2 3 4", "0.500 0.500 0.500 6 7 8 9", "1.000 1.000 1.000 11 12 13 14", "1.100 0.200 0.300 1 2 3 4", "1.500 0.500 0.500 6 7 8 9" }, Points(PathOf("s.vpc")));
     }
 
     [Fact]

@@ -122,7 +122,7 @@ namespace Elrivia.PointCloud.VpcFormat
             long expected2=124+nodes.Length*14L,previousBefore=-1,total=0,extras=12;
             foreach(VpcPagedNode node in Allocated(nodes))
             {
-                token.ThrowIfCancellationRequested(); long n=node.StoredCount*(long)node.Stride; total=checked(total+n);
+                token.ThrowIfCancellationRequested(); long n=node.StoredCount*(long)node.Stride; total=checked(total+Math.Max(0,node.Offset+n-expected2));
                 if(node.Offset<expected2)
                 {
                     if(node.Offset!=previousBefore) throw new NotSupportedException("VPC部分重叠节点布局尚未验证，未生成输出。");

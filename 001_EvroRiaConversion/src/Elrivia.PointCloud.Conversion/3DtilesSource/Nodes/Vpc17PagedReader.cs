@@ -139,7 +139,7 @@ public sealed class Vpc17PagedReader : IDisposable
         HashSet<int> nodesNeedingBounds = new HashSet<int>();
         if (!exactContiguous) nodesNeedingBounds.Add(0);
         foreach (Range r in ranges) {
-            allocationTotal = checked(allocationTotal + r.End - r.Begin);
+            allocationTotal = checked(allocationTotal + Math.Max(0, r.End - expected));
             if (exactContiguous && r.Begin != expected) throw Unsupported("Node payload overlap or unverified gap.");
             if (!exactContiguous && r.Begin < expected) {
                 if (r.Begin != previousBegin) throw Unsupported("Partial node payload overlap.");
@@ -151,7 +151,7 @@ public sealed class Vpc17PagedReader : IDisposable
         }
         if (expected != SourceLength || allocationTotal != SourceLength - HeaderBytes - tree.Length) throw Unsupported("Node allocation total or trailing bytes differ from the declared payload.");
         long boundsScanBytes = 0;
-        foreach (int id in nodesNeedingBounds) boundsScanBytes += nodes[id].StoredCount;
+        foreach (int id in nodesNeedingBounds) boundsScanBytes += (long)nodes[id].StoredCount * nodes[id].Stride;
         if (boundsScanBytes > 1048576) { nodesNeedingBounds.Clear(); nodesNeedingBounds.Add(0); }
         long boundsStart = decodedBytesRead;
         foreach (int index in nodesNeedingBounds) {
