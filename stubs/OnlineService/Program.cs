@@ -1,4 +1,4 @@
-// Stand-in for the online services of Elrivia.PointCloud.Online (002_Licensing): the licence broker and the update server.
+// Stand-in for the online services of Elrivia.PointCloud.Online: the licence broker and the update server.
 // They are not the maker's servers (no address of those is known). Runs under mono on this machine only:
 //   mono OnlineService.exe [--port N] [--settings FILE]
 // http://127.0.0.1:N (the client's loopback test mode) and https://localhost:N+1 (the program's own client); with no port, two free ones.

@@ -2,8 +2,8 @@
    calls only DwmSetWindowAttribute to theme its title bar (attributes 20/19,
    immersive dark mode). Mono on Linux has no DWM: the X window manager draws
    the title bar, so there is nothing to set. Returns S_OK (0). Built by
-   003_Conversion/PointCloudConsole.csproj into libdwmapi.so; mono maps
-   "dwmapi.dll" to it through PointCloudConsole.exe.config (003_Conversion/App.config). */
+   PointCloudConsole/PointCloudConsole.csproj into libdwmapi.so; mono maps
+   "dwmapi.dll" to it through PointCloudConsole.exe.config (PointCloudConsole/App.config). */
 int DwmSetWindowAttribute(void *hwnd, int attribute, const void *value, int size)
 {
     (void)hwnd; (void)attribute; (void)value; (void)size;

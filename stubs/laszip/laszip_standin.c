@@ -1,5 +1,5 @@
 /* Stand-in for LASzip, the LAZ decompression library behind ConversionLazStream
-   (001_EvroRiaConversion/src/VPC/EvroRia.Core/ConversionLazStream.cs calls it as "laszip_standin").
+   (Elrivia.PointCloud.Conversion/ConversionLazStream.cs calls it as "laszip_standin").
    No package here serves LASzip. This stand-in reads only LAZ files whose LASzip VLR
    ("laszip encoded", record 22204) declares compressor 0 (none): their point records lie raw
    after the header and VLRs. Compressors 1 (pointwise), 2 (pointwise chunked) and
