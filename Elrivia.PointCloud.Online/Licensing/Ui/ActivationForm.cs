@@ -38,8 +38,8 @@ namespace Licensing.Ui {
                 toggle.checkBox.CheckedChanged += toggle.OnToggleChanged;
                 this.flowPanel.Controls.Add(toggle.checkBox);
                 this.AddLabel(Resources.StringPool.GetString111());
-                this.AddButton(Resources.StringPool.GetString112(), toggle.OnTrialClick);
-                this.AddButton(Resources.StringPool.GetString113(), toggle.OnRefreshClick);
+                this.AddButton(Resources.StringPool.GetString112(), toggle.OnStatusClick);
+                this.AddButton(Resources.StringPool.GetString113(), toggle.OnDeactivateClick);
             }
             this.flowPanel.Controls.Add(this.statusLabel);
             this.AddButton(Resources.StringPool.GetString117(), this.OnCloseClick);
@@ -134,7 +134,7 @@ namespace Licensing.Ui {
                 }
             }
 
-            public void OnTrialClick(object sender, EventArgs e) {
+            public void OnStatusClick(object sender, EventArgs e) {
                 this.context.form.statusLabel.Text = Resources.StringPool.GetString121();
                 this.context.form.RunInBackground(() => {
                     return this.BuildStatusText();
@@ -146,7 +146,7 @@ namespace Licensing.Ui {
                 });
             }
 
-            public void OnRefreshClick(object sender, EventArgs e) {
+            public void OnDeactivateClick(object sender, EventArgs e) {
                 this.context.form.pointCloudClient.ClearSession();
                 this.context.form.statusLabel.Text = Resources.StringPool.GetString141();
                 this.context.form.RunInBackground(() => {
