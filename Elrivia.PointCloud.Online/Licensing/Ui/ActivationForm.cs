@@ -32,7 +32,7 @@ namespace Licensing.Ui {
                 ToggleHandlers toggle = new ToggleHandlers {
                     context = new ActivationContext { form = this, cache = cache },
                     checkBox = new CheckBox { Text = Resources.StringPool.GetString110(), AutoSize = true, Checked = cache.Enabled },
-                    parameters = session
+                    session = session
                 };
                 this.AddLabel(Resources.StringPool.GetString108() + Client.GetStringValue(session, Resources.StringPool.GetString109()));
                 toggle.checkBox.CheckedChanged += toggle.OnToggleChanged;
@@ -118,7 +118,7 @@ namespace Licensing.Ui {
             public ActivationContext context;
             public CheckBox checkBox;
             public bool isUpdating;
-            public Dictionary<string, object> parameters;
+            public Dictionary<string, object> session;
 
             public void OnToggleChanged(object sender, EventArgs e) {
                 if (isUpdating) {
@@ -158,12 +158,12 @@ namespace Licensing.Ui {
             }
 
             public string BuildStatusText() {
-                Dictionary<string, object> response = this.context.form.pointCloudClient.PostJson(Resources.StringPool.GetString142(), null, Client.GetStringValue(this.parameters, Resources.StringPool.GetString107()), this.context.form.cancelSource.Token);
+                Dictionary<string, object> response = this.context.form.pointCloudClient.PostJson(Resources.StringPool.GetString142(), null, Client.GetStringValue(this.session, Resources.StringPool.GetString107()), this.context.form.cancelSource.Token);
                 return Resources.StringPool.GetString143() + Client.GetStringValue(response, Resources.StringPool.GetString109());
             }
 
             public string Deactivate() {
-                this.context.form.pointCloudClient.PostJson(Resources.StringPool.GetString144(), new Dictionary<string, object>(), Client.GetStringValue(this.parameters, Resources.StringPool.GetString107()), this.context.form.cancelSource.Token);
+                this.context.form.pointCloudClient.PostJson(Resources.StringPool.GetString144(), new Dictionary<string, object>(), Client.GetStringValue(this.session, Resources.StringPool.GetString107()), this.context.form.cancelSource.Token);
                 return Resources.StringPool.GetString28();
             }
         }
