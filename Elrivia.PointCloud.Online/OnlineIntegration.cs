@@ -15,7 +15,7 @@ namespace Elrivia.PointCloud.Online
         private static Client client;
         private static LicenseCache service;
         private static bool checking;
-        private static IWin32Window ready;
+        private static IWin32Window waitingWindow;
         private static bool showingUpdate;
         private static DateTime lastCheckUtc = DateTime.MinValue;
         public static Func<bool> IsBusy;
@@ -72,7 +72,7 @@ namespace Elrivia.PointCloud.Online
                 {
                     OnlineIntegration.client = null; OnlineIntegration.service = null;
                     OnlineIntegration.synchronization = null; OnlineIntegration.checking = false;
-                    OnlineIntegration.ready = null; OnlineIntegration.showingUpdate = false;
+                    OnlineIntegration.waitingWindow = null; OnlineIntegration.showingUpdate = false;
                     OnlineIntegration.lastCheckUtc = DateTime.MinValue;
                 }
             };
@@ -122,7 +122,7 @@ namespace Elrivia.PointCloud.Online
             bool startup = client.Product == StringPool.GetString5();
             if (checking)
             {
-                if (!automatic && startup) OnlineIntegration.ready = window;
+                if (!automatic && startup) OnlineIntegration.waitingWindow = window;
                 return;
             }
             if (!automatic && startup && pendingClear != null) { pendingClear.Dispose(); pendingClear = null; }
@@ -138,9 +138,9 @@ namespace Elrivia.PointCloud.Online
                 {
                     if (!ReferenceEquals(OnlineIntegration.client, activeClient)) return;
                     OnlineIntegration.checking = false;
-                    bool quiet = automatic && OnlineIntegration.ready == null;
-                    IWin32Window target = OnlineIntegration.ready == null ? window : OnlineIntegration.ready;
-                    OnlineIntegration.ready = null;
+                    bool quiet = automatic && OnlineIntegration.waitingWindow == null;
+                    IWin32Window target = OnlineIntegration.waitingWindow == null ? window : OnlineIntegration.waitingWindow;
+                    OnlineIntegration.waitingWindow = null;
                     if (fault != null || available == null)
                     {
                         if (quiet) return;
