@@ -66,8 +66,8 @@ namespace Elrivia.PointCloud.Online
                     if (OnlineIntegration.networkWake != null) OnlineIntegration.networkWake.Dispose();
                     OnlineIntegration.networkWake = null;
                 }
-                if (OnlineIntegration.pendingClear != null) OnlineIntegration.pendingClear.Dispose();
-                OnlineIntegration.pendingClear = null;
+                if (OnlineIntegration.pendingPrompt != null) OnlineIntegration.pendingPrompt.Dispose();
+                OnlineIntegration.pendingPrompt = null;
                 if (ReferenceEquals(OnlineIntegration.client, owner))
                 {
                     OnlineIntegration.client = null; OnlineIntegration.service = null;
@@ -105,7 +105,7 @@ namespace Elrivia.PointCloud.Online
         }
 
         private static bool Busy() { try { return IsBusy != null && IsBusy(); } catch { return true; } }
-        private static System.Windows.Forms.Timer pendingClear;
+        private static System.Windows.Forms.Timer pendingPrompt;
         private static NetworkAvailabilityChangedEventHandler networkHandler;
         private static System.Threading.Timer networkWake;
 
@@ -118,14 +118,14 @@ namespace Elrivia.PointCloud.Online
 
         public static void CheckUpdates(IWin32Window window, bool automatic)
         {
-            if (client == null || client.Disposed || (automatic && (showingUpdate || pendingClear != null))) return;
+            if (client == null || client.Disposed || (automatic && (showingUpdate || pendingPrompt != null))) return;
             bool startup = client.Product == StringPool.GetString5();
             if (checking)
             {
                 if (!automatic && startup) OnlineIntegration.waitingWindow = window;
                 return;
             }
-            if (!automatic && startup && pendingClear != null) { pendingClear.Dispose(); pendingClear = null; }
+            if (!automatic && startup && pendingPrompt != null) { pendingPrompt.Dispose(); pendingPrompt = null; }
             if (automatic && (DateTime.UtcNow - lastCheckUtc).TotalSeconds < 119) return;
             if (automatic) lastCheckUtc = DateTime.UtcNow;
             Client activeClient = client;
@@ -163,14 +163,14 @@ namespace Elrivia.PointCloud.Online
                     };
                     if (quiet && Busy())
                     {
-                        if (pendingClear != null) pendingClear.Dispose();
-                        pendingClear = new System.Windows.Forms.Timer();
-                        pendingClear.Interval = 2000;
-                        pendingClear.Tick += delegate
+                        if (pendingPrompt != null) pendingPrompt.Dispose();
+                        pendingPrompt = new System.Windows.Forms.Timer();
+                        pendingPrompt.Interval = 2000;
+                        pendingPrompt.Tick += delegate
                         {
-                            if (!Busy()) { pendingClear.Stop(); pendingClear.Dispose(); pendingClear = null; prompt(); }
+                            if (!Busy()) { pendingPrompt.Stop(); pendingPrompt.Dispose(); pendingPrompt = null; prompt(); }
                         };
-                        pendingClear.Start();
+                        pendingPrompt.Start();
                     }
                     else prompt();
                 });
