@@ -34,32 +34,32 @@ namespace Elrivia.PointCloud.Online
             synchronization = window;
             try { client = new Client(product, version); }
             catch { client = new Client(product, version, Path.Combine(Path.GetTempPath(), StringPool.GetString1() + Guid.NewGuid().ToString(StringPool.GetString2())), false); }
-            Client owner = client;
-            service = new LicenseCache(owner, Path.Combine(UserDirectory, StringPool.GetString3()), UtcNow == null ? UtcNow = () => DateTime.UtcNow : UtcNow, NetworkInterface.GetIsNetworkAvailable);
+            Client activeClient = client;
+            service = new LicenseCache(activeClient, Path.Combine(UserDirectory, StringPool.GetString3()), UtcNow == null ? UtcNow = () => DateTime.UtcNow : UtcNow, NetworkInterface.GetIsNetworkAvailable);
             LicenseCache cache = service;
             networkHandler =
                 delegate(object sender, NetworkAvailabilityEventArgs e)
                 {
-                    if (!e.IsAvailable || owner.Disposed) return;
+                    if (!e.IsAvailable || activeClient.Disposed) return;
                     int delay = Math.Max(3000, (int)Math.Max(0.0, 120000 - (DateTime.UtcNow - OnlineIntegration.lastCheckUtc).TotalMilliseconds));
-                    lock (owner)
+                    lock (activeClient)
                     {
-                        if (owner.Disposed) return;
+                        if (activeClient.Disposed) return;
                         if (OnlineIntegration.networkWake != null) OnlineIntegration.networkWake.Dispose();
                         OnlineIntegration.networkWake = new System.Threading.Timer(delegate
                         {
                             Later(delegate
                             {
-                                if (ReferenceEquals(OnlineIntegration.client, owner)) { cache.ScheduleSync(); OnlineIntegration.CheckUpdates(window, true); }
+                                if (ReferenceEquals(OnlineIntegration.client, activeClient)) { cache.ScheduleSync(); OnlineIntegration.CheckUpdates(window, true); }
                             });
                         }, null, delay, Timeout.Infinite);
                     }
                 };
             EventHandler closed = delegate
             {
-                lock (owner)
+                lock (activeClient)
                 {
-                    cache.Dispose(); owner.Dispose();
+                    cache.Dispose(); activeClient.Dispose();
                     if (OnlineIntegration.networkHandler != null)
                         NetworkChange.NetworkAvailabilityChanged -= OnlineIntegration.networkHandler;
                     OnlineIntegration.networkHandler = null;
@@ -68,7 +68,7 @@ namespace Elrivia.PointCloud.Online
                 }
                 if (OnlineIntegration.pendingPrompt != null) OnlineIntegration.pendingPrompt.Dispose();
                 OnlineIntegration.pendingPrompt = null;
-                if (ReferenceEquals(OnlineIntegration.client, owner))
+                if (ReferenceEquals(OnlineIntegration.client, activeClient))
                 {
                     OnlineIntegration.client = null; OnlineIntegration.service = null;
                     OnlineIntegration.synchronization = null; OnlineIntegration.checking = false;
