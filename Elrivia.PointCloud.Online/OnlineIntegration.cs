@@ -100,8 +100,8 @@ namespace Elrivia.PointCloud.Online
 
         public static void RecordUsage()
         {
-            LicenseCache s = service;
-            if (s != null) s.RefreshCache();
+            LicenseCache cache = service;
+            if (cache != null) cache.RefreshCache();
         }
 
         private static bool Busy() { try { return IsBusy != null && IsBusy(); } catch { return true; } }
