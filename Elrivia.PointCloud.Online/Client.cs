@@ -40,7 +40,7 @@ namespace Elrivia.PointCloud.Online
             Product = product; Version = version; Channel = StringPool.GetString12();
             if (!File.Exists(configuration)) return;
             Dictionary<string, object> settings = ParseJson(File.ReadAllText(configuration, Encoding.UTF8));
-            string defaultUrl = GetStringValue(settings, StringPool.GetString13()); BrokerURL = defaultUrl.TrimEnd('/');
+            BrokerURL = GetStringValue(settings, StringPool.GetString13()).TrimEnd('/');
             Dictionary<string, object> updateObject = GetObject(settings, StringPool.GetString14());
             Dictionary<string, object> productObject = GetObject(updateObject, product); UpdateURL = GetStringValue(productObject, StringPool.GetString15());
             this.allowLoopbackTest = allowLoopbackTest && GetStringValue(settings, StringPool.GetString16()) == StringPool.GetString17();
