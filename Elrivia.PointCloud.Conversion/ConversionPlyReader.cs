@@ -261,8 +261,8 @@ internal static class ConversionPlyReader
             for (long index = 0; index < element.Count; index++)
             {
                 token.ThrowIfCancellationRequested();
-                double x = 0, y = 0, z = 0, opacity = 0;
-                byte red = 200, green = 200, blue = 200, intensity = 0;
+                double x = 0, y = 0, z = 0, intensity = 0;
+                byte red = 200, green = 200, blue = 200, classification = 0;
                 foreach (var property in element.Properties)
                 {
                     if (property.List)
@@ -289,15 +289,15 @@ internal static class ConversionPlyReader
                         case 3: red = Byte(value, property.Name); break;
                         case 4: green = Byte(value, property.Name); break;
                         case 5: blue = Byte(value, property.Name); break;
-                        case 6: opacity = Byte(value, property.Name); break;
-                        case 7: intensity = Byte(value, property.Name); break;
+                        case 6: intensity = Byte(value, property.Name); break;
+                        case 7: classification = Byte(value, property.Name); break;
                     }
                 }
                 source.EndRecord();
                 if (element == vertex)
                 {
                     yield return new PointRecord(id, x, y, z, red, green, blue,
-                        opacity, intensity, attributes, 0, 0);
+                        intensity, classification, attributes, 0, 0);
                     id = checked(id + 1);
                 }
                 if (progress != null && (index & 4095) == 0) progress(source.Fraction);
