@@ -123,18 +123,18 @@ internal static class ConversionPlyReader
             double result;
             if (Ascii)
             {
-                string token = Word(true);
+                string word = Word(true);
                 if (type == Scalar.Float32 || type == Scalar.Float64)
                 {
-                    if (!double.TryParse(token, NumberStyles.Float, Invariant, out result))
-                        throw Error("无效浮点数：" + token);
+                    if (!double.TryParse(word, NumberStyles.Float, Invariant, out result))
+                        throw Error("无效浮点数：" + word);
                     if (result == 0)
                     {
-                        foreach (char character in token)
+                        foreach (char character in word)
                         {
                             if (character is 'e' or 'E') break;
                             if (character is >= '1' and <= '9')
-                                throw Error("非零浮点数下溢为零：" + token);
+                                throw Error("非零浮点数下溢为零：" + word);
                         }
                     }
                     if (type == Scalar.Float32)
@@ -146,8 +146,8 @@ internal static class ConversionPlyReader
                 }
                 else
                 {
-                    if (!long.TryParse(token, NumberStyles.AllowLeadingSign, Invariant, out var integral))
-                        throw Error("无效整数：" + token);
+                    if (!long.TryParse(word, NumberStyles.AllowLeadingSign, Invariant, out var integral))
+                        throw Error("无效整数：" + word);
                     result = integral;
                     double minimum = type switch
                     {
@@ -161,7 +161,7 @@ internal static class ConversionPlyReader
                         Scalar.Int8 => sbyte.MaxValue, _ => uint.MaxValue
                     };
                     if (result < minimum || result > maximum)
-                        throw Error("整数超出声明类型范围：" + token);
+                        throw Error("整数超出声明类型范围：" + word);
                 }
             }
             else
