@@ -41,10 +41,9 @@ namespace Elrivia.PointCloud.Conversion {
         }
 
         internal static IEnumerable<PointRecord> Read(string path, ConversionRequest options, CancellationToken token, Action<double> progress) {
-            Action<double> reportProgress = progress;
             if (options == null) throw new ArgumentNullException("options");
             token.ThrowIfCancellationRequested();
-            if (reportProgress != null) reportProgress(0.0);
+            if (progress != null) progress(0.0);
             List<FileStream> locks = new List<FileStream>();
             try {
                 string main = MainPath(path); locks.Add(Lock(main));
@@ -57,10 +56,10 @@ namespace Elrivia.PointCloud.Conversion {
                     Action<double> scanProgress = delegate(double fraction) {
                         if (!Finite(fraction) || fraction < 0.0 || fraction > 1.0) throw Error("扫描读取进度无效。");
                         if (fraction == 1.0) fullyConsumed = true;
-                        if (reportProgress != null && total > 0L) {
+                        if (progress != null && total > 0L) {
                             double value = (completedBeforeScan + scan.RawCount * fraction) / total;
                             lastProgress = Math.Max(lastProgress, Math.Min(0.999999999, value));
-                            reportProgress(lastProgress);
+                            progress(lastProgress);
                         }
                     };
                     foreach (var p in ConversionRcsReader.Read(scan.Path, options, token, scanProgress, true)) {
@@ -86,7 +85,7 @@ namespace Elrivia.PointCloud.Conversion {
                 }
                 token.ThrowIfCancellationRequested();
                 if (completedRaw != total) throw Error("项目原始记录总数不一致。");
-                if (reportProgress != null && total > 0) reportProgress(1.0);
+                if (progress != null && total > 0) progress(1.0);
             } finally { Close(locks); }
         }
 
