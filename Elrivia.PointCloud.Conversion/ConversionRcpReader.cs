@@ -213,8 +213,8 @@ namespace Elrivia.PointCloud.Conversion {
                 foreach (char c in count) if (c < '0' || c > '9') throw Error("缓存点数字段无效。");
                 byId.Add(s.Id, s); scans.Add(s);
             }
-            XmlElement legacyProject = One(root, "Project", false);
-            if (legacyProject != null) CheckModern(legacyProject, scans, byId, directory, token);
+            XmlElement modernProject = One(root, "Project", false);
+            if (modernProject != null) CheckModern(modernProject, scans, byId, directory, token);
             return scans;
         }
         private static void CheckModern(XmlElement modern, List<Scan> scans, Dictionary<string, Scan> byId, string directory, CancellationToken token) {
