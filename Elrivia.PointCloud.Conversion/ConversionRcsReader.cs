@@ -114,8 +114,8 @@ namespace Elrivia.PointCloud.Conversion
             if (scanType != 0 && scanType != 1 && scanType != 6) throw Unsupported("扫描类型或分类存在性尚未验证。");
             if (h[224] != 1 || h[225] != 1 || h[226] != 1) throw Unsupported("尚未验证此颜色、法线或强度存在性组合。");
             string marked = Encoding.ASCII.GetString(h, 227, 38);
-            Guid g; string nameable = marked.Replace('_', '-');
-            if (marked[0] != '{' || marked[37] != '}' || marked[9] != '_' || marked[14] != '_' || marked[19] != '_' || marked[24] != '_' || !Guid.TryParseExact(nameable, "B", out g)) throw Unsupported("扫描标识不是已验证的 38 字节 UUID。");
+            Guid g; string dashed = marked.Replace('_', '-');
+            if (marked[0] != '{' || marked[37] != '}' || marked[9] != '_' || marked[14] != '_' || marked[19] != '_' || marked[24] != '_' || !Guid.TryParseExact(dashed, "B", out g)) throw Unsupported("扫描标识不是已验证的 38 字节 UUID。");
             for (int i = 227; i < 265; i++) if (h[i] > 0x7f) throw Unsupported("扫描标识含未知编码。");
             for (int i = 265; i < 297; i++) if (h[i] != 0 && h[i] != 0x20) throw Unsupported("包含尚未验证的原始坐标系标记。");
             var info = new RcsInfo { ScanId = g.ToString("D"), ScanType = scanType, FileLength = fileLength, HasColor = true, HasNormals = true, HasIntensity = true,
