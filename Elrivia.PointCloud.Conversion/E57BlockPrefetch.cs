@@ -66,7 +66,7 @@ namespace Elrivia.PointCloud.Conversion
         internal uint Read(out ConversionE57Reader.NativePoint[] output, out uint warnings)
         {
             if (disposed) throw new ObjectDisposedException("E57BlockPrefetch");
-            CancellationToken waitToken = token; waitToken.ThrowIfCancellationRequested();
+            token.ThrowIfCancellationRequested();
             lock (gate)
             {
                 if (leased != -1) { free[(freeHead + freeCount) % 4] = leased; freeCount++; leased = -1; Monitor.PulseAll(gate); }
