@@ -41,13 +41,13 @@ namespace Elrivia.PointCloud.Core
         public IEnumerable<PointRecord[]> ReadBlocks(int blockSize, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            foreach (PointRecord[] source in this.source.ReadBlocks(blockSize, cancellationToken))
+            foreach (PointRecord[] block in this.source.ReadBlocks(blockSize, cancellationToken))
             {
-                PointRecord[] transformed = new PointRecord[source.Length];
-                for (int i = 0; i < source.Length; i++)
+                PointRecord[] transformed = new PointRecord[block.Length];
+                for (int i = 0; i < block.Length; i++)
                 {
                     if ((i & 255) == 0) cancellationToken.ThrowIfCancellationRequested();
-                    transformed[i] = transform.Apply(source[i]);
+                    transformed[i] = transform.Apply(block[i]);
                 }
                 yield return transformed;
             }
