@@ -118,8 +118,8 @@ namespace Elrivia.PointCloud.Core
                 for (int n = 0; n < count; n++)
                 {
                     if ((n & 255) == 0) cancellationToken.ThrowIfCancellationRequested();
-                    int source = (int)Math.Floor((n + 0.5) * spatialOrder.LongLength / count);
-                    yield return this.source.GetPointAt(spatialOrder[source]);
+                    int sourceIndex = (int)Math.Floor((n + 0.5) * spatialOrder.LongLength / count);
+                    yield return this.source.GetPointAt(spatialOrder[sourceIndex]);
                 }
                 yield break;
             }
