@@ -40,10 +40,10 @@ namespace Elrivia.PointCloud.Core
         {
             cancellationToken.ThrowIfCancellationRequested();
             PointBounds b = PointBounds.Empty;
-            int unit = 0;
+            int visits = 0;
             foreach (int i in indices)
             {
-                if (((unit++) & 255) == 0) cancellationToken.ThrowIfCancellationRequested();
+                if (((visits++) & 255) == 0) cancellationToken.ThrowIfCancellationRequested();
                 b = b.Include(source.GetPointAt(i));
             }
             var n = new Node { Bounds = b };
@@ -60,7 +60,7 @@ namespace Elrivia.PointCloud.Core
             int used = 0;
             foreach (int i in indices)
             {
-                if (((unit++) & 255) == 0) cancellationToken.ThrowIfCancellationRequested();
+                if (((visits++) & 255) == 0) cancellationToken.ThrowIfCancellationRequested();
                 var p = source.GetPointAt(i);
                 int oct = (p.X >= mx ? 1 : 0) | (p.Y >= my ? 2 : 0) | (p.Z >= mz ? 4 : 0);
                 if (groups[oct] == null) { groups[oct] = new List<int>(); used++; }
