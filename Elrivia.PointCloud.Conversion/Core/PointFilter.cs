@@ -172,11 +172,11 @@ namespace Elrivia.PointCloud.Core
             if (bounds.IsEmpty) return false;
             foreach (ClipPlane plane in planes)
             {
-                PointRecord nearest = new PointRecord(0,
+                PointRecord farthest = new PointRecord(0,
                     plane.NormalX >= 0.0 ? bounds.MaxX : bounds.MinX,
                     plane.NormalY >= 0.0 ? bounds.MaxY : bounds.MinY,
                     plane.NormalZ >= 0.0 ? bounds.MaxZ : bounds.MinZ);
-                if (plane.SignedDistance(nearest) < -Tolerance) return false;
+                if (plane.SignedDistance(farthest) < -Tolerance) return false;
             }
             return true;
         }
