@@ -10,9 +10,9 @@ namespace Elrivia.PointCloud.Core
         public static MemoryPointSource Read(string path, CancellationToken cancellationToken, int maxPoints = 5000000)
         {
             if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("A source path is required.", "path");
-            string e=Path.GetExtension(path).ToLowerInvariant();
-            if (e == ".vpc") throw new NotSupportedException("VPC reader is not implemented or licensed. No original Veesus engine is invoked.");
-            if (e!=".pts"&&e!=".xyz"&&e!=".txt"&&e!=".asc") throw new NotSupportedException("This proof-of-concept reader supports PTS and XYZ ASCII only.");
+            string extension=Path.GetExtension(path).ToLowerInvariant();
+            if (extension == ".vpc") throw new NotSupportedException("VPC reader is not implemented or licensed. No original Veesus engine is invoked.");
+            if (extension!=".pts"&&extension!=".xyz"&&extension!=".txt"&&extension!=".asc") throw new NotSupportedException("This proof-of-concept reader supports PTS and XYZ ASCII only.");
             if (maxPoints<1) throw new ArgumentOutOfRangeException("maxPoints");
             cancellationToken.ThrowIfCancellationRequested();
             var points=new List<PointRecord>(); string line; int lineNo=0; long declared=-1; bool first=true;
