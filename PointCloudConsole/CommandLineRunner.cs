@@ -9,7 +9,6 @@ using System.Web.Script.Serialization;
 using Elrivia.PointCloud.Conversion;
 using System.Threading;
 using System.Diagnostics;
-using ca;
 
 namespace PointCloudConsole
 {

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using Elrivia.PointCloud.Conversion;
-using ca;
 
 namespace PointCloudConsole
 {

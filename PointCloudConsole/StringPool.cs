@@ -1,4 +1,4 @@
-namespace ca
+namespace PointCloudConsole
 {
     internal static class StringPool
     {

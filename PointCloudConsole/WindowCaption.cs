@@ -1,13 +1,13 @@
 using System.Windows.Forms;
 
-namespace ca
+namespace PointCloudConsole
 {
     internal static class E
     {
         /// <summary>Appends the version to the caption BuildLayout set.</summary>
         internal static void A(Form form)
         {
-            form.Text += StringPool.GetString226() + PointCloudConsole.ConversionHelpers.Version;
+            form.Text += StringPool.GetString226() + ConversionHelpers.Version;
         }
     }
 }

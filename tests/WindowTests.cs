@@ -17,7 +17,7 @@ public class WindowTests : TempFolderTest
 
     // xunit shadow-copies the program; its dwmapi stand-in must sit beside the copy, as it sits beside the program.
     static WindowTests() => File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libdwmapi.so"), Path.Combine(Path.GetDirectoryName(FormType.Assembly.Location), "libdwmapi.so"), true);
-    static string S(int index) => (string)typeof(ca.StringPool).GetMethod("GetString" + index, Any).Invoke(null, null);
+    static string S(int index) => (string)typeof(PointCloudConsole.StringPool).GetMethod("GetString" + index, Any).Invoke(null, null);
     static T Get<T>(Form form, string field) => (T)FormType.GetField(field, Any).GetValue(form);
     static void Call(Form form, string method, params object[] args) => FormType.GetMethod(method, Any).Invoke(form, args.Length == 0 ? new object[] { null, EventArgs.Empty } : args);
     static string Status(Form form) => Get<Label>(form, "statusLabel").Text;
