@@ -210,7 +210,7 @@ namespace PointCloudConsole
             darkMode = ReadDarkModeSetting();
             DoubleBuffered = true;
             BuildLayout();
-            E.A(this);
+            WindowCaption.AppendVersion(this);
             resizeTimer.Tick += OnResizeTimerTick;
         }
         protected override void OnHandleCreated(EventArgs e)
