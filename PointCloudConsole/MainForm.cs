@@ -1009,7 +1009,7 @@ namespace PointCloudConsole
                 if (width == formatWidth || width <= 0) return;
                 formatWidth = width;
                 int half = width/2;
-                int height = Math.Max(78, Math.Max(((WrappingRadioButton)ptxRadio).a(half-ptxRadio.Margin.Horizontal), ((WrappingRadioButton)asciiRadio).a(width-half-asciiRadio.Margin.Horizontal)));
+                int height = Math.Max(78, Math.Max(((WrappingRadioButton)ptxRadio).HeightForWidth(half-ptxRadio.Margin.Horizontal), ((WrappingRadioButton)asciiRadio).HeightForWidth(width-half-asciiRadio.Margin.Horizontal)));
                 if (formatLayout.RowStyles[0].Height!=height)
                     formatLayout.RowStyles[0].Height=height;
             }

@@ -8,7 +8,7 @@ namespace PointCloudConsole
     internal sealed class WrappingRadioButton : RadioButton
     {
         /// <summary>The height the wrapped text needs at the given width.</summary>
-        internal int a(int width)
+        internal int HeightForWidth(int width)
         {
             int textWidth = Math.Max(1, width - Padding.Horizontal - 6);
             return TextRenderer.MeasureText(Text, Font, new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak).Height + Padding.Vertical + 8;
