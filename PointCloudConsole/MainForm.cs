@@ -34,13 +34,13 @@ namespace PointCloudConsole
         }
         readonly ListBox inputList = new ListBox();
         readonly TextBox outputDirectoryBox = new TextBox();
-        readonly RadioButton ptxRadio = new WrappingRadioButton
+        readonly RadioButton vpcRadio = new WrappingRadioButton
         {
             Text = StringPool.GetString90(),
             Checked = true,
             AutoSize = true
         };
-        readonly RadioButton asciiRadio = new WrappingRadioButton
+        readonly RadioButton azRadio = new WrappingRadioButton
         {
             Text = StringPool.GetString91(),
             AutoSize = true
@@ -272,7 +272,7 @@ namespace PointCloudConsole
             AutoSize = true,
             Margin = new Padding(3, 6, 3, 0)
         };
-        void UpdateFormatHint() => formatHintLabel.Text = !ptxRadio.Checked ? StringPool.GetString131() : StringPool.GetString130();
+        void UpdateFormatHint() => formatHintLabel.Text = !vpcRadio.Checked ? StringPool.GetString131() : StringPool.GetString130();
 
         void AddInputFiles(string[]paths)
         {
@@ -300,7 +300,7 @@ namespace PointCloudConsole
                 request.InputPaths = new string[inputList.Items.Count];
                 inputList.Items.CopyTo(request.InputPaths, 0);
                 request.OutputDirectory = Path.GetFullPath(outputDirectoryBox.Text);
-                request.OutputFormat = ptxRadio.Checked
+                request.OutputFormat = vpcRadio.Checked
                     ? ConversionOutputFormat.Vpc
                     : ConversionOutputFormat.Quavotia;
                 request.AsciiLayout = (ConversionAsciiLayout)asciiLayoutCombo.SelectedIndex;
@@ -710,7 +710,7 @@ namespace PointCloudConsole
 
         private void ApplyFormatRadioTheme()
         {
-            RadioButton[] radios = new[]{ptxRadio,asciiRadio};
+            RadioButton[] radios = new[]{vpcRadio,azRadio};
             foreach(RadioButton radio in radios)
             {
                 radio.BackColor=darkMode?Color.FromArgb(45,53,63):Color.White;
@@ -724,7 +724,7 @@ namespace PointCloudConsole
         }
         private void ResetOptions()
         {
-            ptxRadio.Checked=true;asciiLayoutCombo.SelectedIndex=5;sourceUnitCombo.SelectedIndex=0;multiplierBox.Text=StringPool.GetString107();attributeReductionCheck.Checked=true;combineCheck.Checked=customNameCheck.Checked=keepPtxZeroCheck.Checked=egm96Check.Checked=false;combinedNameBox.Text=StringPool.GetString110();sourceEpsgBox.Text=targetEpsgBox.Text=spacingBox.Text=noiseRadiusBox.Text=StringPool.GetString113();coordinateOrderCombo.SelectedIndex=0;lasColorRangeCombo.SelectedIndex=lasIntensityRangeCombo.SelectedIndex=2;UpdateNamingOptions();
+            vpcRadio.Checked=true;asciiLayoutCombo.SelectedIndex=5;sourceUnitCombo.SelectedIndex=0;multiplierBox.Text=StringPool.GetString107();attributeReductionCheck.Checked=true;combineCheck.Checked=customNameCheck.Checked=keepPtxZeroCheck.Checked=egm96Check.Checked=false;combinedNameBox.Text=StringPool.GetString110();sourceEpsgBox.Text=targetEpsgBox.Text=spacingBox.Text=noiseRadiusBox.Text=StringPool.GetString113();coordinateOrderCombo.SelectedIndex=0;lasColorRangeCombo.SelectedIndex=lasIntensityRangeCombo.SelectedIndex=2;UpdateNamingOptions();
         }
         private void UpdateButtons()
         {
@@ -854,7 +854,7 @@ namespace PointCloudConsole
             formatLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));
             formatLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));
             formatLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,78));
-            foreach (RadioButton radio in new[]{ptxRadio,asciiRadio})
+            foreach (RadioButton radio in new[]{vpcRadio,azRadio})
             {
                 radio.Appearance=Appearance.Button;
                 radio.FlatStyle=FlatStyle.Flat;
@@ -866,16 +866,16 @@ namespace PointCloudConsole
                 radio.Margin=new Padding(0,0,8,0);
                 radio.UseVisualStyleBackColor=false;
             }
-            ptxRadio.Text=StringPool.GetString195();
-            asciiRadio.Text=StringPool.GetString196();
-            formatLayout.Controls.Add(ptxRadio,0,0);
-            formatLayout.Controls.Add(asciiRadio,1,0);
+            vpcRadio.Text=StringPool.GetString195();
+            azRadio.Text=StringPool.GetString196();
+            formatLayout.Controls.Add(vpcRadio,0,0);
+            formatLayout.Controls.Add(azRadio,1,0);
             int formatWidth = -1;
             WatchClientWidth(formatLayout);
-            ptxRadio.FontChanged += OnFormatFontChanged;
-            asciiRadio.FontChanged += OnSecondaryFontChanged;
-            ptxRadio.CheckedChanged+= OnPtxCheckedChanged;
-            asciiRadio.CheckedChanged+= OnAsciiCheckedChanged;
+            vpcRadio.FontChanged += OnFormatFontChanged;
+            azRadio.FontChanged += OnSecondaryFontChanged;
+            vpcRadio.CheckedChanged+= OnVpcCheckedChanged;
+            azRadio.CheckedChanged+= OnAzCheckedChanged;
             AddRow(outputSection, formatLayout);
             AddRow(outputSection, CreateHint(StringPool.GetString197()));
             TableLayoutPanel outputRow = new TableLayoutPanel
@@ -1009,7 +1009,7 @@ namespace PointCloudConsole
                 if (width == formatWidth || width <= 0) return;
                 formatWidth = width;
                 int half = width/2;
-                int height = Math.Max(78, Math.Max(((WrappingRadioButton)ptxRadio).HeightForWidth(half-ptxRadio.Margin.Horizontal), ((WrappingRadioButton)asciiRadio).HeightForWidth(width-half-asciiRadio.Margin.Horizontal)));
+                int height = Math.Max(78, Math.Max(((WrappingRadioButton)vpcRadio).HeightForWidth(half-vpcRadio.Margin.Horizontal), ((WrappingRadioButton)azRadio).HeightForWidth(width-half-azRadio.Margin.Horizontal)));
                 if (formatLayout.RowStyles[0].Height!=height)
                     formatLayout.RowStyles[0].Height=height;
             }
@@ -1135,13 +1135,13 @@ namespace PointCloudConsole
             e.Handled = true;
         }
 
-        private void OnPtxCheckedChanged(object sender, EventArgs e)
+        private void OnVpcCheckedChanged(object sender, EventArgs e)
         {
             ApplyFormatRadioTheme();UpdateFormatHint();
             ScheduleLayout();
         }
 
-        private void OnAsciiCheckedChanged(object sender, EventArgs e)
+        private void OnAzCheckedChanged(object sender, EventArgs e)
         {
             ApplyFormatRadioTheme();
         }

@@ -198,7 +198,7 @@ public class WindowTests : TempFolderTest
             string lastRun = File.ReadAllText(Path.Combine(AppData, S(167)));
             Assert.Contains(Status(form) + S(138) + log, lastRun);
 
-            Get<RadioButton>(form, "asciiRadio").Checked = true;
+            Get<RadioButton>(form, "azRadio").Checked = true;
             Get<CheckBox>(form, "combineCheck").Checked = false;
             Get<CheckBox>(form, "customNameCheck").Checked = true;
             Get<TextBox>(form, "combinedNameBox").Text = "part";
