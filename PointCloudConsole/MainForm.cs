@@ -983,8 +983,8 @@ namespace PointCloudConsole
             statusLabel.FontChanged += OnStatusFontChanged;
             List<Action<int>> titleWrapActions = new List<Action<int>>();
             RegisterWrappingLabels(titleLayout, 0, titleWrapActions);
-            List<Action<int>> inputWrapActions = new List<Action<int>>();
-            RegisterWrappingLabels(contentLayout, 0, inputWrapActions);
+            List<Action<int>> contentWrapActions = new List<Action<int>>();
+            RegisterWrappingLabels(contentLayout, 0, contentWrapActions);
             relayout = RelayoutAll;
             addFilesButton.Click+= OnAddFilesClick;
             removeFilesButton.Click+= OnRemoveFilesClick;
@@ -1053,7 +1053,7 @@ namespace PointCloudConsole
                     action(titleLayout.ClientSize.Width);
                 if (!layoutSuspended)
                 {
-                    foreach (Action<int> action in inputWrapActions)
+                    foreach (Action<int> action in contentWrapActions)
                         action(contentLayout.ClientSize.Width);
                     LayoutFormatRadios();
                 }
