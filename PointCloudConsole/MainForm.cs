@@ -249,13 +249,11 @@ namespace PointCloudConsole
         protected override bool ShowWithoutActivation => !ShowInTaskbar || base.ShowWithoutActivation;
         static ComboBox CreateCombo(string[] items,int selectedIndex)
         {
-            ComboBox combo;
-            ComboBox created = new ComboBox
+            ComboBox combo = new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
                 Width = 135
             };
-            combo = created;
             combo.Items.AddRange(items);
             combo.SelectedIndex = selectedIndex;
             return combo;
@@ -474,8 +472,7 @@ namespace PointCloudConsole
         };
         static TableLayoutPanel CreateStack()
         {
-            TableLayoutPanel stack;
-            TableLayoutPanel created = new TableLayoutPanel
+            TableLayoutPanel stack = new TableLayoutPanel
             {
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
@@ -485,7 +482,7 @@ namespace PointCloudConsole
                 Margin = Padding.Empty,
                 GrowStyle = TableLayoutPanelGrowStyle.AddRows
             };
-            stack = created;stack.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            stack.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             return stack;
         }
         static void AddRow(TableLayoutPanel table,Control control)
@@ -505,13 +502,12 @@ namespace PointCloudConsole
         };
         static FlowLayoutPanel CreateFlow(params Control[] controls)
         {
-            FlowLayoutPanel flow;FlowLayoutPanel created = new FlowLayoutPanel { AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,WrapContents=true,Margin=new Padding(0,3,0,3),Dock=DockStyle.Fill };flow=created;
+            FlowLayoutPanel flow = new FlowLayoutPanel { AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,WrapContents=true,Margin=new Padding(0,3,0,3),Dock=DockStyle.Fill };
             flow.Controls.AddRange(controls);return flow;
         }
         TableLayoutPanel CreateSection(string title)
         {
-            BorderedTablePanel section;
-            BorderedTablePanel created = new BorderedTablePanel
+            BorderedTablePanel section = new BorderedTablePanel
             {
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
@@ -523,12 +519,10 @@ namespace PointCloudConsole
                 Margin = new Padding(0, 0, 0, 7),
                 GrowStyle = TableLayoutPanelGrowStyle.AddRows
             };
-            section = created;
 
             section.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             if(!string.IsNullOrEmpty(title))
             {
-                BorderedTablePanel target=section;
                 Label titleLabel = new Label
                 {
                     Text = title,
@@ -537,7 +531,7 @@ namespace PointCloudConsole
                     Margin = new Padding(0, 0, 0, 5),
                     Font = new Font(Font, FontStyle.Bold)
                 };
-                AddRow(target,titleLabel);
+                AddRow(section,titleLabel);
             }
             AddRow(contentLayout, section);
             return section;
@@ -547,14 +541,13 @@ namespace PointCloudConsole
         {
             var stack = CreateStack();
             stack.Margin = new Padding(0, 2, 0, 3);
-            var target = stack;
             Label captionLabel = new Label
             {
                 Text = caption,
                 AutoSize = true,
                 Margin = new Padding(0, 0, 0, 2)
             };
-            AddRow(target, captionLabel);
+            AddRow(stack, captionLabel);
             AddRow(stack, field);
             return stack;
         }
@@ -1169,15 +1162,13 @@ namespace PointCloudConsole
 
         private void OnAddFilesClick(object sender, EventArgs e)
         {
-            OpenFileDialog dialog;
-            OpenFileDialog created = new OpenFileDialog
+            OpenFileDialog dialog = new OpenFileDialog
             {
                 Title = StringPool.GetString222(),
                 Multiselect = true,
                 CheckFileExists = true,
                 Filter = StringPool.GetString223()
             };
-            dialog = created;
             try { if (dialog.ShowDialog(this) == DialogResult.OK) AddInputFiles(dialog.FileNames); }
             finally { dialog?.Dispose(); }
         }
@@ -1199,13 +1190,11 @@ namespace PointCloudConsole
 
         private void OnBrowseOutputClick(object sender, EventArgs e)
         {
-            FolderBrowserDialog dialog;
-            FolderBrowserDialog created = new FolderBrowserDialog
+            FolderBrowserDialog dialog = new FolderBrowserDialog
             {
                 Description = StringPool.GetString224(),
                 SelectedPath = outputDirectoryBox.Text
             };
-            dialog = created;
             try { if (dialog.ShowDialog(this) == DialogResult.OK) outputDirectoryBox.Text = dialog.SelectedPath; }
             finally { dialog?.Dispose(); }
         }
