@@ -487,9 +487,8 @@ namespace PointCloudConsole
         }
         static void AddRow(TableLayoutPanel table,Control control)
         {
-            int row, count;
-            table.RowCount=(count=table.RowCount)+1;
-            row=count;
+            int row=table.RowCount;
+            table.RowCount=row+1;
             table.RowStyles.Add(new RowStyle(SizeType.AutoSize));control.Dock=DockStyle.Fill;table.Controls.Add(control,0,row);
         }
         static Label CreateHint(string text)=>new Label
@@ -560,8 +559,7 @@ namespace PointCloudConsole
         }
         private void WatchClientWidth(Control target)
         {
-            int lastWidth;
-            lastWidth=target.ClientSize.Width;
+            int lastWidth=target.ClientSize.Width;
             target.ClientSizeChanged+=OnClientSizeChanged;
             void OnClientSizeChanged(object sender,EventArgs e)
             {
@@ -595,7 +593,7 @@ namespace PointCloudConsole
                 {
                     int measuredWidth = TextRenderer.MeasureText(label.Text, label.Font).Width;
                     EventHandler handler = OnLabelTextChanged;label.TextChanged+=handler;label.FontChanged+=handler;actions.Add(ApplyWrapWidth);void OnLabelTextChanged(object sender,EventArgs e){measuredWidth=TextRenderer.MeasureText(label.Text,label.Font).Width;ScheduleLayout();}
-                    void ApplyWrapWidth(int width){int limit;limit=Math.Max(80,width-availableWidth);SetMaximumWidth(label,measuredWidth>limit?limit:0);}
+                    void ApplyWrapWidth(int width){int limit=Math.Max(80,width-availableWidth);SetMaximumWidth(label,measuredWidth>limit?limit:0);}
                 }
                 if(child.HasChildren&&child is not FlowLayoutPanel)
                     RegisterWrappingLabels(child,availableWidth,actions);
