@@ -128,14 +128,14 @@ namespace Elrivia.PointCloud.VpcFormat
         /// Writes one node of the mapped index tree. Nodes within the memory limit are gathered and
         /// partitioned in memory; larger nodes are split block-wise into two index spill files.
         /// </summary>
-        private static void WriteDepthFirstNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, ref byte[][] memory, MappedIndexPartitioner mapped, IndexFileCodec mappedCodec, byte[] encoded, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, string workDirectory, List<string> generated, ref int file, ref long Q, ref double o, long supplied, CancellationToken token, Action<string, long, long> work)
+        private static void WriteDepthFirstNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, ref byte[][] memory, MappedIndexPartitioner mapped, IndexFileCodec mappedCodec, byte[] encoded, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, string workDirectory, List<string> generated, ref int file, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (node.Count <= 8388608L) {
                 if (memory == null) {
-                    int j = checked((int)Math.Min(supplied, 8388608L) * 29);
+                    int j = checked((int)Math.Min(expectedCount, 8388608L) * 29);
                     memory = new[] { new byte[j], new byte[j] };
                 }
-                GatherMappedNode(node, plans, output, memory, mapped, mappedCodec, encoded, quantizer, partitioner, ref Q, ref o, supplied, token, work);
+                GatherMappedNode(node, plans, output, memory, mapped, mappedCodec, encoded, quantizer, partitioner, ref encodedCount, ref observedError, expectedCount, token, work);
                 return;
             }
 
@@ -165,7 +165,7 @@ namespace Elrivia.PointCloud.VpcFormat
                         WriteMappedDestination(leftFile, mapped.Left, leftCount, mappedCodec, token);
                         WriteMappedDestination(rightFile, mapped.Right, rightCount, mappedCodec, token);
                         if (quantizer == null) {
-                            WriteLeaf(output, node, encoded, before.Chosen, state.Chosen, ref Q, ref o, supplied, token, work);
+                            WriteLeaf(output, node, encoded, before.Chosen, state.Chosen, ref encodedCount, ref observedError, expectedCount, token, work);
                         }
                     }
                     if (index != null) {
@@ -173,7 +173,7 @@ namespace Elrivia.PointCloud.VpcFormat
                     }
                 }
                 node.Chosen = state.Chosen;
-                WriteLeafNode(output, node, quantizer, ref Q, ref o, supplied, token, work);
+                WriteLeafNode(output, node, quantizer, ref encodedCount, ref observedError, expectedCount, token, work);
             }
             catch (Exception exception) {
                 failure = exception;
@@ -222,7 +222,7 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Gathers the raw records of a mapped node into memory and writes it there.</summary>
-        private static void GatherMappedNode(NodePlan node, List<NodePlan> plans, PayloadWriter output, byte[][] memory, MappedIndexPartitioner mapped, IndexFileCodec codec, byte[] encoded, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, ref long Q, ref double o, long supplied, CancellationToken token, Action<string, long, long> work)
+        private static void GatherMappedNode(NodePlan node, List<NodePlan> plans, PayloadWriter output, byte[][] memory, MappedIndexPartitioner mapped, IndexFileCodec codec, byte[] encoded, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (!node.Mapped) {
                 // The node's index file is read once into the gather buffer, then released.
@@ -238,7 +238,7 @@ namespace Elrivia.PointCloud.VpcFormat
             if (!node.Mapped) {
                 File.Delete(node.DataPath);
             }
-            WriteMemoryNode(node, plans, output, memory, quantizer, partitioner, encoded, ref Q, ref o, supplied, token, work, true);
+            WriteMemoryNode(node, plans, output, memory, quantizer, partitioner, encoded, ref encodedCount, ref observedError, expectedCount, token, work, true);
         }
 
         /// <summary>
@@ -726,7 +726,7 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Writes a node and all its descendants from ping-pong memory buffers.</summary>
-        private static void WriteMemoryNode(NodePlan node, List<NodePlan> plans, PayloadWriter output, byte[][] memory, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, ref long Q, ref double o, long supplied, CancellationToken token, Action<string, long, long> work, bool sourceInMemory = false)
+        private static void WriteMemoryNode(NodePlan node, List<NodePlan> plans, PayloadWriter output, byte[][] memory, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work, bool sourceInMemory = false)
         {
             int bytes = checked((int)node.Count * 29);
             int offset = 0;
@@ -788,9 +788,9 @@ namespace Elrivia.PointCloud.VpcFormat
                     left = checked((int)state.Left);
                     right = checked((int)state.Right);
                     if (quantizer == null) {
-                        WriteLeaf(output, current, encoded, 0, current.Chosen, ref Q, ref o, supplied, token, work);
+                        WriteLeaf(output, current, encoded, 0, current.Chosen, ref encodedCount, ref observedError, expectedCount, token, work);
                     }
-                    WriteLeafNode(output, current, quantizer, ref Q, ref o, supplied, token, work);
+                    WriteLeafNode(output, current, quantizer, ref encodedCount, ref observedError, expectedCount, token, work);
                     if (!current.HasChildren) {
                         continue;
                     }
@@ -804,15 +804,15 @@ namespace Elrivia.PointCloud.VpcFormat
                         }
                         if (scan == specialIndex) {
                             if (quantizer == null) {
-                                WriteLeafNode(output, current, ReadScalar29Record(sourceRecords, readOffset), ref o);
+                                WriteLeafNode(output, current, ReadScalar29Record(sourceRecords, readOffset), ref observedError);
                             } else {
                                 CopyScalar29(sourceRecords, readOffset, quantizer.Raw, checked(current.Chosen * 29));
                             }
                             current.Chosen++;
                             if (quantizer == null) {
-                                Q++;
-                                if ((Q & 4095L) == 0L && work != null) {
-                                    work("构建空间索引", Q, supplied);
+                                encodedCount++;
+                                if ((encodedCount & 4095L) == 0L && work != null) {
+                                    work("构建空间索引", encodedCount, expectedCount);
                                 }
                             }
                             specialIndex = current.Chosen == chosen ? -1L : Split(current.Count, chosen, current.Chosen);
@@ -834,7 +834,7 @@ namespace Elrivia.PointCloud.VpcFormat
                         throw new InvalidDataException("VPC partition count/length mismatch.");
                     }
 
-                    WriteLeafNode(output, current, quantizer, ref Q, ref o, supplied, token, work);
+                    WriteLeafNode(output, current, quantizer, ref encodedCount, ref observedError, expectedCount, token, work);
                     if (!current.HasChildren) {
                         continue;
                     }
@@ -882,15 +882,15 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Quantizes and writes a range of 29-byte records as one leaf run.</summary>
-        private static void WriteLeaf(PayloadWriter destination, NodePlan node, byte[] source, int first, int limit, ref long Q,
-                                      ref double o, long supplied, CancellationToken token, Action<string, long, long> work)
+        private static void WriteLeaf(PayloadWriter destination, NodePlan node, byte[] source, int first, int limit, ref long encodedCount,
+                                      ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             for (int i = first; i < limit; i++) {
                 token.ThrowIfCancellationRequested();
-                WriteLeafNode(destination, node, ReadScalar29Record(source, checked(i * 29)), ref o);
-                Q++;
-                if ((Q & 4095L) == 0L && work != null) {
-                    work("构建空间索引", Q, supplied);
+                WriteLeafNode(destination, node, ReadScalar29Record(source, checked(i * 29)), ref observedError);
+                encodedCount++;
+                if ((encodedCount & 4095L) == 0L && work != null) {
+                    work("构建空间索引", encodedCount, expectedCount);
                 }
             }
         }
@@ -898,7 +898,7 @@ namespace Elrivia.PointCloud.VpcFormat
         /// <summary>Partitions a spilled node block-wise with the native partitioner.</summary>
         private static void NodePartitioner(NodePlan node, int chosen, double split, RecordWriter leftFile, RecordWriter rightFile,
             PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded,
-            ref long leftCount, ref long rightCount, ref long Q, ref double o, long supplied, CancellationToken token,
+            ref long leftCount, ref long rightCount, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token,
             Action<string, long, long> work)
         {
             partitioner.AllocateBlocks();
@@ -928,7 +928,7 @@ namespace Elrivia.PointCloud.VpcFormat
                         rightFile.Write(partitioner.Right, 0, rightBytes);
                     }
                     if (quantizer == null) {
-                        WriteLeaf(output, node, encoded, before.Chosen, state.Chosen, ref Q, ref o, supplied, token, work);
+                        WriteLeaf(output, node, encoded, before.Chosen, state.Chosen, ref encodedCount, ref observedError, expectedCount, token, work);
                     }
                 }
                 if (source.ReadByte() != -1 || state.Chosen != chosen || state.Left + state.Right + chosen != node.Count) {
@@ -944,7 +944,7 @@ namespace Elrivia.PointCloud.VpcFormat
         /// Completes a leaf: commits scalar-encoded bytes or encodes the staged records natively.
         /// </summary>
         private static void WriteLeafNode(PayloadWriter destination, NodePlan node, PointNodeQuantizer quantizer,
-                                          ref long Q, ref double o, long supplied, CancellationToken token, Action<string, long, long> work)
+                                          ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (quantizer == null) {
                 destination.CommitScalarNode(checked(node.Chosen * node.RecordSize), node.RecordSize, token);
@@ -954,24 +954,24 @@ namespace Elrivia.PointCloud.VpcFormat
             token.ThrowIfCancellationRequested();
             int fallback = -1;
             int range = -1;
-            int status = node.Chosen == 0 ? 0 : quantizer.EncodeNode(node.Chosen, node.RecordSize, node.Minimum, node.Maximum, ref o, out fallback, out range);
+            int status = node.Chosen == 0 ? 0 : quantizer.EncodeNode(node.Chosen, node.RecordSize, node.Minimum, node.Maximum, ref observedError, out fallback, out range);
             token.ThrowIfCancellationRequested();
             if (status >= 1 && status <= 3 && (fallback < 0 || fallback >= node.Chosen || range < 0 || range > 2)) {
                 throw new InvalidDataException("VPC native quantizer returned an invalid failure position.");
             }
-            if (status == 0 && (fallback != -1 || range != -1 || double.IsNaN(o) || double.IsInfinity(o) || o < 0.0 || o > MaximumAxisErrorMetres)) {
+            if (status == 0 && (fallback != -1 || range != -1 || double.IsNaN(observedError) || double.IsInfinity(observedError) || observedError < 0.0 || observedError > MaximumAxisErrorMetres)) {
                 throw new InvalidDataException("VPC native quantizer returned an invalid result.");
             }
             int encoded = status == 0 ? node.Chosen : status >= 1 && status <= 3 ? fallback : 0;
-            long after = checked(Q + encoded);
+            long after = checked(encodedCount + encoded);
             if (work != null) {
-                for (long next = checked((Q / 4096L + 1L) * 4096L); next <= after; next = checked(next + 4096L)) {
-                    Q = next;
+                for (long next = checked((encodedCount / 4096L + 1L) * 4096L); next <= after; next = checked(next + 4096L)) {
+                    encodedCount = next;
                     token.ThrowIfCancellationRequested();
-                    work("构建空间索引", Q, supplied);
+                    work("构建空间索引", encodedCount, expectedCount);
                 }
             }
-            Q = after;
+            encodedCount = after;
             token.ThrowIfCancellationRequested();
             if (status == 1) {
                 throw new NotSupportedException("VPC quantized coordinate exceeds its record width.");
@@ -1148,7 +1148,7 @@ namespace Elrivia.PointCloud.VpcFormat
         /// <summary>
         /// Quantizes one point into the pending node buffer.
         /// </summary>
-        private static void WriteLeafNode(PayloadWriter destination, NodePlan node, PointValue value, ref double o)
+        private static void WriteLeafNode(PayloadWriter destination, NodePlan node, PointValue value, ref double observedError)
         {
             destination.Reserve(node.RecordSize);
             int start = destination.PendingLength;
@@ -1169,7 +1169,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 if (restored < node.Minimum[axis] - 0.000051 || restored > node.Maximum[axis] + 0.000051) {
                     throw new NotSupportedException("VPC coordinate leaves its node cell.");
                 }
-                o = Math.Max(o, error);
+                observedError = Math.Max(observedError, error);
                 if (node.RecordSize == 14) {
                     a[start++] = (byte)(q >> 16);
                 }
@@ -1413,15 +1413,15 @@ namespace Elrivia.PointCloud.VpcFormat
         /// Writes one node of the spatially thinned tree. Nodes above the memory limit are split
         /// through spill files; smaller ones are loaded once and processed entirely in memory.
         /// </summary>
-        private static void WriteSpatialNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> w, ref int file, ref long Q, ref double o, long supplied, CancellationToken token, Action<string, long, long> work)
+        private static void WriteSpatialNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int file, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (node.Count > MemoryNodeLimit) {
-                PartitionPlanDepth(node, plans, pending, output, quantizer, partitioner, encoded, scratch, workDirectory, w, ref file, ref Q, ref o, supplied, token, work);
+                PartitionPlanDepth(node, plans, pending, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref file, ref encodedCount, ref observedError, expectedCount, token, work);
                 return;
             }
 
             if (scratch.Buffers == null) {
-                int size = checked((int)Math.Min(supplied, (long)MemoryNodeLimit) * 29);
+                int size = checked((int)Math.Min(expectedCount, (long)MemoryNodeLimit) * 29);
                 scratch.Buffers = new[] { new byte[size], new byte[size] };
             }
             int bytes = checked((int)node.Count * 29);
@@ -1448,7 +1448,7 @@ namespace Elrivia.PointCloud.VpcFormat
             stack.Push(node);
             while (stack.Count != 0) {
                 token.ThrowIfCancellationRequested();
-                PartitionPlanDepth(stack.Pop(), plans, stack, output, quantizer, partitioner, encoded, scratch, workDirectory, w, ref file, ref Q, ref o, supplied, token, work);
+                PartitionPlanDepth(stack.Pop(), plans, stack, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref file, ref encodedCount, ref observedError, expectedCount, token, work);
             }
         }
 
@@ -1496,7 +1496,7 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Partitions one spatially thinned node, in memory or with secondary spill files.</summary>
-        private static void PartitionPlanDepth(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> w, ref int file, ref long Q, ref double o, long supplied, CancellationToken token, Action<string, long, long> work)
+        private static void PartitionPlanDepth(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int file, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (plans.Count == MaximumNodes || node.Depth > MaximumNodeDepth) {
                 throw new NotSupportedException("Spatial tree node/depth limit.");
@@ -1558,8 +1558,8 @@ namespace Elrivia.PointCloud.VpcFormat
                     throw new InvalidDataException("Spatial native partition conservation mismatch.");
                 }
             } else {
-                using (RecordWriter leftFile = node.HasChildren && node.DataPath != null ? new RecordWriter(CreateFile(leftPath, w)) : null)
-                using (RecordWriter rightFile = node.HasChildren && node.DataPath != null ? new RecordWriter(CreateFile(rightPath, w)) : null)
+                using (RecordWriter leftFile = node.HasChildren && node.DataPath != null ? new RecordWriter(CreateFile(leftPath, generated)) : null)
+                using (RecordWriter rightFile = node.HasChildren && node.DataPath != null ? new RecordWriter(CreateFile(rightPath, generated)) : null)
                 using (RawFileReader cursor = CurrentStream(node, scratch)) {
                     long local = 0L;
                     while (cursor.TryAdvance()) {
@@ -1638,9 +1638,9 @@ namespace Elrivia.PointCloud.VpcFormat
             }
 
             if (quantizer == null) {
-                WriteLeaf(output, node, encoded, 0, node.Chosen, ref Q, ref o, supplied, token, work);
+                WriteLeaf(output, node, encoded, 0, node.Chosen, ref encodedCount, ref observedError, expectedCount, token, work);
             }
-            WriteLeafNode(output, node, quantizer, ref Q, ref o, supplied, token, work);
+            WriteLeafNode(output, node, quantizer, ref encodedCount, ref observedError, expectedCount, token, work);
             if (node.DataPath != null) {
                 File.Delete(node.DataPath);
             }
