@@ -128,12 +128,12 @@ namespace Elrivia.PointCloud.VpcFormat
         /// Writes one node of the mapped index tree. Nodes within the memory limit are gathered and
         /// partitioned in memory; larger nodes are split block-wise into two index spill files.
         /// </summary>
-        private static void WriteDepthFirstNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, ref byte[][] memory, MappedIndexPartitioner mapped, IndexFileCodec mappedCodec, byte[] encoded, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, string workDirectory, List<string> generated, ref int file, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
+        private static void WriteDepthFirstNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, ref byte[][] memory, MappedIndexPartitioner mapped, IndexFileCodec mappedCodec, byte[] encoded, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, string workDirectory, List<string> generated, ref int fileNumber, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (node.Count <= 8388608L) {
                 if (memory == null) {
-                    int j = checked((int)Math.Min(expectedCount, 8388608L) * 29);
-                    memory = new[] { new byte[j], new byte[j] };
+                    int size = checked((int)Math.Min(expectedCount, 8388608L) * 29);
+                    memory = new[] { new byte[size], new byte[size] };
                 }
                 GatherMappedNode(node, plans, output, memory, mapped, mappedCodec, encoded, quantizer, partitioner, ref encodedCount, ref observedError, expectedCount, token, work);
                 return;
@@ -141,8 +141,8 @@ namespace Elrivia.PointCloud.VpcFormat
 
             int chosen = BeginPartition(node, plans, output);
             double split = node.Minimum[node.Axis] * 0.5 + node.Maximum[node.Axis] * 0.5;
-            string leftPath = Path.Combine(workDirectory, "index-" + (++file) + ".idx");
-            string rightPath = Path.Combine(workDirectory, "index-" + (++file) + ".idx");
+            string leftPath = Path.Combine(workDirectory, "index-" + (++fileNumber) + ".idx");
+            string rightPath = Path.Combine(workDirectory, "index-" + (++fileNumber) + ".idx");
             RecordWriter leftFile = null;
             RecordWriter rightFile = null;
             Exception failure = null;
@@ -414,7 +414,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 });
                 double observedError = 0.0;
                 long encodedCount = 0L;
-                int pass2File = 0;
+                int fileNumber = 0;
                 byte[][] memory = null;
                 SpatialScratch scratch = spatialPath ? new SpatialScratch() : null;
                 if (workProgress != null) {
@@ -436,17 +436,17 @@ namespace Elrivia.PointCloud.VpcFormat
                         NodePlan node = pending.Pop();
                         if (spatialPath) {
                             WriteSpatialNode(node, plans, pending, output, quantizer, partitioner, encodedNode, scratch,
-                                directory, generated, ref pass2File, ref encodedCount, ref observedError, expectedCount, token, workProgress);
+                                directory, generated, ref fileNumber, ref encodedCount, ref observedError, expectedCount, token, workProgress);
                         }
                         else if (mappedPartitioner != null) {
                             WriteDepthFirstNode(node, plans, pending, output, ref memory, mappedPartitioner,
-                                mappedCodec, encodedNode, quantizer, partitioner, directory, generated, ref pass2File,
+                                mappedCodec, encodedNode, quantizer, partitioner, directory, generated, ref fileNumber,
                                 ref encodedCount, ref observedError, expectedCount, token, workProgress);
                         }
                         else if (node.Count <= MemoryPartition) {
-                            int m = checked((int)Math.Min(expectedCount, MemoryPartition) * 29);
+                            int size = checked((int)Math.Min(expectedCount, MemoryPartition) * 29);
                             if (memory == null) {
-                                memory = new[] { new byte[m], new byte[m] };
+                                memory = new[] { new byte[size], new byte[size] };
                             }
                             WriteMemoryNode(node, plans, output, memory, quantizer, partitioner, encodedNode,
                                 ref encodedCount, ref observedError, expectedCount, token, workProgress);
@@ -486,8 +486,8 @@ namespace Elrivia.PointCloud.VpcFormat
                             Exception failure = null;
                             try {
                                 if (node.HasChildren) {
-                                    left = Path.Combine(directory, "node-" + (++pass2File) + ".raw");
-                                    right = Path.Combine(directory, "node-" + (++pass2File) + ".raw");
+                                    left = Path.Combine(directory, "node-" + (++fileNumber) + ".raw");
+                                    right = Path.Combine(directory, "node-" + (++fileNumber) + ".raw");
                                     leftFile = new RecordWriter(CreateFile(left, generated));
                                     rightFile = new RecordWriter(CreateFile(right, generated));
                                 }
@@ -1413,10 +1413,10 @@ namespace Elrivia.PointCloud.VpcFormat
         /// Writes one node of the spatially thinned tree. Nodes above the memory limit are split
         /// through spill files; smaller ones are loaded once and processed entirely in memory.
         /// </summary>
-        private static void WriteSpatialNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int file, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
+        private static void WriteSpatialNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int fileNumber, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (node.Count > MemoryNodeLimit) {
-                PartitionPlanDepth(node, plans, pending, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref file, ref encodedCount, ref observedError, expectedCount, token, work);
+                PartitionPlanDepth(node, plans, pending, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref fileNumber, ref encodedCount, ref observedError, expectedCount, token, work);
                 return;
             }
 
@@ -1425,14 +1425,14 @@ namespace Elrivia.PointCloud.VpcFormat
                 scratch.Buffers = new[] { new byte[size], new byte[size] };
             }
             int bytes = checked((int)node.Count * 29);
-            using (FileStream file1 = new FileStream(node.DataPath, FileStreamMode.Open, FileStreamAccess.Read, FileStreamShare.Read, 65536)) {
-                if (file1.Length != bytes) {
+            using (FileStream source = new FileStream(node.DataPath, FileStreamMode.Open, FileStreamAccess.Read, FileStreamShare.Read, 65536)) {
+                if (source.Length != bytes) {
                     throw new InvalidDataException("Spatial memory input length mismatch.");
                 }
                 int offset = 0;
                 while (offset < bytes) {
                     token.ThrowIfCancellationRequested();
-                    int chunk = file1.Read(scratch.Buffers[0], offset, Math.Min(1048576, bytes - offset));
+                    int chunk = source.Read(scratch.Buffers[0], offset, Math.Min(1048576, bytes - offset));
                     if (chunk == 0) {
                         throw new EndOfStreamException("Spatial memory input was truncated.");
                     }
@@ -1448,7 +1448,7 @@ namespace Elrivia.PointCloud.VpcFormat
             stack.Push(node);
             while (stack.Count != 0) {
                 token.ThrowIfCancellationRequested();
-                PartitionPlanDepth(stack.Pop(), plans, stack, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref file, ref encodedCount, ref observedError, expectedCount, token, work);
+                PartitionPlanDepth(stack.Pop(), plans, stack, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref fileNumber, ref encodedCount, ref observedError, expectedCount, token, work);
             }
         }
 
@@ -1496,7 +1496,7 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Partitions one spatially thinned node, in memory or with secondary spill files.</summary>
-        private static void PartitionPlanDepth(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int file, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
+        private static void PartitionPlanDepth(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int fileNumber, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (plans.Count == MaximumNodes || node.Depth > MaximumNodeDepth) {
                 throw new NotSupportedException("Spatial tree node/depth limit.");
@@ -1532,8 +1532,8 @@ namespace Elrivia.PointCloud.VpcFormat
             long right = 0L;
             int selectedIndex = 0;
             if (node.HasChildren && node.DataPath != null) {
-                leftPath = Path.Combine(workDirectory, "spatial-" + (++file) + ".raw");
-                rightPath = Path.Combine(workDirectory, "spatial-" + (++file) + ".raw");
+                leftPath = Path.Combine(workDirectory, "spatial-" + (++fileNumber) + ".raw");
+                rightPath = Path.Combine(workDirectory, "spatial-" + (++fileNumber) + ".raw");
             }
             int previousGeneration = 1 - node.BufferIndex;
 
