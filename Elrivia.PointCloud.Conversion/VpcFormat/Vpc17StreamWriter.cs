@@ -493,7 +493,7 @@ namespace Elrivia.PointCloud.VpcFormat
                                 }
 
                                 if (partitioner != null) {
-                                    NodePartitioner(node, chosen, split, leftFile, rightFile,
+                                    PartitionSpilledNode(node, chosen, split, leftFile, rightFile,
                                         output, quantizer, partitioner, encodedNode, ref leftCount, ref rightCount,
                                         ref encodedCount, ref observedError, expectedCount, token, workProgress);
                                 }
@@ -510,7 +510,7 @@ namespace Elrivia.PointCloud.VpcFormat
 
                                             if (local == specialIndex) {
                                                 if (quantizer == null) {
-                                                    WriteLeafNode(output, node, nodePoints.Current(), ref observedError);
+                                                    QuantizePoint(output, node, nodePoints.Current(), ref observedError);
                                                 } else {
                                                     nodePoints.CopyTo(quantizer.Raw, checked(node.Chosen * 29));
                                                 }
@@ -804,7 +804,7 @@ namespace Elrivia.PointCloud.VpcFormat
                         }
                         if (scan == specialIndex) {
                             if (quantizer == null) {
-                                WriteLeafNode(output, current, ReadScalar29Record(sourceRecords, readOffset), ref observedError);
+                                QuantizePoint(output, current, ReadScalar29Record(sourceRecords, readOffset), ref observedError);
                             } else {
                                 CopyScalar29(sourceRecords, readOffset, quantizer.Raw, checked(current.Chosen * 29));
                             }
@@ -887,7 +887,7 @@ namespace Elrivia.PointCloud.VpcFormat
         {
             for (int i = first; i < limit; i++) {
                 token.ThrowIfCancellationRequested();
-                WriteLeafNode(destination, node, ReadScalar29Record(source, checked(i * 29)), ref observedError);
+                QuantizePoint(destination, node, ReadScalar29Record(source, checked(i * 29)), ref observedError);
                 encodedCount++;
                 if ((encodedCount & 4095L) == 0L && work != null) {
                     work("构建空间索引", encodedCount, expectedCount);
@@ -896,7 +896,7 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Partitions a spilled node block-wise with the native partitioner.</summary>
-        private static void NodePartitioner(NodePlan node, int chosen, double split, RecordWriter leftFile, RecordWriter rightFile,
+        private static void PartitionSpilledNode(NodePlan node, int chosen, double split, RecordWriter leftFile, RecordWriter rightFile,
             PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded,
             ref long leftCount, ref long rightCount, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token,
             Action<string, long, long> work)
@@ -1148,7 +1148,7 @@ namespace Elrivia.PointCloud.VpcFormat
         /// <summary>
         /// Quantizes one point into the pending node buffer.
         /// </summary>
-        private static void WriteLeafNode(PayloadWriter destination, NodePlan node, PointValue value, ref double observedError)
+        private static void QuantizePoint(PayloadWriter destination, NodePlan node, PointValue value, ref double observedError)
         {
             destination.Reserve(node.RecordSize);
             int start = destination.PendingLength;
@@ -1224,7 +1224,7 @@ namespace Elrivia.PointCloud.VpcFormat
 
         /// <summary>Scans a block of complete records and collects one candidate per grid cell.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static unsafe long WideIndexPoints(byte[] value, int offset,
+        private static unsafe long CollectCandidates(byte[] value, int offset,
             int count, NodePlan node, double cell, int[] cellCount, int width, int depth, int height,
             HashSet<Grid> wide, List<long> index, List<PointValue> point, long current, CancellationToken token,
             out bool full)
@@ -1314,7 +1314,7 @@ namespace Elrivia.PointCloud.VpcFormat
                     int rawOffset;
                     int rawCount;
                     while (replay.TryTakeBlock(out rawBuffer, out rawOffset, out rawCount)) {
-                        index = WideIndexPoints(rawBuffer, rawOffset, rawCount, node, cell, cellCount, width, depth, height,
+                        index = CollectCandidates(rawBuffer, rawOffset, rawCount, node, cell, cellCount, width, depth, height,
                             wide, filter, filterPoint, index, token, out tooWide);
                         if (tooWide) {
                             break;
@@ -1416,7 +1416,7 @@ namespace Elrivia.PointCloud.VpcFormat
         private static void WriteSpatialNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int fileNumber, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (node.Count > MemoryNodeLimit) {
-                PartitionPlanDepth(node, plans, pending, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref fileNumber, ref encodedCount, ref observedError, expectedCount, token, work);
+                PartitionSpatialNode(node, plans, pending, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref fileNumber, ref encodedCount, ref observedError, expectedCount, token, work);
                 return;
             }
 
@@ -1448,7 +1448,7 @@ namespace Elrivia.PointCloud.VpcFormat
             stack.Push(node);
             while (stack.Count != 0) {
                 token.ThrowIfCancellationRequested();
-                PartitionPlanDepth(stack.Pop(), plans, stack, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref fileNumber, ref encodedCount, ref observedError, expectedCount, token, work);
+                PartitionSpatialNode(stack.Pop(), plans, stack, output, quantizer, partitioner, encoded, scratch, workDirectory, generated, ref fileNumber, ref encodedCount, ref observedError, expectedCount, token, work);
             }
         }
 
@@ -1496,7 +1496,7 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Partitions one spatially thinned node, in memory or with secondary spill files.</summary>
-        private static void PartitionPlanDepth(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int fileNumber, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
+        private static void PartitionSpatialNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, SpatialScratch scratch, string workDirectory, List<string> generated, ref int fileNumber, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
             if (plans.Count == MaximumNodes || node.Depth > MaximumNodeDepth) {
                 throw new NotSupportedException("Spatial tree node/depth limit.");
