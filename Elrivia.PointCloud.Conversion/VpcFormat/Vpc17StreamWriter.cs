@@ -57,9 +57,9 @@ namespace Elrivia.PointCloud.VpcFormat
             bool fitsHighPrecision = true;
             bool fitsLowPrecision = true;
             for (int axis = 0; axis < 3; axis++) {
-                double original = node.Maximum[axis] - node.Minimum[axis];
-                fitsHighPrecision &= original <= 1677.7215;
-                fitsLowPrecision &= original <= 6.5535000000000005;
+                double extent = node.Maximum[axis] - node.Minimum[axis];
+                fitsHighPrecision &= extent <= 1677.7215;
+                fitsLowPrecision &= extent <= 6.5535000000000005;
             }
             node.RecordSize = fitsLowPrecision ? 11 : 14;
             int chosen = fitsHighPrecision ? (int)Math.Min(MaximumNodeRecords, node.Count) : 0;
@@ -88,9 +88,9 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Reads one mapped index chunk into the pipeline buffer.</summary>
-        private static void ReadMappedFile(IndexFileReader source, byte[] destination, int index, IndexFileCodec mapped, CancellationToken token)
+        private static void ReadMappedFile(IndexFileReader source, byte[] destination, int count, IndexFileCodec mapped, CancellationToken token)
         {
-            source.Read(destination, index, token);
+            source.Read(destination, count, token);
         }
 
         /// <summary>Writes one block of index values, delta-packed when the codec supports it.</summary>
@@ -462,9 +462,9 @@ namespace Elrivia.PointCloud.VpcFormat
                             bool fitsHighPrecision = true;
                             bool fitsLowPrecision = true;
                             for (int axis = 0; axis < 3; axis++) {
-                                double original = node.Maximum[axis] - node.Minimum[axis];
-                                fitsHighPrecision &= original <= 1677.7215;
-                                fitsLowPrecision &= original <= 6.5535000000000005;
+                                double extent = node.Maximum[axis] - node.Minimum[axis];
+                                fitsHighPrecision &= extent <= 1677.7215;
+                                fitsLowPrecision &= extent <= 6.5535000000000005;
                             }
                             node.RecordSize = fitsLowPrecision ? 11 : 14;
                             int chosen = fitsHighPrecision ? (int)Math.Min(MaximumNodeRecords, node.Count) : 0;
@@ -995,27 +995,27 @@ namespace Elrivia.PointCloud.VpcFormat
         /// <summary>
         /// Reads one coordinate of a 29-byte record.
         /// </summary>
-        private static unsafe double ReadScalar29Axis(byte[] value, int offset, int axis)
+        private static unsafe double ReadScalar29Axis(byte[] records, int offset, int axis)
         {
-            fixed (byte* cursor = value) {
+            fixed (byte* cursor = records) {
                 double result = *(double*)(cursor + offset + axis * 8);
                 return result;
             }
         }
 
         /// <summary>Reads a full 29-byte record.</summary>
-        private static unsafe PointValue ReadScalar29Record(byte[] value, int offset)
+        private static unsafe PointValue ReadScalar29Record(byte[] records, int offset)
         {
-            fixed (byte* cursor = value) {
+            fixed (byte* cursor = records) {
                 return new PointValue {
                     X = *(double*)(cursor + offset),
                     Y = *(double*)(cursor + offset + 8),
                     Z = *(double*)(cursor + offset + 16),
-                    R = value[offset + 24],
-                    G = value[offset + 25],
-                    B = value[offset + 26],
-                    Intensity = value[offset + 27],
-                    Classification = value[offset + 28]
+                    R = records[offset + 24],
+                    G = records[offset + 25],
+                    B = records[offset + 26],
+                    Intensity = records[offset + 27],
+                    Classification = records[offset + 28]
                 };
             }
         }
@@ -1131,13 +1131,13 @@ namespace Elrivia.PointCloud.VpcFormat
                 output.Write(0.0);
                 output.Write(0.0);
 
-                long base1 = 124L + 14L * plans.Count;
+                long payloadBase = 124L + 14L * plans.Count;
                 foreach (NodePlan plan in plans) {
                     output.Write((byte)((4 << plan.Axis) | (plan.HasChildren ? 3 : 0)));
                     output.Write((byte)(plan.Chosen == 0 ? 11 : plan.RecordSize));
                     output.Write((ushort)plan.Chosen);
                     output.Write((ushort)plan.Chosen);
-                    output.Write(plan.Chosen == 0 ? -1L : checked(base1 + plan.PayloadOffset));
+                    output.Write(plan.Chosen == 0 ? -1L : checked(payloadBase + plan.PayloadOffset));
                 }
                 output.Flush();
                 return result.ToArray();
@@ -1152,7 +1152,7 @@ namespace Elrivia.PointCloud.VpcFormat
         {
             destination.Reserve(node.RecordSize);
             int start = destination.PendingLength;
-            byte[] a = destination.Pending;
+            byte[] pending = destination.Pending;
             for (int axis = 0; axis < 3; axis++) {
                 double exact = value.Coordinate(axis);
                 double rounded = Math.Round((exact - node.Minimum[axis]) / StepMetres, MidpointRounding.AwayFromZero);
@@ -1171,21 +1171,21 @@ namespace Elrivia.PointCloud.VpcFormat
                 }
                 observedError = Math.Max(observedError, error);
                 if (node.RecordSize == 14) {
-                    a[start++] = (byte)(q >> 16);
+                    pending[start++] = (byte)(q >> 16);
                 }
-                a[start++] = (byte)(q >> 8);
-                a[start++] = (byte)q;
+                pending[start++] = (byte)(q >> 8);
+                pending[start++] = (byte)q;
             }
-            a[start++] = value.R;
-            a[start++] = value.G;
-            a[start++] = value.B;
-            a[start++] = value.Intensity;
-            a[start] = value.Classification;
+            pending[start++] = value.R;
+            pending[start++] = value.G;
+            pending[start++] = value.B;
+            pending[start++] = value.Intensity;
+            pending[start] = value.Classification;
             destination.PendingLength += node.RecordSize;
         }
 
         /// <summary>Cell count grid for the scan, or null when the grid would be too large.</summary>
-        private static int[] CellCount(NodePlan node, double cell, SpatialScratch memory, out int width,
+        private static int[] CellCount(NodePlan node, double cell, SpatialScratch scratch, out int width,
                                        out int depth, out int height)
         {
             width = 0;
@@ -1204,19 +1204,19 @@ namespace Elrivia.PointCloud.VpcFormat
             if (cellCount > 2097152L) {
                 return null;
             }
-            if (memory.CellCounts == null || memory.CellCounts.Length < cellCount) {
-                memory.CellCounts = new int[(int)cellCount];
+            if (scratch.CellCounts == null || scratch.CellCounts.Length < cellCount) {
+                scratch.CellCounts = new int[(int)cellCount];
             } else {
-                Array.Clear(memory.CellCounts, 0, (int)cellCount);
+                Array.Clear(scratch.CellCounts, 0, (int)cellCount);
             }
-            return memory.CellCounts;
+            return scratch.CellCounts;
         }
 
         /// <summary>Returns a record-aligned memory/raw cursor.</summary>
-        private static RawFileReader CurrentStream(NodePlan node, SpatialScratch memory)
+        private static RawFileReader CurrentStream(NodePlan node, SpatialScratch scratch)
         {
             if (node.DataPath == null) {
-                return new RawFileReader(memory.Buffers[node.BufferIndex], node.Offset, checked((int)node.Count));
+                return new RawFileReader(scratch.Buffers[node.BufferIndex], node.Offset, checked((int)node.Count));
             }
 
             return new RawFileReader(node.DataPath);
@@ -1224,19 +1224,19 @@ namespace Elrivia.PointCloud.VpcFormat
 
         /// <summary>Scans a block of complete records and collects one candidate per grid cell.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static unsafe long CollectCandidates(byte[] value, int offset,
+        private static unsafe long CollectCandidates(byte[] records, int offset,
             int count, NodePlan node, double cell, int[] cellCount, int width, int depth, int height,
             HashSet<Grid> wide, List<long> index, List<PointValue> point, long current, CancellationToken token,
             out bool full)
         {
-            if (value == null || offset < 0 || count < 0 || offset > value.Length || count > (value.Length - offset) / 29) {
+            if (records == null || offset < 0 || count < 0 || offset > records.Length || count > (records.Length - offset) / 29) {
                 throw new InvalidDataException("Spatial fixed scan record bounds mismatch.");
             }
             full = false;
             double minx = node.Minimum[0];
             double miny = node.Minimum[1];
             double minz = node.Minimum[2];
-            GCHandle pin = GCHandle.Alloc(value, GCHandleType.Pinned);
+            GCHandle pin = GCHandle.Alloc(records, GCHandleType.Pinned);
             try {
                 byte* p = (byte*)pin.AddrOfPinnedObject().ToPointer() + offset;
                 for (int serial = 0; serial < count; serial++) {
@@ -1328,12 +1328,12 @@ namespace Elrivia.PointCloud.VpcFormat
 
                 if (!tooWide) {
                     if (filter.Count == 1 && node.Count > 16000L) {
-                        int synthetic = (int)Math.Min(MaximumNodeRecords, node.Count);
-                        long[] synthetic1 = new long[synthetic];
-                        for (int i = 0; i < synthetic1.Length; i++) {
-                            synthetic1[i] = Split(node.Count, synthetic, i);
+                        int syntheticCount = (int)Math.Min(MaximumNodeRecords, node.Count);
+                        long[] synthetic = new long[syntheticCount];
+                        for (int i = 0; i < synthetic.Length; i++) {
+                            synthetic[i] = Split(node.Count, syntheticCount, i);
                         }
-                        return synthetic1;
+                        return synthetic;
                     }
 
                     if (cellCount != null) {
@@ -1363,13 +1363,13 @@ namespace Elrivia.PointCloud.VpcFormat
                                     Grid neighbor = new Grid {
                                         X = gridPoint.X + x, Y = gridPoint.Y + y, Z = gridPoint.Z + z
                                     };
-                                    int cadenceIndex = cellCount != null && (ulong)neighbor.X < (ulong)width &&
+                                    int cellIndex = cellCount != null && (ulong)neighbor.X < (ulong)width &&
                                         (ulong)neighbor.Y < (ulong)depth && (ulong)neighbor.Z < (ulong)height
                                         ? ((int)neighbor.X * depth + (int)neighbor.Y) * height + (int)neighbor.Z
                                         : -1;
                                     PointValue keptPoint;
-                                    if (cadenceIndex >= 0) {
-                                        int selectedRank = cellCount[cadenceIndex];
+                                    if (cellIndex >= 0) {
+                                        int selectedRank = cellCount[cellIndex];
                                         if (selectedRank == 0) {
                                             continue;
                                         }
@@ -1390,12 +1390,12 @@ namespace Elrivia.PointCloud.VpcFormat
                         }
 
                         if (accepted) {
-                            int cadenceIndex = cellCount != null && (ulong)gridPoint.X < (ulong)width &&
+                            int cellIndex = cellCount != null && (ulong)gridPoint.X < (ulong)width &&
                                 (ulong)gridPoint.Y < (ulong)depth && (ulong)gridPoint.Z < (ulong)height
                                 ? ((int)gridPoint.X * depth + (int)gridPoint.Y) * height + (int)gridPoint.Z
                                 : -1;
-                            if (cadenceIndex >= 0) {
-                                cellCount[cadenceIndex] = i + 1;
+                            if (cellIndex >= 0) {
+                                cellCount[cellIndex] = i + 1;
                             }
                             else {
                                 emitted.Add(gridPoint, candidate);
@@ -1453,15 +1453,15 @@ namespace Elrivia.PointCloud.VpcFormat
         }
 
         /// <summary>Copies a byte range in bounded chunks.</summary>
-        private static void CopyScalarRecords(byte[] storage, int offset, byte[] owned, int destination, int value, CancellationToken token)
+        private static void CopyScalarRecords(byte[] source, int sourceOffset, byte[] destination, int destinationOffset, int length, CancellationToken token)
         {
-            while (value > 0) {
+            while (length > 0) {
                 token.ThrowIfCancellationRequested();
-                int step = Math.Min(value, 1048576);
-                Buffer.BlockCopy(storage, offset, owned, destination, step);
-                offset += step;
-                destination += step;
-                value -= step;
+                int step = Math.Min(length, 1048576);
+                Buffer.BlockCopy(source, sourceOffset, destination, destinationOffset, step);
+                sourceOffset += step;
+                destinationOffset += step;
+                length -= step;
             }
         }
 
