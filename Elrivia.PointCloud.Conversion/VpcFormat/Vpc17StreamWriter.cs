@@ -130,9 +130,9 @@ namespace Elrivia.PointCloud.VpcFormat
         /// </summary>
         private static void WriteDepthFirstNode(NodePlan node, List<NodePlan> plans, Stack<NodePlan> pending, PayloadWriter output, ref byte[][] memory, MappedIndexPartitioner mapped, IndexFileCodec mappedCodec, byte[] encoded, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, string workDirectory, List<string> generated, ref int fileNumber, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work)
         {
-            if (node.Count <= 8388608L) {
+            if (node.Count <= MemoryNodeLimit) {
                 if (memory == null) {
-                    int size = checked((int)Math.Min(expectedCount, 8388608L) * 29);
+                    int size = checked((int)Math.Min(expectedCount, MemoryNodeLimit) * 29);
                     memory = new[] { new byte[size], new byte[size] };
                 }
                 GatherMappedNode(node, plans, output, memory, mapped, mappedCodec, encoded, quantizer, partitioner, ref encodedCount, ref observedError, expectedCount, token, work);
