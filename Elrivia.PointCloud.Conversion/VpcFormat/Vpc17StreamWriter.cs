@@ -100,7 +100,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 return;
             }
             if (mapped != null && mapped.Delta != null) {
-                if (count < 0 || count > 16384 || values == null || values.LongLength < (long)count * 8L) {
+                if (count < 0 || count > 16384 || values == null || values.LongLength < count * 8L) {
                     throw new InvalidDataException("Invalid delta index write count/buffer.");
                 }
 
@@ -345,7 +345,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 using (FileStream input = CreateFile(inputPath, generated)) {
                     if (rawPoints != null) {
                         count = rawPoints(input, minimum, maximum, token);
-                        if (count < 0L || input.Position != checked(count * (long)StorageRecordBytes)) {
+                        if (count < 0L || input.Position != checked(count * StorageRecordBytes)) {
                             throw new InvalidDataException("VPC raw block spool count/length mismatch.");
                         }
                     } else using (RecordWriter writer = new RecordWriter(input)) {
@@ -610,7 +610,7 @@ namespace Elrivia.PointCloud.VpcFormat
                         if (workProgress != null) {
                             workProgress("组装输出文件", 0L, 1L);
                         }
-                        nativePayload.WriteArchive(destination, header, checked((long)header.Length + output.Position), token, null);
+                        nativePayload.WriteArchive(destination, header, checked(header.Length + output.Position), token, null);
                         destinationCreated = true;
                         if (workProgress != null) {
                             workProgress("组装输出文件", 1L, 1L);
@@ -998,8 +998,7 @@ namespace Elrivia.PointCloud.VpcFormat
         private static unsafe double ReadScalar29Axis(byte[] records, int offset, int axis)
         {
             fixed (byte* cursor = records) {
-                double result = *(double*)(cursor + offset + axis * 8);
-                return result;
+                return *(double*)(cursor + offset + axis * 8);
             }
         }
 
@@ -1421,7 +1420,7 @@ namespace Elrivia.PointCloud.VpcFormat
             }
 
             if (scratch.Buffers == null) {
-                int size = checked((int)Math.Min(expectedCount, (long)MemoryNodeLimit) * 29);
+                int size = checked((int)Math.Min(expectedCount, MemoryNodeLimit) * 29);
                 scratch.Buffers = new[] { new byte[size], new byte[size] };
             }
             int bytes = checked((int)node.Count * 29);
