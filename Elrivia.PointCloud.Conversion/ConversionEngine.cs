@@ -18,10 +18,10 @@ namespace Elrivia.PointCloud.Conversion
             var jobs = PlanJobs(options);
             var jobWeights = new double[jobs.Count];
             double allWeight = 0, completedWeight = 0, maximumPercent = 0;
-            bool originalRaw = AreRcpInputs(options.InputPaths);
+            bool rcpInputs = AreRcpInputs(options.InputPaths);
             for (int i = 0; i < jobs.Count; i++)
             {
-                jobWeights[i] = originalRaw ? 1.0 : FileWeight(jobs[i].Inputs);
+                jobWeights[i] = rcpInputs ? 1.0 : FileWeight(jobs[i].Inputs);
                 allWeight += jobWeights[i];
             }
             var result = new ConversionResult();
