@@ -269,7 +269,7 @@ namespace Elrivia.PointCloud.Conversion
                 workCreated = true;
                 temporary = Path.Combine(work, request.OutputFormat == ConversionOutputFormat.Quavotia ? "output.az.part" : "output.vpc.part");
                 if (request.OutputFormat == ConversionOutputFormat.Quavotia && job.Inputs.Length == 1 && IsVpcFamily(job.Inputs[0]))
-                    return ConvertNativeClass(job, temporary, request, token, progress);
+                    return ConvertVerbatim(job, temporary, request, token, progress);
                 bool allE57 = request.OutputFormat == ConversionOutputFormat.Quavotia &&
                     Array.TrueForAll(job.Inputs, IsE57);
                 long outputCount = inputCount;
@@ -392,12 +392,12 @@ namespace Elrivia.PointCloud.Conversion
             token.ThrowIfCancellationRequested();
         }
 
-        private static ConversionOutput ConvertNativeClass(Job job, string temporary, ConversionRequest request, CancellationToken token, Action<string, string, long, long, double> progress)
+        private static ConversionOutput ConvertVerbatim(Job job, string temporary, ConversionRequest request, CancellationToken token, Action<string, string, long, long, double> progress)
         {
             if (request.OutputFormat != ConversionOutputFormat.Quavotia) throw new InvalidOperationException("VPC 输出必须重新构建空间层级。");
-            bool decoded = IsQuavotiaFamily(job.Inputs[0]);
+            bool quavotiaInput = IsQuavotiaFamily(job.Inputs[0]);
             long points;
-            if (decoded)
+            if (quavotiaInput)
             {
                 using (var source = QuavotiaFile.Open(job.Inputs[0], token, null))
                 {
