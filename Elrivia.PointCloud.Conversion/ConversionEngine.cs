@@ -225,14 +225,14 @@ namespace Elrivia.PointCloud.Conversion
                     token.ThrowIfCancellationRequested();
                     handles.Add(new FileStream(input, FileMode.Open, FileAccess.Read, FileShare.Read));
                 }
-                var hashed = new HashSet<string>(job.Inputs, StringComparer.OrdinalIgnoreCase);
+                var opened = new HashSet<string>(job.Inputs, StringComparer.OrdinalIgnoreCase);
                 foreach (string input in job.Inputs)
                 {
                     if (string.Equals(Path.GetExtension(input), ".rcp", StringComparison.OrdinalIgnoreCase))
                         foreach (string dependency in ConversionRcpReader.Dependencies(input, token))
                         {
                             token.ThrowIfCancellationRequested();
-                            if (hashed.Add(dependency))
+                            if (opened.Add(dependency))
                                 handles.Add(new FileStream(dependency, FileMode.Open, FileAccess.Read, FileShare.Read));
                         }
                 }
