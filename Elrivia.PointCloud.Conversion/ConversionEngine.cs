@@ -537,13 +537,13 @@ namespace Elrivia.PointCloud.Conversion
                     if (reader.PointCount != reader.StoredPointCount)
                         options.Warning("源文件有效点 " + reader.PointCount + "，存储记录 " + reader.StoredPointCount + "；重建仅使用全部有效点，不把未启用的填充记录当作点。");
                     long done = 0;
-                    foreach (var values in reader.ReadAllPages(4096, token))
+                    foreach (var page in reader.ReadAllPages(4096, token))
                     {
                         token.ThrowIfCancellationRequested();
-                        for (int i = 0; i < values.Points.Length; i++)
+                        for (int i = 0; i < page.Points.Length; i++)
                         {
-                            VpcPoint value = values.Points[i];
-                            yield return new PointRecord(Vpc17PagedReader.StableId(values.NodeIndex, values.FirstLocalIndex + i), value.X, value.Y, value.Z, value.Red, value.Green, value.Blue, 0.0, 0, PointAttributes.Color | PointAttributes.RawAttributes, value.Attribute3, value.Attribute4);
+                            VpcPoint point = page.Points[i];
+                            yield return new PointRecord(Vpc17PagedReader.StableId(page.NodeIndex, page.FirstLocalIndex + i), point.X, point.Y, point.Z, point.Red, point.Green, point.Blue, 0.0, 0, PointAttributes.Color | PointAttributes.RawAttributes, point.Attribute3, point.Attribute4);
                             done = checked(done + 1);
                         }
                         progress("检查源数据", source, done, reader.PointCount, FileFraction(done, reader.PointCount));
