@@ -594,7 +594,7 @@ namespace Elrivia.PointCloud.Conversion
                                 throw new InvalidDataException("单位换算造成坐标下溢，未生成文件。");
                         }
                         PointAttributes unconditional = PointAttributes.Color | PointAttributes.Intensity | PointAttributes.Classification;
-                        PointAttributes missingOutputCapability = (PointAttributes)((int)unconditional & ~(int)source.Attributes);
+                        PointAttributes missingOutputCapability = unconditional & ~source.Attributes;
                         if (missingOutputCapability != PointAttributes.None && attributeAdvisories.Add(missingOutputCapability))
                             options.Warning(Path.GetFileName(path) + "：源文件部分点缺少 " + Describe(missingOutputCapability) + "，缺失颜色补 RGB=200，缺失强度或分类补0；已有属性保留。");
                         if ((source.Attributes & PointAttributes.Intensity) != 0)
