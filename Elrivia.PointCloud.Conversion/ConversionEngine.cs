@@ -200,8 +200,7 @@ namespace Elrivia.PointCloud.Conversion
             if (string.IsNullOrWhiteSpace(name) || name != name.Trim() ||
                 name.EndsWith(".", StringComparison.Ordinal) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name == "." || name == "..")
                 throw new ArgumentException("输出名称不能包含路径、非法字符或首尾空格。");
-            string stemCheck = Path.GetFileNameWithoutExtension(name);
-            string deviceName = stemCheck.Split('.')[0].ToUpperInvariant();
+            string deviceName = Path.GetFileNameWithoutExtension(name).Split('.')[0].ToUpperInvariant();
             if (deviceName == "CON" || deviceName == "PRN" || deviceName == "AUX" || deviceName == "NUL" ||
                 (deviceName.Length == 4 && (deviceName.StartsWith("COM", StringComparison.Ordinal) ||
                 deviceName.StartsWith("LPT", StringComparison.Ordinal)) && deviceName[3] >= '1' && deviceName[3] <= '9'))
