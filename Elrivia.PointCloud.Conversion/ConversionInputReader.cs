@@ -30,7 +30,7 @@ namespace Elrivia.PointCloud.Conversion {
         }
 
         static IEnumerable<PointRecord> ReadAscii(string path, ConversionRequest options, CancellationToken token, bool pts, Action<double> progress) {
-            var intensity = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             try {
                 var range = 0;
                 if (options.AllowAttributeReduction) {
@@ -55,7 +55,7 @@ namespace Elrivia.PointCloud.Conversion {
                     double value = range == 1 ? point.Intensity : (point.Intensity + 2048) / 4096;
                     yield return new PointRecord(point.Id, point.X, point.Y, point.Z, point.R, point.G, point.B, Math.Round(value * 255, MidpointRounding.AwayFromZero), point.Classification, point.Attributes, 0, 0);
                 }
-            } finally { intensity.Dispose(); }
+            } finally { file.Dispose(); }
         }
 
         static IEnumerable<PointRecord> ReadAsciiRaw(string path, ConversionRequest options, CancellationToken token, bool pts, Action<double> progress) {
