@@ -34,7 +34,7 @@ namespace Elrivia.PointCloud.Conversion {
             try {
                 var range = 0;
                 if (options.AllowAttributeReduction) {
-                    bool seen = false, byteSafe = true, normalized = true, signed = true, any = false;
+                    bool seen = false, byteSafe = true, normalized = true, signed = true, anyNegative = false;
                     double minimum = double.PositiveInfinity, maximum = double.NegativeInfinity;
                     foreach (var point in ReadAsciiRaw(path, options, token, pts, progress == null ? null : (Action<double>)delegate(double value) { progress(value * 0.5); })) {
                         if ((point.Attributes & PointAttributes.Intensity) == 0) continue;
@@ -42,10 +42,10 @@ namespace Elrivia.PointCloud.Conversion {
                         bool integral = value == Math.Truncate(value);
                         byteSafe &= integral && value >= 0 && value <= 255;
                         normalized &= value >= 0 && value <= 1;
-                        signed &= integral && value >= -2048 && value <= 2047; any |= value < 0;
+                        signed &= integral && value >= -2048 && value <= 2047; anyNegative |= value < 0;
                     }
                     if (seen && !byteSafe) {
-                        if (normalized) range = 1; else if (signed && any) range = 2; else throw new NotSupportedException("ASCII 强度范围 [" + minimum.ToString("R", Invariant) + ", " + maximum.ToString("R", Invariant) + "] 无法可靠自动映射；仅自动支持 0..255 整数、0..1 归一值或含负值的 -2048..2047 整数。请明确源强度范围后转换。");
+                        if (normalized) range = 1; else if (signed && anyNegative) range = 2; else throw new NotSupportedException("ASCII 强度范围 [" + minimum.ToString("R", Invariant) + ", " + maximum.ToString("R", Invariant) + "] 无法可靠自动映射；仅自动支持 0..255 整数、0..1 归一值或含负值的 -2048..2047 整数。请明确源强度范围后转换。");
                         if (options.Warning != null) options.Warning(range == 1 ? "ASCII 强度已按全文件 0..1 归一范围映射 round(I × 255)，存在 8 位量化误差。" : "ASCII 强度已按含负值的 Leica PTS -2048..2047 整数范围映射 round((I + 2048) / 4096 × 255)，存在 8 位量化误差；未按当前文件最小最大值拉伸。");
                     }
                 }
