@@ -203,14 +203,14 @@ namespace Elrivia.PointCloud.Conversion {
                 bool colorWarned = false, intensityWarned = false, discarded = false;
                 for (long index = 0, id = 0; index < (long)count; index++, id++) {
                     token.ThrowIfCancellationRequested(); ReadExact(raw, record); ushort rawIntensity = U16(record, 12);
-                    byte r2 = 200, g2 = 200, b2 = 200; int colorOffset = format == 2 ? 20 : format == 3 || format == 5 ? 28 : format == 7 || format == 8 || format == 10 ? 30 : -1;
+                    byte r = 200, g = 200, b = 200; int colorOffset = format == 2 ? 20 : format == 3 || format == 5 ? 28 : format == 7 || format == 8 || format == 10 ? 30 : -1;
                     var attributes = PointAttributes.Intensity | PointAttributes.Classification;
-                    if (colorOffset >= 0) { r2 = Reduce(U16(record, colorOffset), colorRange, "LAS 颜色", options, ref colorWarned); g2 = Reduce(U16(record, colorOffset + 2), colorRange, "LAS 颜色", options, ref colorWarned); b2 = Reduce(U16(record, colorOffset + 4), colorRange, "LAS 颜色", options, ref colorWarned); attributes |= PointAttributes.Color; }
+                    if (colorOffset >= 0) { r = Reduce(U16(record, colorOffset), colorRange, "LAS 颜色", options, ref colorWarned); g = Reduce(U16(record, colorOffset + 2), colorRange, "LAS 颜色", options, ref colorWarned); b = Reduce(U16(record, colorOffset + 4), colorRange, "LAS 颜色", options, ref colorWarned); attributes |= PointAttributes.Color; }
                     double intensity = Reduce(rawIntensity, intensityRange, "LAS 强度", options, ref intensityWarned);
                     byte classification = format >= 6 ? record[16] : (byte)(record[15] & 31);
                     bool nonDefaultAcquisition = format < 6 ? record[14] != 0 && record[14] != 9 || ((record[15] & 0xE0) != 0 || record[16] != 0 || record[17] != 0) || U16(record, 18) != 0 || (format == 1 || format == 3 || format == 4 || format == 5) && D64(record, 20) != 0 : record[14] != 0 && record[14] != 17 || record[15] != 0 || record[17] != 0 || U16(record, 18) != 0 || U16(record, 20) != 0 || D64(record, 22) != 0;
                     if (nonDefaultAcquisition && !discarded) { Loss(options, "将显式丢弃非默认 LAS GPS 时间、回波、扫描或分类标记、扫描角、用户数据及来源编号。"); discarded = true; }
-                    yield return new PointRecord(id, I32(record, 0) * sx + ox, I32(record, 4) * sy + oy, I32(record, 8) * sz + oz, r2, g2, b2, intensity, classification, attributes, 0, 0);
+                    yield return new PointRecord(id, I32(record, 0) * sx + ox, I32(record, 4) * sy + oy, I32(record, 8) * sz + oz, r, g, b, intensity, classification, attributes, 0, 0);
                     if (progress != null && ((id + 1) & 4095) == 0 && (ulong)(id + 1) < count) progress((detectRange ? 0.5 : 0) + (detectRange ? 0.5 : 1) * (id + 1) / count);
                 }
                 token.ThrowIfCancellationRequested(); if (progress != null && count > 0) progress(1);
