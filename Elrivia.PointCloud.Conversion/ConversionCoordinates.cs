@@ -64,15 +64,15 @@ namespace Elrivia.PointCloud.Conversion
         internal void Apply(double sourceX, double sourceY, double sourceZ, double scale,
             out double x, out double y, out double z)
         {
-            bool source_geographic = transform.Source.Kind == ProjCrsKind.Geographic;
-            x = source_geographic ? sourceX : Scale(sourceX, scale);
-            y = source_geographic ? sourceY : Scale(sourceY, scale);
+            bool sourceGeographic = transform.Source.Kind == ProjCrsKind.Geographic;
+            x = sourceGeographic ? sourceX : Scale(sourceX, scale);
+            y = sourceGeographic ? sourceY : Scale(sourceY, scale);
             z = Scale(sourceZ, scale);
             if (options.CoordinateOrder == ConversionCoordinateOrder.NorthEastOrLatitudeLongitude)
             {
                 double swap = x; x = y; y = swap;
             }
-            if (source_geographic)
+            if (sourceGeographic)
             {
                 if (!Finite(x) || x < -180 || x > 180 || !Finite(y) || y < -90 || y > 90)
                     throw new InvalidDataException("经纬度越界：请确认源EPSG、输入轴顺序和角度单位（度）。");
