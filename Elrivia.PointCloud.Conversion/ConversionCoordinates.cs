@@ -34,8 +34,7 @@ namespace Elrivia.PointCloud.Conversion
                     "VPC输出统一为米，目标不能是经纬度坐标系；请选择投影坐标系或EPSG:4978地心XYZ。");
                 if (transform.Source.Kind == ProjCrsKind.Geographic)
                 {
-                    double degree = transform.Source.AxisToSi[0];
-                    if (Math.Abs(degree - Math.PI / 180.0) > 1e-14 || Math.Abs(transform.Source.AxisToSi[1] - Math.PI / 180.0) > 1e-14)
+                    if (Math.Abs(transform.Source.AxisToSi[0] - Math.PI / 180.0) > 1e-14 || Math.Abs(transform.Source.AxisToSi[1] - Math.PI / 180.0) > 1e-14)
                         throw new NotSupportedException("当前经纬度输入仅支持以度为单位的坐标系，不自动猜测弧度或百分度。");
                 }
                 if (transform.Source.Kind == ProjCrsKind.Geocentric && request.CoordinateOrder != ConversionCoordinateOrder.EastNorthOrLongitudeLatitude)
