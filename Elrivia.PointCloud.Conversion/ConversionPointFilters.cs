@@ -82,8 +82,8 @@ public static class ConversionPointFilters
         using var reader=new BinaryReader(new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,65536));
         if(reader.BaseStream.Length!=checked(count*RecordBytes))throw new InvalidDataException("过滤暂存点文件长度错误。");
         for(long i=0;i<count;i++){token.ThrowIfCancellationRequested();
-            long id=reader.ReadInt64();double x=reader.ReadDouble(),y=reader.ReadDouble(),z=reader.ReadDouble();byte r=reader.ReadByte(),g=reader.ReadByte(),b=reader.ReadByte();double i2=reader.ReadDouble();byte cls=reader.ReadByte();var attr=(PointAttributes)reader.ReadInt32();byte a3=reader.ReadByte(),a4=reader.ReadByte();
-            yield return new PointRecord(id,x,y,z,r,g,b,i2,cls,attr,a3,a4);
+            long id=reader.ReadInt64();double x=reader.ReadDouble(),y=reader.ReadDouble(),z=reader.ReadDouble();byte r=reader.ReadByte(),g=reader.ReadByte(),b=reader.ReadByte();double intensity=reader.ReadDouble();byte cls=reader.ReadByte();var attr=(PointAttributes)reader.ReadInt32();byte a3=reader.ReadByte(),a4=reader.ReadByte();
+            yield return new PointRecord(id,x,y,z,r,g,b,intensity,cls,attr,a3,a4);
         }
     }
     sealed class DiskGrid:IDisposable
@@ -131,7 +131,7 @@ public static class ConversionPointFilters
         byte[] Page(long position,bool write)
         {
             long tag=position/PageBytes;int slot=(int)(tag%Pages);
-            if(tags[slot]!=tag){if(dirty[slot]){stream.Position=tags[slot]*PageBytes;stream.Write(data[slot],0,PageBytes);}if(data[slot]is null)data[slot]=new byte[PageBytes];else Array.Clear(data[slot],0,PageBytes);stream.Position=tag*PageBytes;int filled=0;int read2;while(filled<PageBytes&&(read2=stream.Read(data[slot],filled,PageBytes-filled))!=0)filled+=read2;tags[slot]=tag;dirty[slot]=false;}
+            if(tags[slot]!=tag){if(dirty[slot]){stream.Position=tags[slot]*PageBytes;stream.Write(data[slot],0,PageBytes);}if(data[slot]is null)data[slot]=new byte[PageBytes];else Array.Clear(data[slot],0,PageBytes);stream.Position=tag*PageBytes;int filled=0;int read;while(filled<PageBytes&&(read=stream.Read(data[slot],filled,PageBytes-filled))!=0)filled+=read;tags[slot]=tag;dirty[slot]=false;}
             if(write)dirty[slot]=true;return data[slot];
         }
         internal long Long(long position){return BitConverter.ToInt64(Page(position,false),(int)(position%PageBytes));}
