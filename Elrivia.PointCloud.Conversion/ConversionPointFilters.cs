@@ -66,7 +66,7 @@ public static class ConversionPointFilters
                 current=spaced;
             }
             token.ThrowIfCancellationRequested(); output.SetOutput(current,count); output.RemoveIntermediates(current); Report(progress,"过滤：完成",count);
-            var result=output; return result;
+            return output;
         } catch { output.Dispose(); throw; }
     }
     static void Report(Action<string,long>? progress,string stage,long count){if(progress is not null)progress(stage,count);}
