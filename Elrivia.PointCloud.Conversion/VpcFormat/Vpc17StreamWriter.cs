@@ -132,7 +132,7 @@ namespace Elrivia.PointCloud.VpcFormat
         {
             if (node.Count <= MemoryNodeLimit) {
                 if (memory == null) {
-                    int size = checked((int)Math.Min(expectedCount, MemoryNodeLimit) * 29);
+                    int size = checked((int)Math.Min(expectedCount, MemoryNodeLimit) * RecordBytes);
                     memory = new[] { new byte[size], new byte[size] };
                 }
                 GatherMappedNode(node, plans, output, memory, mapped, mappedCodec, encoded, quantizer, partitioner, ref encodedCount, ref observedError, expectedCount, token, work);
@@ -227,7 +227,7 @@ namespace Elrivia.PointCloud.VpcFormat
             if (!node.Mapped) {
                 // The node's index file is read once into the gather buffer, then released.
                 if (mapped.GatherSource == null) {
-                    mapped.GatherSource = new byte[checked((memory[0].Length / 29) * 8)];
+                    mapped.GatherSource = new byte[checked((memory[0].Length / RecordBytes) * 8)];
                 }
                 using (IndexFileReader index = new IndexFileReader(node.DataPath, node.Count, codec)) {
                     ReadMappedFile(index, mapped.GatherSource, checked((int)node.Count), codec, token);
@@ -444,7 +444,7 @@ namespace Elrivia.PointCloud.VpcFormat
                                 ref encodedCount, ref observedError, expectedCount, token, workProgress);
                         }
                         else if (node.Count <= MemoryPartition) {
-                            int size = checked((int)Math.Min(expectedCount, MemoryPartition) * 29);
+                            int size = checked((int)Math.Min(expectedCount, MemoryPartition) * RecordBytes);
                             if (memory == null) {
                                 memory = new[] { new byte[size], new byte[size] };
                             }
@@ -512,7 +512,7 @@ namespace Elrivia.PointCloud.VpcFormat
                                                 if (quantizer == null) {
                                                     QuantizePoint(output, node, nodePoints.Current(), ref observedError);
                                                 } else {
-                                                    nodePoints.CopyTo(quantizer.Raw, checked(node.Chosen * 29));
+                                                    nodePoints.CopyTo(quantizer.Raw, checked(node.Chosen * RecordBytes));
                                                 }
                                                 node.Chosen++;
                                                 if (quantizer == null) {
@@ -728,7 +728,7 @@ namespace Elrivia.PointCloud.VpcFormat
         /// <summary>Writes a node and all its descendants from ping-pong memory buffers.</summary>
         private static void WriteMemoryNode(NodePlan node, List<NodePlan> plans, PayloadWriter output, byte[][] memory, PointNodeQuantizer quantizer, PointNodePartitioner partitioner, byte[] encoded, ref long encodedCount, ref double observedError, long expectedCount, CancellationToken token, Action<string, long, long> work, bool sourceInMemory = false)
         {
-            int bytes = checked((int)node.Count * 29);
+            int bytes = checked((int)node.Count * RecordBytes);
             int offset = 0;
             if (!sourceInMemory) {
                 using (FileStream source = new FileStream(node.DataPath, FileStreamMode.Open, FileStreamAccess.Read, FileStreamShare.Read, 65536)) {
@@ -806,7 +806,7 @@ namespace Elrivia.PointCloud.VpcFormat
                             if (quantizer == null) {
                                 QuantizePoint(output, current, ReadScalar29Record(sourceRecords, readOffset), ref observedError);
                             } else {
-                                CopyScalar29(sourceRecords, readOffset, quantizer.Raw, checked(current.Chosen * 29));
+                                CopyScalar29(sourceRecords, readOffset, quantizer.Raw, checked(current.Chosen * RecordBytes));
                             }
                             current.Chosen++;
                             if (quantizer == null) {
@@ -827,7 +827,7 @@ namespace Elrivia.PointCloud.VpcFormat
                             }
                         }
                         scan++;
-                        readOffset += 29;
+                        readOffset += RecordBytes;
                     }
 
                     if (current.Chosen != chosen || left + right + chosen != current.Count) {
@@ -840,7 +840,7 @@ namespace Elrivia.PointCloud.VpcFormat
                     }
 
                     int leftOffset = current.Offset;
-                    int rightOffset = checked(leftOffset + left * 29);
+                    int rightOffset = checked(leftOffset + left * RecordBytes);
                     int leftWrote = 0;
                     int rightWrote = 0;
                     int special = 0;
@@ -860,15 +860,15 @@ namespace Elrivia.PointCloud.VpcFormat
                             bool toLeft = coordinate < split || coordinate == split && leftWrote <= rightWrote;
                             CopyScalar29(sourceRecords, readOffset, targetRecords, toLeft ? leftOffset : rightOffset);
                             if (toLeft) {
-                                leftOffset += 29;
+                                leftOffset += RecordBytes;
                                 leftWrote++;
                             } else {
-                                rightOffset += 29;
+                                rightOffset += RecordBytes;
                                 rightWrote++;
                             }
                         }
                         compact++;
-                        readOffset += 29;
+                        readOffset += RecordBytes;
                     }
                 }
 
@@ -876,7 +876,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 double[] leftMaximum = (double[])current.Maximum.Clone();
                 rightMinimum[current.Axis] = split;
                 leftMaximum[current.Axis] = split;
-                pending.Push(new NodePlan { Count = right, Minimum = rightMinimum, Maximum = current.Maximum, Depth = current.Depth + 1, BufferIndex = 1 - current.BufferIndex, Offset = current.Offset + left * 29 });
+                pending.Push(new NodePlan { Count = right, Minimum = rightMinimum, Maximum = current.Maximum, Depth = current.Depth + 1, BufferIndex = 1 - current.BufferIndex, Offset = current.Offset + left * RecordBytes });
                 pending.Push(new NodePlan { Count = left, Minimum = current.Minimum, Maximum = leftMaximum, Depth = current.Depth + 1, BufferIndex = 1 - current.BufferIndex, Offset = current.Offset });
             }
         }
@@ -887,7 +887,7 @@ namespace Elrivia.PointCloud.VpcFormat
         {
             for (int i = first; i < limit; i++) {
                 token.ThrowIfCancellationRequested();
-                QuantizePoint(destination, node, ReadScalar29Record(source, checked(i * 29)), ref observedError);
+                QuantizePoint(destination, node, ReadScalar29Record(source, checked(i * RecordBytes)), ref observedError);
                 encodedCount++;
                 if ((encodedCount & 4095L) == 0L && work != null) {
                     work("构建空间索引", encodedCount, expectedCount);
@@ -907,7 +907,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 while (state.Seen < node.Count) {
                     token.ThrowIfCancellationRequested();
                     int block = (int)Math.Min(16384L, node.Count - state.Seen);
-                    int bytes = checked(block * 29);
+                    int bytes = checked(block * RecordBytes);
                     int filled = 0;
                     while (filled < bytes) {
                         token.ThrowIfCancellationRequested();
@@ -919,8 +919,8 @@ namespace Elrivia.PointCloud.VpcFormat
                     }
                     PointNodePartitioner.State before = state;
                     partitioner.PartitionBlock(ref state, block, encoded, token);
-                    int leftBytes = checked((int)(state.Left - before.Left) * 29);
-                    int rightBytes = checked((int)(state.Right - before.Right) * 29);
+                    int leftBytes = checked((int)(state.Left - before.Left) * RecordBytes);
+                    int rightBytes = checked((int)(state.Right - before.Right) * RecordBytes);
                     if (leftBytes != 0) {
                         leftFile.Write(partitioner.Left, 0, leftBytes);
                     }
@@ -1228,7 +1228,7 @@ namespace Elrivia.PointCloud.VpcFormat
             HashSet<Grid> wide, List<long> index, List<PointValue> point, long current, CancellationToken token,
             out bool full)
         {
-            if (records == null || offset < 0 || count < 0 || offset > records.Length || count > (records.Length - offset) / 29) {
+            if (records == null || offset < 0 || count < 0 || offset > records.Length || count > (records.Length - offset) / RecordBytes) {
                 throw new InvalidDataException("Spatial fixed scan record bounds mismatch.");
             }
             full = false;
@@ -1267,7 +1267,7 @@ namespace Elrivia.PointCloud.VpcFormat
                         point.Add(new PointValue { X = x, Y = y, Z = z, R = p[24], G = p[25], B = p[26], Intensity = p[27], Classification = p[28] });
                     }
                     current++;
-                    p += 29;
+                    p += RecordBytes;
                 }
                 return current;
             }
@@ -1420,10 +1420,10 @@ namespace Elrivia.PointCloud.VpcFormat
             }
 
             if (scratch.Buffers == null) {
-                int size = checked((int)Math.Min(expectedCount, MemoryNodeLimit) * 29);
+                int size = checked((int)Math.Min(expectedCount, MemoryNodeLimit) * RecordBytes);
                 scratch.Buffers = new[] { new byte[size], new byte[size] };
             }
-            int bytes = checked((int)node.Count * 29);
+            int bytes = checked((int)node.Count * RecordBytes);
             using (FileStream source = new FileStream(node.DataPath, FileStreamMode.Open, FileStreamAccess.Read, FileStreamShare.Read, 65536)) {
                 if (source.Length != bytes) {
                     throw new InvalidDataException("Spatial memory input length mismatch.");
@@ -1471,8 +1471,8 @@ namespace Elrivia.PointCloud.VpcFormat
         private static void PackChosenScalar(NodePlan node, long[] index, byte[] storage, byte[] copy, byte[] owned, CancellationToken token)
         {
             int count = checked((int)node.Count);
-            int length = checked(count * 29);
-            if (node.Offset < 0 || node.Offset > storage.Length - length || copy.Length < index.Length * 29 || node.Offset > owned.Length - length) {
+            int length = checked(count * RecordBytes);
+            if (node.Offset < 0 || node.Offset > storage.Length - length || copy.Length < index.Length * RecordBytes || node.Offset > owned.Length - length) {
                 throw new InvalidDataException("Spatial compact memory bounds mismatch.");
             }
             int read = 0;
@@ -1485,13 +1485,13 @@ namespace Elrivia.PointCloud.VpcFormat
                 if (position < read || position >= count) {
                     throw new InvalidDataException("Spatial compact rank order mismatch.");
                 }
-                int gap = checked((position - read) * 29);
-                CopyScalarRecords(storage, node.Offset + read * 29, owned, write, gap, token);
+                int gap = checked((position - read) * RecordBytes);
+                CopyScalarRecords(storage, node.Offset + read * RecordBytes, owned, write, gap, token);
                 write += gap;
-                CopyScalar29(storage, node.Offset + position * 29, copy, selected * 29);
+                CopyScalar29(storage, node.Offset + position * RecordBytes, copy, selected * RecordBytes);
                 read = position + 1;
             }
-            CopyScalarRecords(storage, node.Offset + read * 29, owned, write, checked((count - read) * 29), token);
+            CopyScalarRecords(storage, node.Offset + read * RecordBytes, owned, write, checked((count - read) * RecordBytes), token);
         }
 
         /// <summary>Partitions one spatially thinned node, in memory or with secondary spill files.</summary>
@@ -1540,7 +1540,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 node.Count - node.Chosen <= partitioner.MemoryCapacity;
             if (node.DataPath == null && !node.HasChildren) {
                 // Already contiguous in memory: copy it directly into the leaf block.
-                CopyScalarRecords(scratch.Buffers[node.BufferIndex], node.Offset, encoded, 0, checked(node.Chosen * 29), token);
+                CopyScalarRecords(scratch.Buffers[node.BufferIndex], node.Offset, encoded, 0, checked(node.Chosen * RecordBytes), token);
                 selectedIndex = node.Chosen;
             } else if (memoryNative) {
                 byte[] sourceMemory = scratch.Buffers[node.BufferIndex];
@@ -1566,7 +1566,7 @@ namespace Elrivia.PointCloud.VpcFormat
                             token.ThrowIfCancellationRequested();
                         }
                         if (selectedIndex < selected.Length && local == selected[selectedIndex]) {
-                            cursor.CopyTo(encoded, selectedIndex * 29);
+                            cursor.CopyTo(encoded, selectedIndex * RecordBytes);
                             selectedIndex++;
                         } else {
                             double coordinate = cursor.Axis(node.Axis);
@@ -1593,7 +1593,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 byte[] source = scratch.Buffers[node.BufferIndex];
                 byte[] target = scratch.Buffers[1 - node.BufferIndex];
                 int leftTarget = node.Offset;
-                int rightTarget = checked(node.Offset + (int)left * 29);
+                int rightTarget = checked(node.Offset + (int)left * RecordBytes);
                 long moveLeft = 0L;
                 long moveRight = 0L;
                 selectedIndex = 0;
@@ -1609,14 +1609,14 @@ namespace Elrivia.PointCloud.VpcFormat
                         bool toLeft = coordinate < split || coordinate == split && moveLeft <= moveRight;
                         CopyScalar29(source, readOffset, target, toLeft ? leftTarget : rightTarget);
                         if (toLeft) {
-                            leftTarget += 29;
+                            leftTarget += RecordBytes;
                             moveLeft++;
                         } else {
-                            rightTarget += 29;
+                            rightTarget += RecordBytes;
                             moveRight++;
                         }
                     }
-                    readOffset += 29;
+                    readOffset += RecordBytes;
                 }
                 if (moveLeft != left || moveRight != right || selectedIndex != selected.Length) {
                     throw new InvalidDataException("Spatial memory partition conservation mismatch.");
@@ -1629,10 +1629,10 @@ namespace Elrivia.PointCloud.VpcFormat
                 state ^= state >> 17;
                 state ^= state << 5;
                 int j = (int)(state % (uint)(i + 1));
-                for (int b = 0; b < 29; b++) {
-                    byte v = encoded[i * 29 + b];
-                    encoded[i * 29 + b] = encoded[j * 29 + b];
-                    encoded[j * 29 + b] = v;
+                for (int b = 0; b < RecordBytes; b++) {
+                    byte v = encoded[i * RecordBytes + b];
+                    encoded[i * RecordBytes + b] = encoded[j * RecordBytes + b];
+                    encoded[j * RecordBytes + b] = v;
                 }
             }
 
@@ -1649,7 +1649,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 double[] leftMaximum = (double[])node.Maximum.Clone();
                 rightMinimum[node.Axis] = split;
                 leftMaximum[node.Axis] = split;
-                pending.Push(new NodePlan { DataPath = rightPath, Count = right, Minimum = rightMinimum, Maximum = node.Maximum, Depth = node.Depth + 1, BufferIndex = previousGeneration, Offset = node.DataPath != null ? 0 : checked(node.Offset + (int)left * 29) });
+                pending.Push(new NodePlan { DataPath = rightPath, Count = right, Minimum = rightMinimum, Maximum = node.Maximum, Depth = node.Depth + 1, BufferIndex = previousGeneration, Offset = node.DataPath != null ? 0 : checked(node.Offset + (int)left * RecordBytes) });
                 pending.Push(new NodePlan { DataPath = leftPath, Count = left, Minimum = node.Minimum, Maximum = leftMaximum, Depth = node.Depth + 1, BufferIndex = previousGeneration, Offset = node.Offset });
             }
         }
@@ -1726,7 +1726,7 @@ namespace Elrivia.PointCloud.VpcFormat
                 buffer[start + 26] = value.B;
                 buffer[start + 27] = value.Intensity;
                 buffer[start + 28] = value.Classification;
-                used += 29;
+                used += RecordBytes;
             }
 
             internal void Write(byte[] source, int offset, int count)
@@ -1777,7 +1777,7 @@ namespace Elrivia.PointCloud.VpcFormat
 
             internal RawFileReader(byte[] records, int offset, int count)
             {
-                int bytes = checked(count * 29);
+                int bytes = checked(count * RecordBytes);
                 if (records == null || offset < 0 || offset > records.Length - bytes) {
                     throw new InvalidDataException("Spatial memory record bounds mismatch.");
                 }
@@ -1813,7 +1813,7 @@ namespace Elrivia.PointCloud.VpcFormat
                         }
                         end += read;
                     }
-                    if (end % 29 != 0) {
+                    if (end % RecordBytes != 0) {
                         throw new EndOfStreamException("VPC raw point record was truncated.");
                     }
                     if (end == 0) {
@@ -1821,7 +1821,7 @@ namespace Elrivia.PointCloud.VpcFormat
                     }
                 }
                 current = next;
-                next += 29;
+                next += RecordBytes;
                 return true;
             }
 
@@ -1839,19 +1839,19 @@ namespace Elrivia.PointCloud.VpcFormat
                 } else {
                     offset = next;
                 }
-                if (offset < 0 || offset > end || (end - offset) % 29 != 0) {
+                if (offset < 0 || offset > end || (end - offset) % RecordBytes != 0) {
                     throw new InvalidDataException("Spatial scan block record bounds mismatch.");
                 }
                 records = buffer;
-                count = (end - offset) / 29;
+                count = (end - offset) / RecordBytes;
                 next = end;
-                current = end - 29;
+                current = end - RecordBytes;
                 return true;
             }
 
             internal unsafe double Axis(int axis)
             {
-                if ((uint)axis > 2u || current < 0 || current > end - 29) {
+                if ((uint)axis > 2u || current < 0 || current > end - RecordBytes) {
                     throw new InvalidDataException("No complete current raw record.");
                 }
                 fixed (byte* pointer = buffer) {
@@ -1876,26 +1876,26 @@ namespace Elrivia.PointCloud.VpcFormat
 
             internal void CopyTo(byte[] destination, int offset)
             {
-                if (current < 0 || current > end - 29 || destination == null || offset < 0 || offset > destination.Length - 29) {
+                if (current < 0 || current > end - RecordBytes || destination == null || offset < 0 || offset > destination.Length - RecordBytes) {
                     throw new InvalidDataException("No complete current raw encoding record.");
                 }
-                Buffer.BlockCopy(buffer, current, destination, offset, 29);
+                Buffer.BlockCopy(buffer, current, destination, offset, RecordBytes);
             }
 
             /// <summary>Appends the current record, coalescing consecutive records for the same target.</summary>
             internal void AppendTo(RecordWriter target)
             {
-                if (current < 0 || current > end - 29 || target == null) {
+                if (current < 0 || current > end - RecordBytes || target == null) {
                     throw new InvalidDataException("No complete current raw partition record.");
                 }
                 if (target == runTarget && current == runStart + runLength) {
-                    runLength += 29;
+                    runLength += RecordBytes;
                     return;
                 }
                 Complete();
                 runTarget = target;
                 runStart = current;
-                runLength = 29;
+                runLength = RecordBytes;
             }
 
             /// <summary>Writes any pending appended run.</summary>
