@@ -53,7 +53,7 @@ internal sealed class QuavotiaBodyWriter : System.IDisposable
     }
 
     internal QuavotiaBodyWriter(
-        string destination,string sourcePath,byte[] rawMetadata,long rawFileLength,
+        string destination,string archivePath,byte[] rawMetadata,long rawFileLength,
         byte[]? nodeAllocationExtras,System.Threading.CancellationToken token,
         int workers=1,string? nativePath=null
     ) : this(destination,workers,nativePath)
@@ -62,7 +62,7 @@ internal sealed class QuavotiaBodyWriter : System.IDisposable
         {
             VpcPagedNode[] nodes=QuavotiaIo.ValidateLegacy(rawMetadata,rawFileLength,token);
             Vpc17ArchiveLayout.ValidateAllocationExtras(nodeAllocationExtras,nodes,rawFileLength,token);
-            this.destinationFullPath=System.IO.Path.GetFullPath(sourcePath);
+            this.destinationFullPath=System.IO.Path.GetFullPath(archivePath);
             string partial=QuavotiaIo.NewPartial(this.destinationFullPath);
             this.temporary=this.destination;
             this.destination=new System.IO.FileStream(
