@@ -11,7 +11,7 @@ internal sealed class QuavotiaBodyWriter : System.IDisposable
     private long temporaryDataOffset;
     private System.Exception? abortFailure;
     private readonly System.Collections.Generic.List<NodeEntry> entries=new();
-    private readonly byte[] raw=new byte[458738];
+    private readonly byte[] scratch=new byte[458738];
     private readonly byte[] compressed=new byte[1048576];
     private readonly System.Collections.Concurrent.BlockingCollection<WorkItem> free=
         new System.Collections.Concurrent.BlockingCollection<WorkItem>(4);
@@ -125,7 +125,7 @@ internal sealed class QuavotiaBodyWriter : System.IDisposable
                     continue;
                 }
                 int count=this.native!.CompressCodec5(
-                    this.codec,work.Raw,work.Count,work.Stride,this.compressed,this.raw);
+                    this.codec,work.Raw,work.Count,work.Stride,this.compressed,this.scratch);
                 work.Token.ThrowIfCancellationRequested();
                 this.lifetime.Token.ThrowIfCancellationRequested();
                 long offset=this.destination!.Position-this.temporaryDataOffset;
