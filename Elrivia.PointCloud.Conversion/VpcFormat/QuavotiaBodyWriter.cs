@@ -144,7 +144,7 @@ internal sealed class QuavotiaBodyWriter : System.IDisposable
         }
     }
 
-    private void AssertNotAborted(System.Threading.CancellationToken token)
+    private void FinishWorker(System.Threading.CancellationToken token)
     {
         this.pending.CompleteAdding();
         while(!this.worker!.Wait(50))
@@ -206,7 +206,7 @@ internal sealed class QuavotiaBodyWriter : System.IDisposable
         try
         {
             token.ThrowIfCancellationRequested();
-            this.AssertNotAborted(token);
+            this.FinishWorker(token);
             byte[]? rawSnapshot=rawMetadata==null?null:(byte[])rawMetadata.Clone();
             VpcPagedNode[] rawNodes=QuavotiaIo.ValidateLegacy(
                 rawSnapshot,rawFileLength,token);
