@@ -27,18 +27,18 @@ public sealed class QuavotiaFile:IDisposable
   stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,65536,FileOptions.RandomAccess);
   try
   {
-   byte[] header=QuavotiaIo.ReadExactly(stream,64,token);for(int i=0;i<8;i++)if(header[i]!=QuavotiaIo.Magic[i])throw new InvalidDataException("Not an QUAVOTIA file.");
+   byte[] header=QuavotiaIo.ReadExactly(stream,QuavotiaIo.HeaderBytes,token);for(int i=0;i<8;i++)if(header[i]!=QuavotiaIo.Magic[i])throw new InvalidDataException("Not an QUAVOTIA file.");
    codec=BitConverter.ToInt32(header,12);int version=BitConverter.ToInt32(header,8);
    if((version!=1 && version!=2||(codec!=1 && codec!=2 && codec!=3 && codec!=5)))
        throw new NotSupportedException("Unsupported QUAVOTIA version or codec.");
    originalLength=BitConverter.ToInt64(header,16);int metadataBytes=BitConverter.ToInt32(header,24),nodeCount=BitConverter.ToInt32(header,28);
-   if(nodeCount<1||nodeCount>1000000
+   if(nodeCount<1||nodeCount>QuavotiaIo.MaxNodes
        ||metadataBytes<124+14*nodeCount
-       ||metadataBytes>124+14*nodeCount+16777216
+       ||metadataBytes>124+14*nodeCount+Vpc17ArchiveLayout.MaxAllocationExtras
        ||(version==1 && metadataBytes!=124+14*nodeCount)
        ||originalLength<124L+14L*nodeCount)
        throw new InvalidDataException("QUAVOTIA header sizes/counts are invalid.");
-   long frameStart=64+metadataBytes+16L*nodeCount;if(frameStart>stream.Length)throw new EndOfStreamException("QUAVOTIA metadata/table is truncated.");
+   long frameStart=QuavotiaIo.HeaderBytes+metadataBytes+16L*nodeCount;if(frameStart>stream.Length)throw new EndOfStreamException("QUAVOTIA metadata/table is truncated.");
    byte[] combined=QuavotiaIo.ReadExactly(stream,metadataBytes,token);int legacyBytes=checked(124+nodeCount*14);
    metadata=combined;
    if(metadataBytes!=legacyBytes){metadata=new byte[legacyBytes];Buffer.BlockCopy(combined,0,metadata,0,legacyBytes);
