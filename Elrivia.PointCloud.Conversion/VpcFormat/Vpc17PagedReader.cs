@@ -88,11 +88,11 @@ public sealed class Vpc17PagedReader : IDisposable
         for (int a = 0; a < 3; a++) if (min[a] >= max[a] || origin[a] != 0) throw Unsupported("Unverified bounds or non-zero header origin.");
         byte[] tree = reader.ReadBytes(checked(treeCount * TreeRecordBytes));
         decodedBytesRead += tree.Length;
-        string th;
-        using (SHA256 sha = SHA256.Create()) th = BitConverter.ToString(sha.ComputeHash(tree)).Replace("-", "");
-        bool verified = SourceLength == VerifiedLength && th == VerifiedTreeHash && treeCount == 72619 && StoredPointCount == 285947478
+        string treeHash;
+        using (SHA256 sha = SHA256.Create()) treeHash = BitConverter.ToString(sha.ComputeHash(tree)).Replace("-", "");
+        bool verified = SourceLength == VerifiedLength && treeHash == VerifiedTreeHash && treeCount == 72619 && StoredPointCount == 285947478
             && min[0] == -28.478500000000004 && min[1] == 8.569500000000001 && min[2] == -2.7095 && max[0] == 8.8965 && max[1] == 53.2265 && max[2] == 5.0745000000000005;
-        bool creatorSmall = SourceLength == 459072 && th == SmallTreeHash && treeCount == 15 && StoredPointCount == 32767
+        bool creatorSmall = SourceLength == 459072 && treeHash == SmallTreeHash && treeCount == 15 && StoredPointCount == 32767
             && min[0] == -0.51 && min[1] == -0.51 && min[2] == -0.51 && max[0] == 0.51 && max[1] == 0.51 && max[2] == 0.51;
         bool writtenElrivia = !verified && !creatorSmall && Vpc17WrittenFile.MatchesHeader(h);
         if (writtenElrivia) {
@@ -111,8 +111,8 @@ public sealed class Vpc17PagedReader : IDisposable
             if (stack.Count == 0) throw Unsupported("Tree ends before its declared table.");
             Frame f = stack.Pop(); parents[i] = f.Parent; int b = i * TreeRecordBytes;
             int flags = tree[b], stride = tree[b + 1]; ushort valid = BitConverter.ToUInt16(tree, b + 2), count = BitConverter.ToUInt16(tree, b + 4);
-            long off = BitConverter.ToInt64(tree, b + 6); int sIndex = flags & 28;
-            int splitAxis = sIndex == 4 ? 0 : sIndex == 8 ? 1 : sIndex == 16 ? 2 : -1;
+            long off = BitConverter.ToInt64(tree, b + 6); int splitBits = flags & 28;
+            int splitAxis = splitBits == 4 ? 0 : splitBits == 8 ? 1 : splitBits == 16 ? 2 : -1;
             if ((flags & ~31) != 0 || splitAxis < 0 || ((flags & 3) != 0 && (flags & 3) != 3) || (stride != 11 && stride != TreeRecordBytes) || (valid > count || count == 0 && off != -1)) throw Unsupported("Unverified tree flags, point width or record counts.");
             VpcPagedNode n = new VpcPagedNode(i, flags, stride, valid, count, off, f.Min, f.Max, f.Depth);
             nodes[i] = n;
