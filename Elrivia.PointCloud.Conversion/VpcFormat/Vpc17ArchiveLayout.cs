@@ -33,8 +33,8 @@ namespace Elrivia.PointCloud.VpcFormat
             int nodeCount=BitConverter.ToInt32(header,8); long pointCount=BitConverter.ToInt64(header,12);
             if(nodeCount<1 || nodeCount>1000000 || tree==null || tree.Length!=checked(nodeCount*14) || pointCount<1 || length<124+tree.Length)
                 throw new InvalidDataException("VPC节点数、点数或元数据长度无效。");
-            double[] min=Vector(header,20),max=Vector(header,44),ro=Vector(header,68);
-            for(int a=0;a<3;a++) if(!(min[a]<max[a]) || ro[a]!=0) throw new NotSupportedException("VPC转AZ尚未验证非零原点或退化边界布局。");
+            double[] min=Vector(header,20),max=Vector(header,44),origin=Vector(header,68);
+            for(int a=0;a<3;a++) if(!(min[a]<max[a]) || origin[a]!=0) throw new NotSupportedException("VPC转AZ尚未验证非零原点或退化边界布局。");
             Stack<Cell> stack=new Stack<Cell>(); stack.Push(new Cell{Min=min,Max=max});
             VpcPagedNode[] nodes=new VpcPagedNode[nodeCount]; long valid=0,stored=0;
             for(int index=0;index<nodeCount;index++)
