@@ -41,19 +41,19 @@ namespace Elrivia.PointCloud.VpcFormat
             {
                 if((index&1023)==0) token.ThrowIfCancellationRequested();
                 if(stack.Count==0) throw new InvalidDataException("VPC节点树提前闭合。");
-                Cell cell=stack.Pop(); int page=index*14; byte flags=tree[page],stride=tree[page+1];
+                Cell cell=stack.Pop(); int record=index*14; byte flags=tree[record],stride=tree[record+1];
                 int axis=(flags&28)==16?2:(flags&28)==8?1:(flags&28)==4?0:-1;
-                ushort childpointstored=BitConverter.ToUInt16(tree,page+2),stored16=BitConverter.ToUInt16(tree,page+4);
-                long offset=BitConverter.ToInt64(tree,page+6);
-                if(cell.Depth>512 || (flags&0xE0)!=0 || axis<0 || ((flags&3)!=0 && (flags&3)!=3) || (stride!=11 && stride!=14) || childpointstored>stored16 || stored16>32767 || (stored16==0 && offset!=-1)) throw new NotSupportedException("VPC节点标记、记录宽度或存储点数超出当前迁移布局。");
-                nodes[index]=new VpcPagedNode(index,flags,stride,childpointstored,stored16,offset,cell.Min,cell.Max,cell.Depth);
-                valid=checked(valid+childpointstored); stored=checked(stored+stored16);
+                ushort valid16=BitConverter.ToUInt16(tree,record+2),stored16=BitConverter.ToUInt16(tree,record+4);
+                long offset=BitConverter.ToInt64(tree,record+6);
+                if(cell.Depth>512 || (flags&0xE0)!=0 || axis<0 || ((flags&3)!=0 && (flags&3)!=3) || (stride!=11 && stride!=14) || valid16>stored16 || stored16>32767 || (stored16==0 && offset!=-1)) throw new NotSupportedException("VPC节点标记、记录宽度或存储点数超出当前迁移布局。");
+                nodes[index]=new VpcPagedNode(index,flags,stride,valid16,stored16,offset,cell.Min,cell.Max,cell.Depth);
+                valid=checked(valid+valid16); stored=checked(stored+stored16);
                 if(stored16!=0)
                 {
                     long after=checked(offset+(long)stored16*stride);
                     if(offset<124+tree.Length || after>length) throw new InvalidDataException("VPC节点数据超出文件范围。");
-                    int max16=stride==11?65535:16777215;
-                    nodes[index].ExpandMaximum(cell.Min[0]+(float)(max16*0.0001),cell.Min[1]+(float)(max16*0.0001),cell.Min[2]+(float)(max16*0.0001));
+                    int maxWire=stride==11?65535:16777215;
+                    nodes[index].ExpandMaximum(cell.Min[0]+(float)(maxWire*0.0001),cell.Min[1]+(float)(maxWire*0.0001),cell.Min[2]+(float)(maxWire*0.0001));
                 }
                 if((flags&3)==3)
                 {
