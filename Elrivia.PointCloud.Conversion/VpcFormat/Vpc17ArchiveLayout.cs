@@ -119,26 +119,26 @@ namespace Elrivia.PointCloud.VpcFormat
             foreach(VpcPagedNode node in nodes){token.ThrowIfCancellationRequested(); if(node.StoredCount!=0){if(node.Offset!=expected){exact=false;break;} expected=checked(expected+node.StoredCount*(long)node.Stride);}}
             if(exact && expected==length) return new List<AllocationGap>();
             List<AllocationGap> gaps=new List<AllocationGap>();
-            long expected2=124+nodes.Length*14L,previousBefore=-1,total=0,extras=12;
+            long allocatedEnd=124+nodes.Length*14L,previousBefore=-1,total=0,extras=12;
             foreach(VpcPagedNode node in Allocated(nodes))
             {
-                token.ThrowIfCancellationRequested(); long n=node.StoredCount*(long)node.Stride; total=checked(total+Math.Max(0,node.Offset+n-expected2));
-                if(node.Offset<expected2)
+                token.ThrowIfCancellationRequested(); long n=node.StoredCount*(long)node.Stride; total=checked(total+Math.Max(0,node.Offset+n-allocatedEnd));
+                if(node.Offset<allocatedEnd)
                 {
                     if(node.Offset!=previousBefore) throw new NotSupportedException("VPC部分重叠节点布局尚未验证，未生成输出。");
                 }
                 else
                 {
-                    if(node.Offset>expected2)
+                    if(node.Offset>allocatedEnd)
                     {
-                        long gap=node.Offset-expected2; extras=checked(extras+12+gap); if(extras>Vpc17ArchiveLayout.MaxAllocationExtras) throw new NotSupportedException("VPC空隙备份超过当前16MiB上限，未生成输出。");
-                        gaps.Add(new AllocationGap{Offset=expected2,Length=checked((int)gap)});
+                        long gap=node.Offset-allocatedEnd; extras=checked(extras+12+gap); if(extras>Vpc17ArchiveLayout.MaxAllocationExtras) throw new NotSupportedException("VPC空隙备份超过当前16MiB上限，未生成输出。");
+                        gaps.Add(new AllocationGap{Offset=allocatedEnd,Length=checked((int)gap)});
                     }
                     previousBefore=node.Offset;
                 }
-                expected2=Math.Max(expected2,checked(node.Offset+n));
+                allocatedEnd=Math.Max(allocatedEnd,checked(node.Offset+n));
             }
-            if(expected2!=length || total!=length-124-nodes.Length*14L) throw new InvalidDataException("VPC实际分配、重复节点与文件长度不闭合。");
+            if(allocatedEnd!=length || total!=length-124-nodes.Length*14L) throw new InvalidDataException("VPC实际分配、重复节点与文件长度不闭合。");
             return gaps;
         }
         internal static byte[] ReadAllocationExtras(Stream input,VpcPagedNode[] nodes,long length,CancellationToken token)
