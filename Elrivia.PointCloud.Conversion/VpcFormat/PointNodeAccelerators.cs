@@ -15,11 +15,11 @@ namespace Elrivia.PointCloud.VpcFormat
 
         /// <summary>
         /// Returns 0 (done; <paramref name="error"/> widened), 1 record width, 2 axis error, 3 outside the node cell
-        /// (<paramref name="fallback"/> is the first failing record, <paramref name="range"/> its axis), 4 bad arguments.
+        /// (<paramref name="fallback"/> is the first failing record, <paramref name="failedAxis"/> its axis), 4 bad arguments.
         /// </summary>
-        internal int EncodeNode(int count, int recordSize, double[] minimum, double[] maximum, ref double error, out int fallback, out int range)
+        internal int EncodeNode(int count, int recordSize, double[] minimum, double[] maximum, ref double error, out int fallback, out int failedAxis)
         {
-            fallback = range = -1;
+            fallback = failedAxis = -1;
             if (count < 1 || count > 32767 || recordSize != 11 && recordSize != 14) return 4;
             int limit = recordSize == 11 ? 65535 : 16777215, output = 0;
             double worst = error;
@@ -41,7 +41,7 @@ namespace Elrivia.PointCloud.VpcFormat
                     }
                     if (status != 0) {
                         fallback = i;
-                        range = axis;
+                        failedAxis = axis;
                         return status;
                     }
                     worst = Math.Max(worst, deviation);
