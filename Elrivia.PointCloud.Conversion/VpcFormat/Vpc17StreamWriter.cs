@@ -953,13 +953,13 @@ namespace Elrivia.PointCloud.VpcFormat
 
             token.ThrowIfCancellationRequested();
             int fallback = -1;
-            int range = -1;
-            int status = node.Chosen == 0 ? 0 : quantizer.EncodeNode(node.Chosen, node.RecordSize, node.Minimum, node.Maximum, ref observedError, out fallback, out range);
+            int failedAxis = -1;
+            int status = node.Chosen == 0 ? 0 : quantizer.EncodeNode(node.Chosen, node.RecordSize, node.Minimum, node.Maximum, ref observedError, out fallback, out failedAxis);
             token.ThrowIfCancellationRequested();
-            if (status >= 1 && status <= 3 && (fallback < 0 || fallback >= node.Chosen || range < 0 || range > 2)) {
+            if (status >= 1 && status <= 3 && (fallback < 0 || fallback >= node.Chosen || failedAxis < 0 || failedAxis > 2)) {
                 throw new InvalidDataException("VPC native quantizer returned an invalid failure position.");
             }
-            if (status == 0 && (fallback != -1 || range != -1 || double.IsNaN(observedError) || double.IsInfinity(observedError) || observedError < 0.0 || observedError > MaximumAxisErrorMetres)) {
+            if (status == 0 && (fallback != -1 || failedAxis != -1 || double.IsNaN(observedError) || double.IsInfinity(observedError) || observedError < 0.0 || observedError > MaximumAxisErrorMetres)) {
                 throw new InvalidDataException("VPC native quantizer returned an invalid result.");
             }
             int encoded = status == 0 ? node.Chosen : status >= 1 && status <= 3 ? fallback : 0;
